@@ -1,0 +1,28 @@
+using System;
+using System.ServiceModel;
+using System.ServiceModel.Activation;
+using System.ServiceModel.Web;
+using GarreLix.RDB.Data.AspNetMemberShared.DataContracts;
+
+namespace GarreLix.RDB.Data.AspNetMember
+{
+	[ServiceBehavior( InstanceContextMode = InstanceContextMode.PerCall,
+		  ConcurrencyMode = ConcurrencyMode.Multiple, IncludeExceptionDetailInFaults = true ),
+	AspNetCompatibilityRequirements( RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed )]
+
+	public class RoleService : RoleServiceImpl, IRoleService
+	{
+		internal override void HandleException( Exception e )
+		{
+			var s = "";
+			while ( e != null )
+			{
+				s += e.GetType().Name + "\r\n";
+				s += e.Message + "\r\n";
+				s += e.StackTrace + "\r\n";
+				e = e.InnerException;
+			}
+			throw new WebFaultException<string>( s, System.Net.HttpStatusCode.BadRequest );
+		}
+	}
+}

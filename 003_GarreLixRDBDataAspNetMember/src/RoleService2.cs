@@ -1,0 +1,28 @@
+using GarreLix.RDB.Data.AspNetMemberShared.DataContracts;
+using System;
+using System.ServiceModel;
+using System.ServiceModel.Activation;
+using System.ServiceModel.Web;
+
+namespace GarreLix.RDB.Data.AspNetMember
+{
+	[ServiceBehavior( InstanceContextMode = InstanceContextMode.PerCall,
+		  ConcurrencyMode = ConcurrencyMode.Multiple, IncludeExceptionDetailInFaults = true ),
+	AspNetCompatibilityRequirements( RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed )]
+
+	public class RoleService2 : RoleServiceImpl, IRoleService2
+	{
+		internal override void HandleException( Exception e )
+		{
+			var s = "";
+			while ( e != null )
+			{
+				s += e.GetType().Name + "\r\n";
+				s += e.Message + "\r\n";
+				s += e.StackTrace + "\r\n";
+				e = e.InnerException;
+			}
+			throw new FaultException( s );
+		}
+	}
+}

@@ -1,0 +1,26 @@
+namespace GarreLix.RDB.Data.AspNetMember
+{
+    using System;
+    using System.Net;
+    using System.ServiceModel;
+    using System.ServiceModel.Activation;
+    using System.ServiceModel.Web;
+
+    [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
+    [ServiceBehavior(IncludeExceptionDetailInFaults = true, InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple)]
+    public class UserProfileService : UserProfileServiceImpl, IUserProfileService
+    {
+        internal override void HandleException(Exception ex)
+        {
+            string errMessage = "";
+            while (ex != null)
+            {
+                errMessage = errMessage + ex.GetType().Name + "\r\n";
+                errMessage = errMessage + ex.Message + "\r\n";
+                errMessage = errMessage + ex.StackTrace + "\r\n";
+                ex = ex.InnerException;
+            }
+            throw new WebFaultException<string>(errMessage, HttpStatusCode.BadRequest);
+        }
+    }
+}

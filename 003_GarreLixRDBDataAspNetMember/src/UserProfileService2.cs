@@ -1,0 +1,24 @@
+namespace GarreLix.RDB.Data.AspNetMember
+{
+    using System;
+    using System.ServiceModel;
+    using System.ServiceModel.Activation;
+
+    [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
+    [ServiceBehavior(IncludeExceptionDetailInFaults = true, InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple)]
+    public class UserProfileService2 : UserProfileServiceImpl, IUserProfileService2
+    {
+        internal override void HandleException(Exception ex)
+        {
+            string errMessage = "";
+            while (ex != null)
+            {
+                errMessage = errMessage + ex.GetType().Name + "\r\n";
+                errMessage = errMessage + ex.Message + "\r\n";
+                errMessage = errMessage + ex.StackTrace + "\r\n";
+                ex = ex.InnerException;
+            }
+            throw new FaultException(errMessage);
+        }
+    }
+}

@@ -1,0 +1,29 @@
+using GarreLix.RDB.Common;
+using GarreLix.RDB.Common.Server.WCF;
+using GarreLix.RDB.Data.AspNetMember;
+using GarreLix.RP.Common;
+using System;
+using System.ServiceModel;
+using System.ServiceModel.Activation;
+
+namespace GarreLix.RDB.Data.AspNetMember
+{
+    [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple,
+IncludeExceptionDetailInFaults = true)]
+    public class UserService2 : UserServiceImpl, IUserService2
+    {
+        internal override void HandleException(Exception e)
+        {
+            string exceptionStr = "";
+            while (e != null)
+            {
+                exceptionStr += e.GetType().Name + "\r\n";
+                exceptionStr += e.Message + "\r\n";
+                exceptionStr += e.StackTrace + "\r\n";
+                e = e.InnerException;
+            }
+            throw new FaultException(exceptionStr);
+        }
+    }
+}

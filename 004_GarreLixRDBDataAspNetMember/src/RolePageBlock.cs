@@ -1,0 +1,35 @@
+#pragma warning disable 1591
+namespace GarreLix.RDB.Data.AspNetMember {
+	using System;
+	using System.ComponentModel.DataAnnotations;
+	using System.Xml.Serialization;
+	using System.Runtime.Serialization;
+	using System.Web.Script.Serialization;
+	using System.Runtime.Serialization.Json;
+	using GarreLix.RDB.Data;
+    using GarreLix.RDB;
+
+    /// <summary>
+    /// Block of consecutive role pages together with totals over the whole filtered set.
+    /// IsLastBlock marks the final block.
+    /// </summary>
+    [Serializable]
+    [DataContract]
+    public class RolePageBlock
+    {
+        [DataMember]
+        public long TotalEntities { get { return _totalEntities; } set { _totalEntities = value; } }
+        private long _totalEntities = 0;
+        [DataMember]
+        public long TotalPages { get { return _totalPages; } set { _totalPages = value; } }
+        private long _totalPages = 0;
+        [DataMember]
+        public int BlockCount { get { return _blockCount; } set { _blockCount = value; } }
+        private int _blockCount = 0;
+        [DataMember]
+        public bool IsLastBlock { get; set; }
+        [DataMember]
+        public RolePage[] Pages { get; set; }
+    } //end of class RolePageBlock
+}
+#pragma warning restore 1591
