@@ -5,8 +5,6 @@ using System.Net;
 using System.ServiceModel.Activation;
 using System.Web;
 using System.Runtime.Caching;
-using GarreLix.RDB.CacheKeyGen;
-using GarreLix.RDB.Repo.Generic;
 
 namespace GarreLix.RDB.Data.AspNetMember
 {

@@ -4,8 +4,6 @@ using System.ServiceModel.Web;
 using System.ServiceModel.Activation;
 using System.Web;
 using System.Runtime.Caching;
-using GarreLix.RDB.CacheKeyGen;
-using GarreLix.RDB.Repo.Generic;
 
 namespace GarreLix.RDB.Data.AspNetMember
 {

@@ -1037,7 +1037,6 @@ namespace GarreLix.RDB.Data.AspNetMember
         }
 
         /// <summary>
-        /// Unlike QueryDatabase, qexpr must not be null here, because its key is read directly.
         /// maxRecords is part of the key, so different limits are cached separately.
         /// </summary>
         public IEnumerable<EventStackFrame> QueryDatabaseLimited(CallContext cntx, EventStackFrameSet set, QueryExpresion qexpr, int maxRecords)
@@ -1049,7 +1048,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                 bool locked = false;
                 bool locked2 = false;
                 bool handled = true;
-                string callkey = Md5Key("QueryDatabaseLimited::" + cntx.CacheKey("EventStackFrame") + "_" + set.CacheKey + "_" + qexpr.CacheKey + "_max:" + maxRecords);
+                string callkey = Md5Key("QueryDatabaseLimited::" + cntx.CacheKey("EventStackFrame") + "_" + set.CacheKey + "_" + (qexpr != null ? qexpr.CacheKey : "") + "_max:" + maxRecords);
                 try
                 {
                     // First look for it in cache and if not, momentarily block other reader then writer to
@@ -1442,9 +1441,8 @@ namespace GarreLix.RDB.Data.AspNetMember
                 bool locked = false;
                 bool locked2 = false;
                 bool handled = true;
-                // Both constraints and qexpr must be non-null here, because both keys are read
-                // directly.
-                string callkey = Md5Key("ConstraintQueryLimited::" + cntx.CacheKey("EventStackFrame") + "_" + set.CacheKey + "_" + constraints.CacheKey + qexpr.CacheKey + "_max:" + maxRecords);
+                // constraints must be non-null here, because its key is read directly.
+                string callkey = Md5Key("ConstraintQueryLimited::" + cntx.CacheKey("EventStackFrame") + "_" + set.CacheKey + "_" + constraints.CacheKey + (qexpr != null ? qexpr.CacheKey : "") + "_max:" + maxRecords);
                 try
                 {
                     // First look for it in cache and if not, momentarily block other reader then writer to
@@ -1575,7 +1573,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                             CacheItemPolicy cip = new CacheItemPolicy();
                             cip.AbsoluteExpiration = new DateTimeOffset(DateTime.Now.AddSeconds(TimeOutSeconds));
                             cip.Priority = CacheItemPriority.Default;
-                            cache.Add(cItem, cip);
+                            if (ret != null) cache.Add(cItem, cip);
                         }
                         _lock.ExitWriteLock();
                         locked2 = false;

@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.ServiceModel;
 using System.ServiceModel.Web;
 using System.Security.Cryptography;
-using GarreLix.RDB.Data.Repository.AspNetMember;
 using System.Runtime.Caching;
 using System.Threading;
 using System.Threading.Tasks;
@@ -1723,7 +1722,7 @@ using System.Threading.Tasks;
                         CacheItemPolicy ip = new CacheItemPolicy();
                         ip.AbsoluteExpiration = DateTime.Now.AddSeconds(exptime);
                         ip.Priority = CacheItemPriority.Default;
-                        cache.Add(it, ip);
+                        if (rv != null) cache.Add(it, ip);
                     }
                     _lock.ExitWriteLock(); lockWasTaken2 = false;
                 }

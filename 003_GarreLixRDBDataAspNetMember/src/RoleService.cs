@@ -2,7 +2,6 @@ using System;
 using System.ServiceModel;
 using System.ServiceModel.Activation;
 using System.ServiceModel.Web;
-using GarreLix.RDB.Data.AspNetMemberShared.DataContracts;
 
 namespace GarreLix.RDB.Data.AspNetMember
 {

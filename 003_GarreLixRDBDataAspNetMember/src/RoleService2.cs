@@ -1,4 +1,3 @@
-using GarreLix.RDB.Data.AspNetMemberShared.DataContracts;
 using System;
 using System.ServiceModel;
 using System.ServiceModel.Activation;

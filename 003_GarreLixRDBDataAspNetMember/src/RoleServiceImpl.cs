@@ -12,7 +12,6 @@ using System.Threading;
 using System.Runtime.Caching;
 using GarreLix.RDB.Data.AspNetMember;
 using System.Linq.Expressions;
-using GarreLix.Repositories.AspNetMemberRepo.Generic;
 
 namespace GarreLix.RDB.Data.AspNetMember
 {
@@ -372,7 +371,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                     return _disableAddOrUpdateOp.Value;
                 }
             }
-            public GarreLix.Utilities.CC.ChangeOpResults<RoleUpdateResult> AddOrUpdateEntities(CallContext cntx, RoleSet set, Role[] entities) {
+            public ChangeOpResults<RoleUpdateResult> AddOrUpdateEntities(CallContext cntx, RoleSet set, Role[] entities) {
                 if(DisableAddOrUpdateOp)
                     throw new Exception("Add or update is disabled for the service!");
                 AspNetMemberRepoBase aims = null;
@@ -434,7 +433,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                         repo.RDBContext.CommitRepoAction(cntx);
                     // Conflicting entities come back separately, so callers must check
                     // ConflictEntities as well as ChangedEntities.
-                    return new GarreLix.Utilities.CC.ChangeOpResults<RoleUpdateResult>() {
+                    return new ChangeOpResults<RoleUpdateResult>() {
                         OpMsgs = cntx.OpResults,
                         ChangedEntities = succ.ToArray(),
                         ConflictEntities = fail.ToArray()
@@ -812,9 +811,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                 bool callerIsLocked = false;
                 bool weAllocateLock = false;
                 bool noExceptionHandling = true;
-                // Unlike QueryDatabase, qexpr is used without a null check here, so a query
-                // expression is required.
-                string keyname = "QueryDatabaseLimited::" + cntx.CacheKey("Role") + "_" + set.CacheKey + "_" + qexpr.CacheKey + "_max:" + maxRecords;
+                string keyname = "QueryDatabaseLimited::" + cntx.CacheKey("Role") + "_" + set.CacheKey + "_" + (qexpr != null ? qexpr.CacheKey : "") + "_max:" + maxRecords;
                 String md5key = Md5Key(keyname);
                 try {
                     _lock.EnterReadLock();
@@ -1123,8 +1120,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                 bool callerIsLocked = false;
                 bool weAllocateLock = false;
                 bool noExceptionHandling = true;
-                // qexpr is used without a null check here, so a query expression is required.
-                string keyname = "ConstraintQueryLimited::" + cntx.CacheKey("Role") + "_" + set.CacheKey + "_" + (constraints.CacheKey) + qexpr.CacheKey + "_max:" + maxRecords;
+                string keyname = "ConstraintQueryLimited::" + cntx.CacheKey("Role") + "_" + set.CacheKey + "_" + (constraints.CacheKey) + (qexpr != null ? qexpr.CacheKey : "") + "_max:" + maxRecords;
                 String md5key = Md5Key(keyname);
                 try {
                     _lock.EnterReadLock();
@@ -1223,7 +1219,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                                 CacheItemPolicy policy = new CacheItemPolicy();
                                 policy.AbsoluteExpiration = DateTime.Now.AddSeconds(cacheTime);
                                 policy.Priority = CacheItemPriority.Default;
-                                cache.Add(cit, policy);
+                                if (retVal_ != null) cache.Add(cit, policy);
                             }
                         _lock.ExitWriteLock();
                         weAllocateLock = false;
@@ -1974,7 +1970,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                                 CacheItemPolicy policy = new CacheItemPolicy();
                                 policy.AbsoluteExpiration = DateTime.Now.AddSeconds(cacheTime);
                                 policy.Priority = CacheItemPriority.Default;
-                                cache.Add(cit, policy);
+                                if (retVal_ != null) cache.Add(cit, policy);
                             }
                         _lock.ExitWriteLock();
                         weAllocateLock = false;
@@ -2351,7 +2347,7 @@ public EntityAbs<Role> LoadEntityFullHierarchyRecurs(CallContext cntx, Role enti
             try {
                 // The language is set before the options are built, so the labels follow the
                 // caller's accepted languages.
-                GarreLix.Utilities.LexicContext.CurrentAcceptLang = cntx.AcceptLanguages;
+                LexicContext.CurrentAcceptLang = cntx.AcceptLanguages;
                 return RoleRepoBase.NextSorters(sorters);
             }
             catch(Exception e) {
@@ -2363,7 +2359,7 @@ public EntityAbs<Role> LoadEntityFullHierarchyRecurs(CallContext cntx, Role enti
             try {
                 // The language is set first, so the labels of the filter options are localized for
                 // the caller.
-                GarreLix.Utilities.LexicContext.CurrentAcceptLang = cntx.AcceptLanguages;
+                LexicContext.CurrentAcceptLang = cntx.AcceptLanguages;
                 return RoleRepoBase.NextFilters(qexpr, tkstr);
             }
             catch(Exception e) {

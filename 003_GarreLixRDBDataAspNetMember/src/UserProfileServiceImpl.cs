@@ -410,7 +410,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                 {
                     if (filter != null)
                     {
-                        QueryExpresion qexpr = new UserProfileFilter();
+                        IExpressionNode qexpr = new UserProfileFilter();
                         IExpressionNode filterNode = defaultSorter.Provider.ParseBlock(qexpr, filter);
                         // The parsed result must be the root expression itself. Anything else
                         // means the filter text was not consumed as one whole expression.
@@ -1527,7 +1527,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                             CacheItemPolicy cp = new CacheItemPolicy();
                             cp.AbsoluteExpiration = DateTime.Now.AddSeconds(cacheSpan);
                             cp.Priority = CacheItemPriority.Default;
-                            cache.Add(ci, cp);
+                            if (r != null) cache.Add(ci, cp);
                         }
                         _lock.ExitWriteLock();
                         writelocked = false;
@@ -1617,7 +1617,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                             CacheItemPolicy cp = new CacheItemPolicy();
                             cp.AbsoluteExpiration = DateTime.Now.AddSeconds(cacheSpan);
                             cp.Priority = CacheItemPriority.Default;
-                            cache.Add(ci, cp);
+                            if (r != null) cache.Add(ci, cp);
                         }
                         _lock.ExitWriteLock();
                         writelocked = false;
@@ -1669,7 +1669,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
         }
         /// <summary>
-        /// Loads the User record this profile refers to. Unlike the other two reference loaders, a
+        /// Loads the User record this profile refers to. As with the other two reference loaders, a
         /// null result is not cached.
         /// </summary>
         public User MaterializeUserRef(CallContext cntx, UserProfile entity)

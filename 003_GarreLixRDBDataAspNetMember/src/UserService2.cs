@@ -1,7 +1,4 @@
-using GarreLix.RDB.Common;
-using GarreLix.RDB.Common.Server.WCF;
 using GarreLix.RDB.Data.AspNetMember;
-using GarreLix.RP.Common;
 using System;
 using System.ServiceModel;
 using System.ServiceModel.Activation;

@@ -1,9 +1,7 @@
 using System.Web;
 using System.Web.Mvc;
-using UniResources.Resources;
 using GarreLix.RDB.View.Resources;
 using GarreLix.RDB.Data.AspNetMember;
-using GarreLix.RDB.Service.AspNetMember;
 
 namespace GarreLix.RDB.View.Controllers
 {

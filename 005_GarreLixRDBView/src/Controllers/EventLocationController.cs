@@ -1,9 +1,7 @@
 using System.Web.Mvc;
 
 using GarreLix.RDB.Data.AspNetMember;
-using GarreLix.RDB.Repo.Demo;
 using GarreLix.RDB.View.Resources;
-using GarreLix.RDB.View.Services;
 
 namespace GarreLix.RDB.View.Controllers {
 

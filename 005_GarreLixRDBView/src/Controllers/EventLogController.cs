@@ -3,9 +3,6 @@ using System.Web;
 using System.Web.Mvc;
 
 using GarreLix.RDB.Data.AspNetMember;
-using GarreLix.RDB.Data.AspNetMember.Shared;
-using GarreLix.RDB.Data.AspNetMember.EntityWrappers;
-using GarreLix.RDB.Data.AspNetMember.UniCache;
 
 using GarreLix.RDB.View.Resources;
 using GarreLix.RDB.View.Controllers;

@@ -3,12 +3,6 @@ using System.Web;
 using System.Web.Mvc;
 using System.Web.UI;
 using GarreLix.RDB.View.Resources;
-using UniResourceShared;
-using AspNetMemberWeb.SignalR;
-using AspNetMemberShared.BaseE;
-using AspNetMemberShared.Service.Interface;
-using AspNetMemberRepo.Generic.Interface;
-using AspNetMemberRepo.Demo.EntityClass;
 using GarreLix.RDB.Data.AspNetMember;
 
 namespace GarreLix.RDB.View.Controllers

@@ -5,7 +5,6 @@ namespace GarreLix.RDB.View.Controllers
     using System;
     using System.Text;
     using System.Web.Mvc;
-    using Microsoft.AspNet.SignalR;
     
     using GarreLix.RDB.Data.AspNetMember;
     

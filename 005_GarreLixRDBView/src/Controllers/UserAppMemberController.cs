@@ -7,9 +7,6 @@ using System.Web.SessionState;
 using System.IO;
 using GarreLix.RDB.Data.AspNetMember;
 using GarreLix.RDB.View.Resources;
-using GarreLix.RDB.View.Models.AspNetMember;
-using GarreLix.RDB.Service;
-using GarreLix.RDB.Data.AspNetMember.RuntimeQueryComposer;
 namespace GarreLix.RDB.View.Controllers
 {
     public class UserAppMemberController: AspNetMemberBaseController {

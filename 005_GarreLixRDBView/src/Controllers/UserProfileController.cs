@@ -2,7 +2,6 @@ using System;
 using System.Web.Mvc;
 using System.Web;
 using System.Security.Cryptography;
-using log4net;
 
 using GarreLix.RDB.Data.AspNetMember;
 using GarreLix.RDB.View.Resources;
