@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Linq.Expressions;
-using System.Xml.Serialization;
 using System.Collections.Generic;
 using System.Reflection;
 
@@ -210,11 +209,14 @@ namespace GarreLix.RDB.Data.AspNetMember
                 // When a parallel expression p is given, it is advanced along the same member so
                 // both sides stay in step.
                 if (p != null) p = Expression.PropertyOrField(p, "EventLogRef");
+                // The null check comes first so the child predicate is never evaluated on a
+                // location that has no log.
+                Expression notNull = Expression.NotEqual(Expression.PropertyOrField(d, "EventLogRef"), Expression.Constant(null));
                 Expression predexpr = _EventLogRef.Output(Expression.PropertyOrField(d, "EventLogRef"), p, translatestr, out fmtexpr);
                 strexpr = translatestr ? 
                     String.Format(StringResources.MemberAccessFmt,
                     LexicContext.TranslateResource("EventLogRef"), fmtexpr) : "";
-                return predexpr;
+                return Expression.AndAlso(notNull, predexpr);
             }
             else
             if (_EventStackFrame != null)

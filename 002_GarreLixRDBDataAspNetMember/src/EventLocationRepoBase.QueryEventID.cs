@@ -1,10 +1,7 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
-
-using UniSoft;
 
 namespace GarreLix.RDB.Data.AspNetMember
 {

@@ -5,8 +5,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
 
-using UniSoft;
-
 namespace GarreLix.RDB.Data.AspNetMember
 {
     public abstract  partial class EventLocationRepoBase

@@ -1,8 +1,6 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Linq.Expressions;
 
 using GarreLix.RDB.Data.AspNetMember;
 
@@ -10,7 +8,7 @@ using StringResources = GarreLix.RDB.Data.AspNetMember.Resources.StringResources
 
 namespace GarreLix.RDB.Data.AspNetMember
 {
-    public abstract partial class EventLocationRepoBase: UniSoft.IJointSet
+    public abstract partial class EventLocationRepoBase: IJointSet
     {
         private AspNetMemberRepoBase _RDBContext;
         public AspNetMemberRepoBase RDBContext
@@ -33,10 +31,10 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             else
             {
-                // An empty order list is given an "EventID" token so the chain always has a lead
-                // node. When OrderTks is null the Add call still runs on it and throws.
+                // A missing or empty order list is given an "EventID" token so the chain always has
+                // a lead node.
                 if (qexpr.OrderTks == null || qexpr.OrderTks.Count == 0)
-                    qexpr.OrderTks.Add(new QToken() { TkName = "EventID" });
+                    qexpr.OrderTks = new List<QToken>() { new QToken() { TkName = "EventID" } };
                 // qptr receives the lead node, the first token's option, and not the tail node
                 // that BuildSorter returns. The filter below is therefore bound to the lead's
                 // provider.
@@ -87,7 +85,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             else
             {
                 if (qexpr.OrderTks == null || qexpr.OrderTks.Count == 0)
-                    qexpr.OrderTks.Add(new QToken() { TkName = "EventID" });
+                    qexpr.OrderTks = new List<QToken>() { new QToken() { TkName = "EventID" } };
                 BuildSorter(qexpr.OrderTks, out qptr);
             }
             IExpressionNode PredLambda = new EventLocationFilter();
@@ -271,8 +269,8 @@ namespace GarreLix.RDB.Data.AspNetMember
                     toks.Options.Add(opt);
                 }
                 // The chain can be closed only once a lead exists, meaning at least one valid sort
-                // name was given.
-                if (lead != null)
+                // name was given, and not on an entity access, which still needs a field after it.
+                if (lead != null && !IsEntityNode)
                 {
                     toks.CurrentExpr = lead.SortExprCode;
                     toks.CanBeClosed = true;
@@ -302,6 +300,8 @@ namespace GarreLix.RDB.Data.AspNetMember
         public static TokenOptions NextFilters(QueryExpresion qexpr, string tkstr)
         {
             SortToken qptr;
+            if (qexpr.OrderTks == null || qexpr.OrderTks.Count == 0)
+                qexpr.OrderTks = new List<QToken>() { new QToken() { TkName = "EventID" } };
             BuildSorter(qexpr.OrderTks, out qptr);
             EventLocationFilter PredLambda = new EventLocationFilter();
             string filterString = "";

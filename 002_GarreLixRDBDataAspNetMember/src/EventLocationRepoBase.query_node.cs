@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Linq.Expressions;
-using System.Collections;
 using System.Collections.Generic;
 
 namespace GarreLix.RDB.Data.AspNetMember

@@ -1,20 +1,11 @@
 using System;
 using System.Collections;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq.Expressions;
 using System.Reflection;
 using System.Linq;
-using System.Runtime.Caching;
 
-using GarreLix.RDB.Data.UniClientProxyService;
-using GarreLix.RDB.Data.MAInteractive;
-using GarreLix.RDB.Data.CryptoService;
-using GarreLix.RDB.Data.AspnetMember;
 using GarreLix.RDB.Data.AspNetMember;
-using GarreLix.RDB.Data.FileResource;
-using GarreLix.RDB.Data.DataAccess;
-using GarreLix.RDB.Data.UniSqlDbReq;
 
 namespace GarreLix.RDB.Data.AspNetMember
 {

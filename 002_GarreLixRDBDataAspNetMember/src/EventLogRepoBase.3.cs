@@ -1,9 +1,7 @@
-using AspNetMemberShared.Entity;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
-using System.Web;
 
 namespace GarreLix.RDB.Data.AspNetMember
 {

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
-using MyGeneration;
-using GarreLix.RDB.Entity.AspNetMember;
 
 namespace GarreLix.RDB.Data.AspNetMember
 {

@@ -2,12 +2,8 @@ using System;
 using System.Collections.Generic;
 
 using System.Linq;
-using System.Data.Linq;
 
 using System.Linq.Expressions;
-using System.Data.Common;
-
-using GarreLix.RDB.DomainModel.AspNetMember;
 
 namespace GarreLix.RDB.Data.AspNetMember
 {

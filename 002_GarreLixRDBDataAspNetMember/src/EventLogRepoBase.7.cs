@@ -3,11 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 
-using UniSpec;
-using UniSpec.Pack;
-using GarreLix.RDB.Data;
 using GarreLix.RDB.Data.AspNetMember;
-using GarreLix.RDB.ObjRepo;
 
 namespace GarreLix.RDB.Data.AspNetMember
 {

@@ -1,15 +1,7 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Data;
 using System.Linq;
-using GarreLix.Binding;
-using GarreLix.Binding.AspNetMember;
-using GarreLix.RDB.Data.Linq;
-using GarreLix.RDB.Core;
-using GarreLix.RDBRepo.Data.AspNetMember;
 using System.Linq.Expressions;
-using System.Data.Common;
 namespace GarreLix.RDB.Data.AspNetMember
 {
     public abstract partial class EventLogRepoBase : IJointSet

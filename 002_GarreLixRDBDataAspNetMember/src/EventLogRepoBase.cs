@@ -2,25 +2,9 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Web;
-using System.Xml.Serialization;
-using System.Data;
-using System.Data.SqlClient;
-using System.Data.SqlTypes;
-using System.Transactions;
-
-using System.Runtime.Caching;
 using System.Linq.Expressions;
 
-using System.Web.Configuration;
-
-
-using System.IO;
-using System.Security.Cryptography;
-
 using GarreLix.RDB.Data.AspNetMember;
-
-using UniResources;
 
 namespace GarreLix.RDB.Data.AspNetMember
 {
@@ -95,7 +79,7 @@ namespace GarreLix.RDB.Data.AspNetMember
       }
       else
       {
-        if (qexpr.OrderTks == null || qexpr.OrderTks.Count == 0) qexpr.OrderTks.Add (new QToken{ TkName="ID"} );
+        if (qexpr.OrderTks == null || qexpr.OrderTks.Count == 0) qexpr.OrderTks = new List<QToken> { new QToken{ TkName="ID"} };
         BuildSorter (qexpr.OrderTks, out root);
       }
       IExpressionNode _headfilter = new EventLogFilter ();
@@ -118,7 +102,7 @@ namespace GarreLix.RDB.Data.AspNetMember
         // The parser must end back at the head node. Any other node means the expression was left
         // open or malformed.
         if (_tailfilter != _headfilter) throw new Exception ("filter expression error");
-        ((root.Provider as EventLogRepoBase.QueryProvider).InitQuery (_headfilter));
+        (root.Provider as EventLogRepoBase.QueryProvider).InitQuery (_headfilter);
       }
       return root;
     }
@@ -134,7 +118,7 @@ namespace GarreLix.RDB.Data.AspNetMember
       }
       else
       {
-        if (qexpr.OrderTks == null || qexpr.OrderTks.Count == 0) qexpr.OrderTks.Add (new QToken{ TkName="ID"} );
+        if (qexpr.OrderTks == null || qexpr.OrderTks.Count == 0) qexpr.OrderTks = new List<QToken> { new QToken{ TkName="ID"} };
         BuildSorter (qexpr.OrderTks, out root);
       }
       IExpressionNode _headfilter = new EventLogFilter ();
@@ -147,7 +131,7 @@ namespace GarreLix.RDB.Data.AspNetMember
       {
         IExpressionNode _tailfilter = root.Provider.ParseBlock (_headfilter, filterexpr);
         if (_tailfilter != _headfilter) throw new Exception ("filter expression error");
-        (( root.Provider as EventLogRepoBase.QueryProvider).InitQuery (_headfilter));
+        ( root.Provider as EventLogRepoBase.QueryProvider).InitQuery (_headfilter);
         // Returns the compiled entity filter built by InitQuery. It is null when no filter tokens
         // are given.
         return (root.Provider as EventLogRepoBase.QueryProvider).EntityFilter;
@@ -354,9 +338,10 @@ namespace GarreLix.RDB.Data.AspNetMember
 
           opt.Options.Add (_t);
         }
-        // A closable state needs at least one chosen sort. CurrentExpr then shows the whole chain
-        // starting from the lead node.
-        if (lead != null)
+        // A closable state needs at least one chosen sort and must not end on an entity access,
+        // which still needs a field after it. CurrentExpr then shows the whole chain starting
+        // from the lead node.
+        if (lead != null && !IsEntityAccess)
         {
           opt.CurrentExpr = lead.SortExprCode;
           opt.CanBeClosed = true;
@@ -383,6 +368,7 @@ namespace GarreLix.RDB.Data.AspNetMember
     public static TokenOptions NextFilters (QueryExpresion qexpr, string tkstr)
     {
       SortToken p;
+      if (qexpr.OrderTks == null || qexpr.OrderTks.Count == 0) qexpr.OrderTks = new List<QToken> { new QToken{ TkName="ID"} };
       BuildSorter (qexpr.OrderTks, out p);
       IExpressionNode H = new EventLogFilter ();
 
@@ -617,7 +603,7 @@ namespace GarreLix.RDB.Data.AspNetMember
       {
         expr = true;
         suc = true;
-        EventLog _item = GetItem (item);
+        EventLog _item = GetItem (item, false);
         switch (Name)
         {
           case "ID":

@@ -133,11 +133,12 @@ public class EventStackFrameFilter: FilterExpr
 		{
 			if (p != null)
 				p = System.Linq.Expressions.Expression.PropertyOrField(p, "EventLocationRef");
-			// Unlike the Application_Ref path in EventLogFilter, no null guard is added, so
-			// in-memory evaluation relies on EventLocationRef being set.
+			// As for Application_Ref in EventLogFilter, the null check is combined with AndAlso so
+			// the child predicate is never evaluated on a frame that has no location.
+			System.Linq.Expressions.Expression notNull = System.Linq.Expressions.Expression.NotEqual(System.Linq.Expressions.Expression.PropertyOrField(d, "EventLocationRef"), System.Linq.Expressions.Expression.Constant(null));
 			System.Linq.Expressions.Expression chained1 = _EventLocationRef.Output(System.Linq.Expressions.Expression.PropertyOrField(d, "EventLocationRef"), p, translatestr, out string _strexpr);
 			strexpr = translatestr? string.Format(Resources.StringResources.MemberAccessFmt, LexicContext.TranslateResource("EventLocationRef"), _strexpr): "";
-			return chained1;
+			return System.Linq.Expressions.Expression.AndAlso(notNull, chained1);
 		}
 		return base.ChainTrans(d, p, translatestr, out strexpr);
 	}

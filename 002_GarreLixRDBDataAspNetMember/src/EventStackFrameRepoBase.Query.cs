@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Collections;
 using System.Linq;
-using System.Linq.Expressions;
 
 namespace GarreLix.RDB.Data.AspNetMember
 {
@@ -40,7 +38,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 
 			// Parse root node; ParseBlock must hand back this same instance for the filter to
 			// count as complete.
-			Query.IExpressionNode f = new EventStackFrameFilter();
+			IExpressionNode f = new EventStackFrameFilter();
 
 			// join the set filter and the expression filter with "&&"
 			string exprstr = "";
@@ -65,7 +63,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 			if (exprstr != "")
 			{
 				// parse the filter trunk
-				Query.IExpressionNode f1 = lead.Provider.ParseBlock(f, exprstr);
+				IExpressionNode f1 = lead.Provider.ParseBlock(f, exprstr);
 				// A different node back from ParseBlock means parsing stopped partway, so the
 				// expression is rejected rather than only partly applied.
 				if (f1 != f)
@@ -101,7 +99,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 			// itself is thrown away.
 			BuildSorter(qexpr.OrderTks, out lead);
 
-			Query.IExpressionNode f = new EventStackFrameFilter();
+			IExpressionNode f = new EventStackFrameFilter();
 
 			string exprstr = "";
 			if (qexpr != null && qexpr.FilterTks != null && qexpr.FilterTks.Count > 0)
@@ -115,7 +113,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 			if (exprstr != "")
 			{
 				// parse the trunk expression
-				Query.IExpressionNode f1 = lead.Provider.ParseBlock(f, exprstr);
+				IExpressionNode f1 = lead.Provider.ParseBlock(f, exprstr);
 				if (f1 != f)
 					throw new Exception("filter expression error");
 
@@ -226,9 +224,8 @@ namespace GarreLix.RDB.Data.AspNetMember
 					if (sorters[i].TkName.ToLower() == "asc" ||
 						sorters[i].TkName.ToLower() == "desc")
 					{
-						// The keyword check ignores case but the choice is case-sensitive: "ASC"
-						// passes the check yet does not equal "asc", so it takes Directions[1].
-						sort.CurrDir = sorters[i].TkName == "asc" ? sort.Directions[0] : sort.Directions[1];
+						// The keyword and the choice both ignore case, so "ASC" takes Directions[0].
+						sort.CurrDir = sorters[i].TkName.ToLower() == "asc" ? sort.Directions[0] : sort.Directions[1];
 						IsDir = true;
 					}
 					else
@@ -314,8 +311,9 @@ namespace GarreLix.RDB.Data.AspNetMember
 						tko.Options.Add(qtk);
 					}
 				}
-				// The expression may only be closed once at least one key has been parsed.
-				if (lead != null)
+				// The expression may only be closed once at least one key has been parsed, and not on
+				// an entity reference, which still needs a column after it.
+				if (lead != null && !ise)
 				{
 					tko.CurrentExpr = lead.SortExprCode;
 					tko.CanBeClosed = true;
@@ -345,13 +343,13 @@ namespace GarreLix.RDB.Data.AspNetMember
 		/// </summary>
 		public static TokenOptions NextFilters(QueryExpresion qexpr, string tkstr)
 		{
-			// Unlike GetRepoQuery, nothing here fills in defaults: OrderTks and FilterTks must
-			// both be non-null, and the sort must contain at least one valid key or lead stays
-			// null.
+			// FilterTks must be non-null. A missing or empty sort falls back to ID, since the
+			// filter is parsed by the lead's provider.
+			if (qexpr.OrderTks == null || qexpr.OrderTks.Count == 0) qexpr.OrderTks = new List<QToken>() { new QToken() { TkName = "ID" } };
 			SortToken lead;
 			BuildSorter(qexpr.OrderTks, out lead);
 
-			Query.IExpressionNode f = new EventStackFrameFilter();
+			IExpressionNode f = new EventStackFrameFilter();
 
 			string exprstr = "";
 			QToken ta = null;
@@ -365,8 +363,8 @@ namespace GarreLix.RDB.Data.AspNetMember
 
 			// ParseBlock returns the node where parsing stopped, so completions come from that
 			// point in the expression.
-			Query.IExpressionNode f1 = lead.Provider.ParseBlock(f, exprstr);
-			List<Query.TextToken> tks;
+			IExpressionNode f1 = lead.Provider.ParseBlock(f, exprstr);
+			List<TextToken> tks;
 			string hint;
 			// MatchOps returns the tokens that can follow tkstr there; any leading whitespace the
 			// user typed is ignored.
@@ -377,7 +375,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 			tko.Hint = hint;
 			// The expression can be closed only when parsing came back to the root and that root
 			// reports itself complete.
-			tko.CanBeClosed = f1 == f && f1 is Query.FilterExpr && (f1 as Query.FilterExpr).IsCompleted;
+			tko.CanBeClosed = f1 == f && f1 is FilterExpr && (f1 as FilterExpr).IsCompleted;
 			if (tko.CanBeClosed && qexpr.FilterTks.Count > 0)
 			{
 				(lead.Provider as QueryProvider).InitQuery(f1, true);
@@ -388,7 +386,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 
 			tko.Options = new List<QToken>();
 			QToken qtk;
-			foreach (Query.TextToken t in tks)
+			foreach (TextToken t in tks)
 			{
 				qtk = new QToken() {TkType = t.TokenType.ToString(), TkName = t.Token_, DisplayAs = t.Token_};
 				tko.Options.Add(qtk);
@@ -397,15 +395,15 @@ namespace GarreLix.RDB.Data.AspNetMember
 			// the string-value hint.
 			if (tko.Options.Count == 0)
 				tko.QuoteVal = hint == Resources.StringResources.StrValHint;
-			else if (f1 is Query.FilterExpr && ta != null && ta.TkName != "(")
+			else if (f1 is FilterExpr && ta != null && ta.TkName != "(")
 			{
 				// Walks up from the current node, and offers ")" only when some enclosing node is
 				// an open group and the last token was not "(".
-				for (Query.IExpressionNode n = f1; n != null; n = n.Parent_)
+				for (IExpressionNode n = f1; n != null; n = n.Parent_)
 				{
-					if (n is Query.FilterExpr && (n as Query.FilterExpr).IsGroup)
+					if (n is FilterExpr && (n as FilterExpr).IsGroup)
 					{
-						tko.Options.Add(new QToken() { TkType = Query.TextToken.Kind.EndGroup.ToString(), TkName = ")", DisplayAs = ")" });
+						tko.Options.Add(new QToken() { TkType = TextToken.Kind.EndGroup.ToString(), TkName = ")", DisplayAs = ")" });
 						break;
 					}
 				}

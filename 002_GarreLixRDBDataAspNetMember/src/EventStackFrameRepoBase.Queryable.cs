@@ -43,7 +43,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 			{
 				get { return "EventStackFrameSetDS"; }
 			}
-			public override Query.IExpressionNode CreateParser()
+			public override IExpressionNode CreateParser()
 			{
 				// No parser is created here, so filter parsing must go through a different
 				// provider.
@@ -113,9 +113,9 @@ namespace GarreLix.RDB.Data.AspNetMember
 			protected string[] _keys = null;
 			protected SortToken[] _skeys = null;
 			protected ParameterExpression curr_lambda_para = null;
-			protected Query.IExpressionNode LocalFilterExpr = null;
-			public Query.IExpressionNode CurrFilterExpr = null;
-			public Query.IExpressionNode BuildinFilterExpr = null;
+			protected IExpressionNode LocalFilterExpr = null;
+			public IExpressionNode CurrFilterExpr = null;
+			public IExpressionNode BuildinFilterExpr = null;
 			protected Expression<Func<EventStackFrame, bool>> _currFilter = null;
 			protected Func<EventStackFrame, bool> _currFilter0 = null;
 			public string FilterExprCode = "";
@@ -134,12 +134,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 			/// and the result null when a step fails.
 			/// </summary>
 			public abstract IEnumerable<EventStackFrame> GenQuery(CallContext cntx, EventStackFrame lastItem, out bool suc);
-			public override Query.IExpressionNode CreateParser() { return new EventStackFrameFilter(); }
+			public override IExpressionNode CreateParser() { return new EventStackFrameFilter(); }
 			/// <summary>
 			/// The sequence is regarded as a filter(predicate) that indicates the position of an item. If 
 			/// an item match it, the filter returns true else false.
 			/// </summary>
-			protected virtual Query.IExpressionNode GenSeqPredicates(CallContext cntx, EventStackFrame lastItem, string[] Keys,
+			protected virtual IExpressionNode GenSeqPredicates(CallContext cntx, EventStackFrame lastItem, string[] Keys,
 				ParameterExpression d, out Expression<Func<EventStackFrame, bool>> pred, out Func<EventStackFrame, bool> pred0, out bool suc)
 			{
 				// A null lastItem means the first page: there is nothing to resume from, no
@@ -147,7 +147,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 				suc = true;
 				pred = null;
 				pred0 = null;
-				Query.IExpressionNode pexpr = null;
+				IExpressionNode pexpr = null;
 				if (lastItem != null)
 				{
 					string filter = GetSeqFilterExpression(cntx, lastItem, Keys, out suc);	// primary keys of current item
@@ -165,7 +165,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 					{
 						// build parser to parse filter expression
 						IExpressionNode pexpr__ = CreateParser();
-						Query.IExpressionNode pexpr_ = ParseBlock(pexpr__, filter);
+						IExpressionNode pexpr_ = ParseBlock(pexpr__, filter);
 						// The filter counts only when the parse comes back to the root node it
 						// started from; anything else sets suc to false.
 						if (pexpr_ != null && pexpr__ == pexpr_)
@@ -204,7 +204,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 					{
 						pred = preds[0] as Expression<Func<EventStackFrame, bool>>;
 						pred0 = preds[1] as Func<EventStackFrame, bool>;
-						pexpr = preds[3] as Query.IExpressionNode;
+						pexpr = preds[3] as IExpressionNode;
 					}
 					return pexpr;
 				}
@@ -534,18 +534,18 @@ namespace GarreLix.RDB.Data.AspNetMember
 
 				Expression<Func<EventStackFrame, bool>> pred0 = null;
 				Func<EventStackFrame, bool> pred1 = null;
-				ParameterExpression d;
+				ParameterExpression de;
 				// The filter's own parameter is reused so the resume predicate can be combined
 				// with it.
 				if (_currFilter != null)
-					d = _currFilter.Parameters[0];
+					de = _currFilter.Parameters[0];
 				else
 				{
 					if (curr_lambda_para == null)
 						curr_lambda_para = Expression.Parameter(typeof(EventStackFrame), "d");
-					d = curr_lambda_para;
+					de = curr_lambda_para;
 				}
-				Query.IExpressionNode pexpr = GenSeqPredicates(cntx, lastItem, _keys, d, out pred0, out pred1, out suc);
+				IExpressionNode pexpr = GenSeqPredicates(cntx, lastItem, _keys, de, out pred0, out pred1, out suc);
 				if (!suc)
 					return null;
 
@@ -567,7 +567,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 					// entity.
 					if (cntx.ContextFilterExpr("EventStackFrame") is IExpressionNode)
 					{
-						Query.IExpressionNode ccntxFilter = cntx.ContextFilterExpr("EventStackFrame") as IExpressionNode;
+						IExpressionNode ccntxFilter = cntx.ContextFilterExpr("EventStackFrame") as IExpressionNode;
 						SqlQueryExpr r1 = new SqlQueryExpr();
 						ccntxFilter.ToSql(cntx, rspecs, r1, joins, lastItem, false, out s);
 						// When the local filter is present, the text is already in parentheses, so
@@ -587,7 +587,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 					CurrFilterExpr.ToSql(cntx, rspecs, r, joins, lastItem, false, out s);
 					if (cntx.ContextFilterExpr("EventStackFrame") is IExpressionNode)
 					{
-						Query.IExpressionNode ccntxFilter = cntx.ContextFilterExpr("EventStackFrame") as IExpressionNode;
+						IExpressionNode ccntxFilter = cntx.ContextFilterExpr("EventStackFrame") as IExpressionNode;
 						SqlQueryExpr r1 = new SqlQueryExpr();
 						ccntxFilter.ToSql(cntx, rspecs, r1, joins, lastItem, false, out s);
 						r.FilterExpr.Insert(0, "( ");
@@ -597,7 +597,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 				else if (cntx.ContextFilterExpr("EventStackFrame") is IExpressionNode)
 				{
 					// if no last item sequence, only filter the current one
-					Query.IExpressionNode ccntxFilter = cntx.ContextFilterExpr("EventStackFrame") as IExpressionNode;
+					IExpressionNode ccntxFilter = cntx.ContextFilterExpr("EventStackFrame") as IExpressionNode;
 					ccntxFilter.ToSql(cntx, rspecs, r, joins, lastItem, false, out s);
 				}
 				return r;
@@ -683,18 +683,18 @@ namespace GarreLix.RDB.Data.AspNetMember
 
 				Expression<Func<EventStackFrame, bool>> pred0 = null;
 				Func<EventStackFrame, bool> pred1 = null;
-				ParameterExpression d;
+				ParameterExpression de;
 
 				if(_currFilter != null)
-					d = _currFilter.Parameters[0];
+					de = _currFilter.Parameters[0];
 				else
 				{
 					if(curr_lambda_para == null)
 						curr_lambda_para = Expression.Parameter(typeof(EventStackFrame), "d");
-					d = curr_lambda_para;
+					de = curr_lambda_para;
 				}
 
-				Query.IExpressionNode pexpr = GenSeqPredicates(cntx, lastItem, _keys, d, out pred0, out pred1, out suc);
+				IExpressionNode pexpr = GenSeqPredicates(cntx, lastItem, _keys, de, out pred0, out pred1, out suc);
 				if(!suc)
 					return null;
 
@@ -705,7 +705,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 					{
 						// The resume test goes first in the AND, so rows before the resume point
 						// are dropped before the filter runs.
-						pred0 = Expression.Lambda<Func<EventStackFrame, bool>>(Expression.AndAlso(pred0.Body, _currFilter.Body), d);
+						pred0 = Expression.Lambda<Func<EventStackFrame, bool>>(Expression.AndAlso(pred0.Body, _currFilter.Body), de);
 						// The delegate is copied to a local variable first; the lambda would
 						// otherwise capture pred1 itself and call its own new value.
 						Func<EventStackFrame, bool> seqPred = pred1;
@@ -801,18 +801,18 @@ namespace GarreLix.RDB.Data.AspNetMember
 
 				Expression<Func<EventStackFrame, bool>> pred0 = null;
 				Func<EventStackFrame, bool> pred1 = null;
-				ParameterExpression d;
+				ParameterExpression de;
 
 				if(_currFilter != null)
-					d = _currFilter.Parameters[0];
+					de = _currFilter.Parameters[0];
 				else
 				{
 					if(curr_lambda_para == null)
 						curr_lambda_para = Expression.Parameter(typeof(EventStackFrame), "d");
-					d = curr_lambda_para;
+					de = curr_lambda_para;
 				}
 
-				Query.IExpressionNode pexpr = GenSeqPredicates(cntx, lastItem, _keys, d, out pred0, out pred1, out suc);
+				IExpressionNode pexpr = GenSeqPredicates(cntx, lastItem, _keys, de, out pred0, out pred1, out suc);
 				if(!suc)
 					return null;
 
@@ -821,7 +821,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 				{
 					if (pred0 != null)
 					{
-						pred0 = Expression.Lambda<Func<EventStackFrame, bool>>(Expression.AndAlso(pred0.Body, _currFilter.Body), d);
+						pred0 = Expression.Lambda<Func<EventStackFrame, bool>>(Expression.AndAlso(pred0.Body, _currFilter.Body), de);
 						Func<EventStackFrame, bool> seqPred = pred1;
 						pred1 = (p) => { return seqPred(p) && this._currFilter0(p); };
 					}
@@ -913,18 +913,18 @@ namespace GarreLix.RDB.Data.AspNetMember
 
 				Expression<Func<EventStackFrame, bool>> pred0 = null;
 				Func<EventStackFrame, bool> pred1 = null;
-				ParameterExpression d;
+				ParameterExpression de;
 
 				if(_currFilter != null)
-					d = _currFilter.Parameters[0];
+					de = _currFilter.Parameters[0];
 				else
 				{
 					if(curr_lambda_para == null)
 						curr_lambda_para = Expression.Parameter(typeof(EventStackFrame), "d");
-					d = curr_lambda_para;
+					de = curr_lambda_para;
 				}
 
-				Query.IExpressionNode pexpr = GenSeqPredicates(cntx, lastItem, _keys, d, out pred0, out pred1, out suc);
+				IExpressionNode pexpr = GenSeqPredicates(cntx, lastItem, _keys, de, out pred0, out pred1, out suc);
 				if(!suc)
 					return null;
 
@@ -933,7 +933,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 				{
 					if (pred0 != null)
 					{
-						pred0 = Expression.Lambda<Func<EventStackFrame, bool>>(Expression.AndAlso(pred0.Body, _currFilter.Body), d);
+						pred0 = Expression.Lambda<Func<EventStackFrame, bool>>(Expression.AndAlso(pred0.Body, _currFilter.Body), de);
 						Func<EventStackFrame, bool> seqPred = pred1;
 						pred1 = (p) => { return seqPred(p) && this._currFilter0(p); };
 					}
@@ -1025,18 +1025,18 @@ namespace GarreLix.RDB.Data.AspNetMember
 
 				Expression<Func<EventStackFrame, bool>> pred0 = null;
 				Func<EventStackFrame, bool> pred1 = null;
-				ParameterExpression d;
+				ParameterExpression de;
 
 				if(_currFilter != null)
-					d = _currFilter.Parameters[0];
+					de = _currFilter.Parameters[0];
 				else
 				{
 					if(curr_lambda_para == null)
 						curr_lambda_para = Expression.Parameter(typeof(EventStackFrame), "d");
-					d = curr_lambda_para;
+					de = curr_lambda_para;
 				}
 
-				Query.IExpressionNode pexpr = GenSeqPredicates(cntx, lastItem, _keys, d, out pred0, out pred1, out suc);
+				IExpressionNode pexpr = GenSeqPredicates(cntx, lastItem, _keys, de, out pred0, out pred1, out suc);
 				if(!suc)
 					return null;
 
@@ -1045,7 +1045,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 				{
 					if (pred0 != null)
 					{
-						pred0 = Expression.Lambda<Func<EventStackFrame, bool>>(Expression.AndAlso(pred0.Body, _currFilter.Body), d);
+						pred0 = Expression.Lambda<Func<EventStackFrame, bool>>(Expression.AndAlso(pred0.Body, _currFilter.Body), de);
 						Func<EventStackFrame, bool> seqPred = pred1;
 						pred1 = (p) => { return seqPred(p) && this._currFilter0(p); };
 					}
@@ -1137,18 +1137,18 @@ namespace GarreLix.RDB.Data.AspNetMember
 
 				Expression<Func<EventStackFrame, bool>> pred0 = null;
 				Func<EventStackFrame, bool> pred1 = null;
-				ParameterExpression d;
+				ParameterExpression de;
 
 				if(_currFilter != null)
-					d = _currFilter.Parameters[0];
+					de = _currFilter.Parameters[0];
 				else
 				{
 					if(curr_lambda_para == null)
 						curr_lambda_para = Expression.Parameter(typeof(EventStackFrame), "d");
-					d = curr_lambda_para;
+					de = curr_lambda_para;
 				}
 
-				Query.IExpressionNode pexpr = GenSeqPredicates(cntx, lastItem, _keys, d, out pred0, out pred1, out suc);
+				IExpressionNode pexpr = GenSeqPredicates(cntx, lastItem, _keys, de, out pred0, out pred1, out suc);
 				if(!suc)
 					return null;
 
@@ -1157,7 +1157,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 				{
 					if (pred0 != null)
 					{
-						pred0 = Expression.Lambda<Func<EventStackFrame, bool>>(Expression.AndAlso(pred0.Body, _currFilter.Body), d);
+						pred0 = Expression.Lambda<Func<EventStackFrame, bool>>(Expression.AndAlso(pred0.Body, _currFilter.Body), de);
 						Func<EventStackFrame, bool> seqPred = pred1;
 						pred1 = (p) => { return seqPred(p) && this._currFilter0(p); };
 					}
@@ -1249,18 +1249,18 @@ namespace GarreLix.RDB.Data.AspNetMember
 
 				Expression<Func<EventStackFrame, bool>> pred0 = null;
 				Func<EventStackFrame, bool> pred1 = null;
-				ParameterExpression d;
+				ParameterExpression de;
 
 				if(_currFilter != null)
-					d = _currFilter.Parameters[0];
+					de = _currFilter.Parameters[0];
 				else
 				{
 					if(curr_lambda_para == null)
 						curr_lambda_para = Expression.Parameter(typeof(EventStackFrame), "d");
-					d = curr_lambda_para;
+					de = curr_lambda_para;
 				}
 
-				Query.IExpressionNode pexpr = GenSeqPredicates(cntx, lastItem, _keys, d, out pred0, out pred1, out suc);
+				IExpressionNode pexpr = GenSeqPredicates(cntx, lastItem, _keys, de, out pred0, out pred1, out suc);
 				if(!suc)
 					return null;
 
@@ -1269,7 +1269,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 				{
 					if (pred0 != null)
 					{
-						pred0 = Expression.Lambda<Func<EventStackFrame, bool>>(Expression.AndAlso(pred0.Body, _currFilter.Body), d);
+						pred0 = Expression.Lambda<Func<EventStackFrame, bool>>(Expression.AndAlso(pred0.Body, _currFilter.Body), de);
 						Func<EventStackFrame, bool> seqPred = pred1;
 						pred1 = (p) => { return seqPred(p) && this._currFilter0(p); };
 					}
@@ -1361,18 +1361,18 @@ namespace GarreLix.RDB.Data.AspNetMember
 
 				Expression<Func<EventStackFrame, bool>> pred0 = null;
 				Func<EventStackFrame, bool> pred1 = null;
-				ParameterExpression d;
+				ParameterExpression de;
 
 				if(_currFilter != null)
-					d = _currFilter.Parameters[0];
+					de = _currFilter.Parameters[0];
 				else
 				{
 					if(curr_lambda_para == null)
 						curr_lambda_para = Expression.Parameter(typeof(EventStackFrame), "d");
-					d = curr_lambda_para;
+					de = curr_lambda_para;
 				}
 
-				Query.IExpressionNode pexpr = GenSeqPredicates(cntx, lastItem, _keys, d, out pred0, out pred1, out suc);
+				IExpressionNode pexpr = GenSeqPredicates(cntx, lastItem, _keys, de, out pred0, out pred1, out suc);
 				if(!suc)
 					return null;
 
@@ -1381,7 +1381,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 				{
 					if (pred0 != null)
 					{
-						pred0 = Expression.Lambda<Func<EventStackFrame, bool>>(Expression.AndAlso(pred0.Body, _currFilter.Body), d);
+						pred0 = Expression.Lambda<Func<EventStackFrame, bool>>(Expression.AndAlso(pred0.Body, _currFilter.Body), de);
 						Func<EventStackFrame, bool> seqPred = pred1;
 						pred1 = (p) => { return seqPred(p) && this._currFilter0(p); };
 					}
@@ -1464,15 +1464,15 @@ namespace GarreLix.RDB.Data.AspNetMember
 
 				Expression<Func<EventStackFrame, bool>> pred0 = null;
 				Func<EventStackFrame, bool> pred1 = null;
-				ParameterExpression d;
+				ParameterExpression de;
 
 				if(_currFilter != null)
-					d = _currFilter.Parameters[0];
+					de = _currFilter.Parameters[0];
 				else
 				{
 					if(curr_lambda_para == null)
 						curr_lambda_para = Expression.Parameter(typeof(EventStackFrame), "d");
-					d = curr_lambda_para;
+					de = curr_lambda_para;
 				}
 
 				List<string> keys = new List<string>();
@@ -1480,7 +1480,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 				foreach(SortToken t in _skeys)
 					keys.Add(t.Name);
 
-				Query.IExpressionNode pexpr = GenSeqPredicates(cntx, lastItem, keys.ToArray(), d, out pred0, out pred1, out suc);
+				IExpressionNode pexpr = GenSeqPredicates(cntx, lastItem, keys.ToArray(), de, out pred0, out pred1, out suc);
 				if(!suc)
 					return null;
 
@@ -1489,7 +1489,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 				{
 					if (pred0 != null)
 					{
-						pred0 = Expression.Lambda<Func<EventStackFrame, bool>>(Expression.AndAlso(pred0.Body, _currFilter.Body), d);
+						pred0 = Expression.Lambda<Func<EventStackFrame, bool>>(Expression.AndAlso(pred0.Body, _currFilter.Body), de);
 						Func<EventStackFrame, bool> seqPred = pred1;
 						pred1 = (p) => { return seqPred(p) && this._currFilter0(p); };
 					}

@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections;
-using System.Linq;
-using System.Linq.Expressions;
 
 namespace GarreLix.RDB.Data.AspNetMember
 {

@@ -38,7 +38,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             strPred.xType_ = "GUID";
             strPred.dbType_ = "UniqueIdentifier NOT NULL";
             strPred.Parent_ = this;
-            predMap = new PredicateMap("dbo", "UserAppMembers", 
+            predMap = new PredicateMap("dbo", "UserAppMembers",
                 "ApplicationID", "ApplicationID", strPred);
             _options.Add(predMap);
             strPred = new StringPredicate("dbo", "UserAppMembers",
@@ -47,21 +47,21 @@ namespace GarreLix.RDB.Data.AspNetMember
             strPred.xType_ = "GUID";
             strPred.dbType_ = "UniqueIdentifier NOT NULL";
             strPred.Parent_ = this;
-            predMap = new PredicateMap("dbo", "UserAppMembers", 
+            predMap = new PredicateMap("dbo", "UserAppMembers",
                 "UserID", "UserID", strPred);
             _options.Add(predMap);
             dtPred = new DateTimePredicate("dbo", "UserAppMembers",
                 typeof(UserAppMember), typeof(System.DateTime?),
                 "LastActivityDate", "LastActivityDate", true, true, DateTimeKind.Utc);
             dtPred.Parent_ = this;
-            predMap = new PredicateMap("dbo", "UserAppMembers", 
+            predMap = new PredicateMap("dbo", "UserAppMembers",
                 "LastActivityDate", "LastActivityDate", dtPred);
             _options.Add(predMap);
             dtPred = new DateTimePredicate("dbo", "UserAppMembers",
                 typeof(UserAppMember), typeof(System.DateTime?),
                 "LastStatusChange", "LastStatusChange", true, true, DateTimeKind.Utc);
             dtPred.Parent_ = this;
-            predMap = new PredicateMap("dbo", "UserAppMembers", 
+            predMap = new PredicateMap("dbo", "UserAppMembers",
                 "LastStatusChange", "LastStatusChange", dtPred);
             _options.Add(predMap);
             discPred = new DiscreteValuePredicate<string>("dbo", "UserAppMembers",
@@ -73,28 +73,28 @@ namespace GarreLix.RDB.Data.AspNetMember
             (discPred.ValueFilter as StringPredicate).xType_ = "String";
             (discPred.ValueFilter as StringPredicate).dbType_ = "NVarChar";
             discPred.Parent_ = this;
-            predMap = new PredicateMap("dbo", "UserAppMembers", 
+            predMap = new PredicateMap("dbo", "UserAppMembers",
                 "MemberStatus", "MemberStatus", discPred);
             _options.Add(predMap);
 
-            predMap = new PredicateMap("dbo", "UserAppMembers", "Application_RefDot", 
+            predMap = new PredicateMap("dbo", "UserAppMembers", "Application_RefDot",
                 "Application_Ref.", null);
             _options.Add(predMap);
             objPred = new ObjectPredicate("dbo", "UserAppMembers",
                 typeof(UserAppMember), typeof(Application_),
                 "Application_Ref", "Application_Ref", "ApplicationID", "ApplicationID", false, false);
             objPred.Parent_ = this;
-            predMap = new PredicateMap("dbo", "UserAppMembers", 
+            predMap = new PredicateMap("dbo", "UserAppMembers",
                 "Application_Ref", "Application_Ref", objPred);
             _options.Add(predMap);
-            predMap = new PredicateMap("dbo", "UserAppMembers", "UserRefDot", 
+            predMap = new PredicateMap("dbo", "UserAppMembers", "UserRefDot",
                 "UserRef.", null);
             _options.Add(predMap);
             objPred = new ObjectPredicate("dbo", "UserAppMembers",
                 typeof(UserAppMember), typeof(User),
                 "UserRef", "UserRef", "UserID", "UserID", false, false);
             objPred.Parent_ = this;
-            predMap = new PredicateMap("dbo", "UserAppMembers", 
+            predMap = new PredicateMap("dbo", "UserAppMembers",
                 "UserRef", "UserRef", objPred);
             _options.Add(predMap);
 
@@ -191,7 +191,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                 if (p != null) p = Expression.PropertyOrField(p, "Application_Ref");
                 Expression notNull = Expression.NotEqual(Expression.PropertyOrField(d, "Application_Ref"), Expression.Constant(null));
                 Expression predexpr = _Application_Ref.Output(Expression.PropertyOrField(d, "Application_Ref"), p, translatestr, out fmtexpr);
-                strexpr = translatestr ? 
+                strexpr = translatestr ?
                     String.Format(StringResources.MemberAccessFmt,
                     LexicContext.TranslateResource("Application_Ref"), fmtexpr) : "";
                 return Expression.AndAlso(notNull, predexpr);
@@ -202,7 +202,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                 if (p != null) p = Expression.PropertyOrField(p, "UserRef");
                 Expression notNull = Expression.NotEqual(Expression.PropertyOrField(d, "UserRef"), Expression.Constant(null));
                 Expression predexpr = _UserRef.Output(Expression.PropertyOrField(d, "UserRef"), p, translatestr, out fmtexpr);
-                strexpr = translatestr ? 
+                strexpr = translatestr ?
                     String.Format(StringResources.MemberAccessFmt,
                     LexicContext.TranslateResource("UserRef"), fmtexpr) : "";
                 return Expression.AndAlso(notNull, predexpr);
@@ -267,7 +267,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                 sqlexpr.PathAppended = true;
                 string membexpr;
                 _Application_Ref.ToSql(cntx, rspecs, sqlexpr, joins, target == null ? null : target.Application_Ref, translatestr, out membexpr);
-                expr = translatestr ? 
+                expr = translatestr ?
                     String.Format(StringResources.MemberAccessFmt,
                     LexicContext.TranslateResource("Application_Ref"), membexpr) : "";
                 joins.CurrentRef = oldsrci;
@@ -324,7 +324,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                 sqlexpr.PathAppended = true;
                 string membexpr;
                 _UserRef.ToSql(cntx, rspecs, sqlexpr, joins, target == null ? null : target.UserRef, translatestr, out membexpr);
-                expr = translatestr ? 
+                expr = translatestr ?
                     String.Format(StringResources.MemberAccessFmt,
                     LexicContext.TranslateResource("UserRef"), membexpr) : "";
                 joins.CurrentRef = oldsrci;

@@ -1,10 +1,7 @@
 using System;
-using System.Collections;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Collections.Generic;
-using GarreLix.RDB.Repo.AspNetMember;
-using GarreLix.RDB.Repo.AspNetMember.Instructions;
 using System.Reflection;
 
 namespace GarreLix.RDB.Data.AspNetMember

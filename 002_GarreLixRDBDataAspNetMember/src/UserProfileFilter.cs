@@ -36,7 +36,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                 typeof(UserProfile), typeof(long),
                 "ID", "ID", false, false, (v) => long.Parse(v));
             numPred.Parent_ = this;
-            predMap = new PredicateMap("dbo", "UserProfiles", 
+            predMap = new PredicateMap("dbo", "UserProfiles",
                 "ID", "ID", numPred);
             _options.Add(predMap);
             strPred = new StringPredicate("dbo", "UserProfiles",
@@ -45,7 +45,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             strPred.xType_ = "String";
             strPred.dbType_ = "NVarChar";
             strPred.Parent_ = this;
-            predMap = new PredicateMap("dbo", "UserProfiles", 
+            predMap = new PredicateMap("dbo", "UserProfiles",
                 "PropName", "PropName", strPred);
             _options.Add(predMap);
             strPred = new StringPredicate("dbo", "UserProfiles",
@@ -54,14 +54,14 @@ namespace GarreLix.RDB.Data.AspNetMember
             strPred.xType_ = "GUID";
             strPred.dbType_ = "UniqueIdentifier NOT NULL";
             strPred.Parent_ = this;
-            predMap = new PredicateMap("dbo", "UserProfiles", 
+            predMap = new PredicateMap("dbo", "UserProfiles",
                 "ApplicationID", "ApplicationID", strPred);
             _options.Add(predMap);
             numPred = new NumericPredicate("dbo", "UserProfiles",
                 typeof(UserProfile), typeof(int),
                 "TypeID", "TypeID", false, false, (v) => int.Parse(v));
             numPred.Parent_ = this;
-            predMap = new PredicateMap("dbo", "UserProfiles", 
+            predMap = new PredicateMap("dbo", "UserProfiles",
                 "TypeID", "TypeID", numPred);
             _options.Add(predMap);
             strPred = new StringPredicate("dbo", "UserProfiles",
@@ -70,38 +70,38 @@ namespace GarreLix.RDB.Data.AspNetMember
             strPred.xType_ = "GUID";
             strPred.dbType_ = "UniqueIdentifier NOT NULL";
             strPred.Parent_ = this;
-            predMap = new PredicateMap("dbo", "UserProfiles", 
+            predMap = new PredicateMap("dbo", "UserProfiles",
                 "UserID", "UserID", strPred);
             _options.Add(predMap);
 
-            predMap = new PredicateMap("dbo", "UserProfiles", "Application_RefDot", 
+            predMap = new PredicateMap("dbo", "UserProfiles", "Application_RefDot",
                 "Application_Ref.", null);
             _options.Add(predMap);
             objPred = new ObjectPredicate("dbo", "UserProfiles",
                 typeof(UserProfile), typeof(Application_),
                 "Application_Ref", "Application_Ref", "ApplicationID", "ApplicationID", false, false);
             objPred.Parent_ = this;
-            predMap = new PredicateMap("dbo", "UserProfiles", 
+            predMap = new PredicateMap("dbo", "UserProfiles",
                 "Application_Ref", "Application_Ref", objPred);
             _options.Add(predMap);
-            predMap = new PredicateMap("dbo", "UserProfiles", "UserProfileTypeRefDot", 
+            predMap = new PredicateMap("dbo", "UserProfiles", "UserProfileTypeRefDot",
                 "UserProfileTypeRef.", null);
             _options.Add(predMap);
             objPred = new ObjectPredicate("dbo", "UserProfiles",
                 typeof(UserProfile), typeof(UserProfileType),
                 "UserProfileTypeRef", "UserProfileTypeRef", "TypeID", "TypeID", false, false);
             objPred.Parent_ = this;
-            predMap = new PredicateMap("dbo", "UserProfiles", 
+            predMap = new PredicateMap("dbo", "UserProfiles",
                 "UserProfileTypeRef", "UserProfileTypeRef", objPred);
             _options.Add(predMap);
-            predMap = new PredicateMap("dbo", "UserProfiles", "UserRefDot", 
+            predMap = new PredicateMap("dbo", "UserProfiles", "UserRefDot",
                 "UserRef.", null);
             _options.Add(predMap);
             objPred = new ObjectPredicate("dbo", "UserProfiles",
                 typeof(UserProfile), typeof(User),
                 "UserRef", "UserRef", "UserID", "UserID", false, false);
             objPred.Parent_ = this;
-            predMap = new PredicateMap("dbo", "UserProfiles", 
+            predMap = new PredicateMap("dbo", "UserProfiles",
                 "UserRef", "UserRef", objPred);
             _options.Add(predMap);
 
@@ -211,7 +211,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                 if (p != null) p = Expression.PropertyOrField(p, "Application_Ref");
                 Expression notNull = Expression.NotEqual(Expression.PropertyOrField(d, "Application_Ref"), Expression.Constant(null));
                 Expression predexpr = _Application_Ref.Output(Expression.PropertyOrField(d, "Application_Ref"), p, translatestr, out fmtexpr);
-                strexpr = translatestr ? 
+                strexpr = translatestr ?
                     String.Format(StringResources.MemberAccessFmt,
                     LexicContext.TranslateResource("Application_Ref"), fmtexpr) : "";
                 return Expression.AndAlso(notNull, predexpr);
@@ -222,7 +222,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                 if (p != null) p = Expression.PropertyOrField(p, "UserProfileTypeRef");
                 Expression notNull = Expression.NotEqual(Expression.PropertyOrField(d, "UserProfileTypeRef"), Expression.Constant(null));
                 Expression predexpr = _UserProfileTypeRef.Output(Expression.PropertyOrField(d, "UserProfileTypeRef"), p, translatestr, out fmtexpr);
-                strexpr = translatestr ? 
+                strexpr = translatestr ?
                     String.Format(StringResources.MemberAccessFmt,
                     LexicContext.TranslateResource("UserProfileTypeRef"), fmtexpr) : "";
                 return Expression.AndAlso(notNull, predexpr);
@@ -233,7 +233,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                 if (p != null) p = Expression.PropertyOrField(p, "UserRef");
                 Expression notNull = Expression.NotEqual(Expression.PropertyOrField(d, "UserRef"), Expression.Constant(null));
                 Expression predexpr = _UserRef.Output(Expression.PropertyOrField(d, "UserRef"), p, translatestr, out fmtexpr);
-                strexpr = translatestr ? 
+                strexpr = translatestr ?
                     String.Format(StringResources.MemberAccessFmt,
                     LexicContext.TranslateResource("UserRef"), fmtexpr) : "";
                 return Expression.AndAlso(notNull, predexpr);
@@ -298,7 +298,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                 sqlexpr.PathAppended = true;
                 string membexpr;
                 _Application_Ref.ToSql(cntx, rspecs, sqlexpr, joins, target == null ? null : target.Application_Ref, translatestr, out membexpr);
-                expr = translatestr ? 
+                expr = translatestr ?
                     String.Format(StringResources.MemberAccessFmt,
                     LexicContext.TranslateResource("Application_Ref"), membexpr) : "";
                 joins.CurrentRef = oldsrci;
@@ -355,7 +355,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                 sqlexpr.PathAppended = true;
                 string membexpr;
                 _UserProfileTypeRef.ToSql(cntx, rspecs, sqlexpr, joins, target == null ? null : target.UserProfileTypeRef, translatestr, out membexpr);
-                expr = translatestr ? 
+                expr = translatestr ?
                     String.Format(StringResources.MemberAccessFmt,
                     LexicContext.TranslateResource("UserProfileTypeRef"), membexpr) : "";
                 joins.CurrentRef = oldsrci;
@@ -412,7 +412,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                 sqlexpr.PathAppended = true;
                 string membexpr;
                 _UserRef.ToSql(cntx, rspecs, sqlexpr, joins, target == null ? null : target.UserRef, translatestr, out membexpr);
-                expr = translatestr ? 
+                expr = translatestr ?
                     String.Format(StringResources.MemberAccessFmt,
                     LexicContext.TranslateResource("UserRef"), membexpr) : "";
                 joins.CurrentRef = oldsrci;

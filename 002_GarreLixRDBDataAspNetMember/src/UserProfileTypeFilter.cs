@@ -32,11 +32,11 @@ namespace GarreLix.RDB.Data.AspNetMember
                 typeof(UserProfileType), typeof(int),
                 "ID", "ID", false, false, (v) => int.Parse(v));
             numPred.Parent_ = this;
-            predMap = new PredicateMap("dbo", "UserProfileTypes", 
+            predMap = new PredicateMap("dbo", "UserProfileTypes",
                 "ID", "ID", numPred);
             _options.Add(predMap);
 
-            predMap = new PredicateMap("dbo", "UserProfileTypes", "UserProfileDot", 
+            predMap = new PredicateMap("dbo", "UserProfileTypes", "UserProfileDot",
                 "UserProfile.", null);
             _options.Add(predMap);
 
@@ -129,23 +129,23 @@ namespace GarreLix.RDB.Data.AspNetMember
                 if (!isIQ)
                 {
                     minfo = typeof(Enumerable).GetMethods();
-                    finfo = minfo.Where(m => m.Name == "Any" && m.GetParameters().Length == 2 && m.IsGenericMethod && 
-                        m.GetParameters()[0].ParameterType.IsGenericType && m.GetParameters()[1].ParameterType.IsGenericType && 
-                        m.GetParameters()[0].ParameterType.GetGenericTypeDefinition() == typeof(IEnumerable<>) && 
+                    finfo = minfo.Where(m => m.Name == "Any" && m.GetParameters().Length == 2 && m.IsGenericMethod &&
+                        m.GetParameters()[0].ParameterType.IsGenericType && m.GetParameters()[1].ParameterType.IsGenericType &&
+                        m.GetParameters()[0].ParameterType.GetGenericTypeDefinition() == typeof(IEnumerable<>) &&
                         m.GetParameters()[1].ParameterType.GetGenericTypeDefinition() == typeof(Func<,>)).Single();
                     finfo = finfo.MakeGenericMethod(typeof(UserProfile));
                 }
                 else
                 {
                     minfo = typeof(Queryable).GetMethods();
-                    finfo = minfo.Where(m => m.Name == "Any" && m.GetParameters().Length == 2 && m.IsGenericMethod && 
-                        m.GetParameters()[0].ParameterType.IsGenericType && m.GetParameters()[1].ParameterType.IsGenericType && 
-                        m.GetParameters()[0].ParameterType.GetGenericTypeDefinition() == typeof(IQueryable<>) && 
+                    finfo = minfo.Where(m => m.Name == "Any" && m.GetParameters().Length == 2 && m.IsGenericMethod &&
+                        m.GetParameters()[0].ParameterType.IsGenericType && m.GetParameters()[1].ParameterType.IsGenericType &&
+                        m.GetParameters()[0].ParameterType.GetGenericTypeDefinition() == typeof(IQueryable<>) &&
                         m.GetParameters()[1].ParameterType.GetGenericTypeDefinition() == typeof(Expression<>)).Single();
                     finfo = finfo.MakeGenericMethod(typeof(UserProfile));
                 }
                 MethodCallExpression expr = Expression.Call(null, finfo, collecexpr, le);
-                strexpr = translatestr ? 
+                strexpr = translatestr ?
                     String.Format(StringResources.MemberAccessFmt,
                     LexicContext.TranslateResource("UserProfile"), fmtexpr) : "";
                 return expr;
@@ -209,7 +209,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                 sqlexpr.PathAppended = true;
                 string membexpr;
                 _UserProfile.ToSql(cntx, rspecs, sqlexpr, joins, null, translatestr, out membexpr);
-                expr = translatestr ? 
+                expr = translatestr ?
                     String.Format(StringResources.MemberAccessFmt,
                     LexicContext.TranslateResource("UserProfile"), membexpr) : "";
                 joins.CurrentRef = oldsrci;

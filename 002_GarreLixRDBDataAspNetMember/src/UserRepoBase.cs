@@ -3,10 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
-using System.Xml.Serialization;
-using System.IO;
-using System.Data.Entity;
-using System.Data;
 
 using RepoDb = GarreLix.RDB.Data.AspNetMember;
 
@@ -69,9 +65,10 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             else
             {
-                // An empty order list falls back to ID so every query still has a sort chain. This
-                // adds the token to the caller's own list.
-                if (qexpr.OrderTks == null || qexpr.OrderTks.Count == 0) qexpr.OrderTks.Add(new QToken() { TkName = "ID" });
+                // A missing or empty order list falls back to ID so every query still has a sort
+                // chain. This adds the token to the caller's own list.
+                if (qexpr.OrderTks == null) qexpr.OrderTks = new List<QToken>();
+                if (qexpr.OrderTks.Count == 0) qexpr.OrderTks.Add(new QToken() { TkName = "ID" });
                 BuildSorter(qexpr.OrderTks, out lead);
             }
 
@@ -116,7 +113,8 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             else
             {
-                if (qexpr.OrderTks == null || qexpr.OrderTks.Count == 0) qexpr.OrderTks.Add(new QToken() { TkName = "ID" });
+                if (qexpr.OrderTks == null) qexpr.OrderTks = new List<QToken>();
+                if (qexpr.OrderTks.Count == 0) qexpr.OrderTks.Add(new QToken() { TkName = "ID" });
                 BuildSorter(qexpr.OrderTks, out lead);
             }
 
@@ -149,9 +147,9 @@ namespace GarreLix.RDB.Data.AspNetMember
             SortToken sorter;
             // Index 0 is kept only in CurrentSorters, for the back-tracking provider. Index 1 is
             // the ID option actually offered.
-            sorter = new SortToken(new UserRepoBase.QueryFromID(), new UserRepoBase.IDSort(), 0);
+            sorter = new SortToken(new UserRepoBase.QueryFromID(new string[0]), new UserRepoBase.IDSort(), 0);
             CurrentSorters.Add(sorter);
-            sorter = new SortToken(new UserRepoBase.QueryFromID(), new UserRepoBase.IDSort(), 1);
+            sorter = new SortToken(new UserRepoBase.QueryFromID(new string[0]), new UserRepoBase.IDSort(), 1);
             InstNextSorters.Add(sorter);
             CurrentSorters.Add(sorter);
             sorter = new SortToken(new UserRepoBase.QueryFromUsername(new string[] { "ID" }), new UserRepoBase.UsernameSort(), 2);
@@ -353,6 +351,8 @@ namespace GarreLix.RDB.Data.AspNetMember
         {
             SortToken lead;
 
+            if (qexpr.OrderTks == null) qexpr.OrderTks = new List<QToken>();
+            if (qexpr.OrderTks.Count == 0) qexpr.OrderTks.Add(new QToken() { TkName = "ID" });
             BuildSorter(qexpr.OrderTks, out lead);
 
             UserFilter target = new UserFilter();
@@ -554,9 +554,11 @@ namespace GarreLix.RDB.Data.AspNetMember
 					string seqid = lastItem.ID + "_(" + seqexpr + ")";
 					ArrayList seq = null;
 					// A cached entry is reused only if it was built with the same parameter
-					// expression. A lambda bound to another parameter cannot be combined with the
-					// caller's tree, so it is rebuilt and the slots are overwritten.
-					if (!SeqFilters.TryGetValue(seqid, out seq) || (seq[2] as ParameterExpression) != d) {
+					// expression and the same lastItem instance. A lambda bound to another parameter
+					// cannot be combined with the caller's tree, and one built on another instance
+					// compares with that instance's values, so it is rebuilt and the slots are
+					// overwritten.
+					if (!SeqFilters.TryGetValue(seqid, out seq) || (seq[2] as ParameterExpression) != d || seq[4] != (object)lastItem) {
 						parser = CreateParser ();
 						IExpressionNode result = ParseBlock (parser, seqexpr);
 						if (result != null && result == parser) {
@@ -569,18 +571,20 @@ namespace GarreLix.RDB.Data.AspNetMember
 							pred0 = pred.Compile ();
 							if (seq == null) {
 								// Slot order is fixed and read back by index below: 0 expression,
-								// 1 compiled delegate, 2 parameter, 3 parser.
+								// 1 compiled delegate, 2 parameter, 3 parser, 4 lastItem.
 								seq = new ArrayList ();
 								seq.Add (pred);
 								seq.Add (pred0);
 								seq.Add (d);
 								seq.Add (parser);
+								seq.Add (lastItem);
 								SeqFilters.Add (seqid, seq);
 							} else {
 								seq [0] = pred;
 								seq [1] = pred0;
 								seq [2] = d;
 								seq [3] = parser;
+								seq [4] = lastItem;
 							}
 						} else {
 							// A parse that does not reduce to the root parser fails without

@@ -1,18 +1,10 @@
 using System;
 using System.IO;
-using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
-using System.Web;
 using System.Text;
 using System.ComponentModel.DataAnnotations;
-using System.Data.SqlClient;
-using System.Linq.Expressions;
-using System.Collections.Concurrent;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
-using System.ServiceModel;
-using System.ServiceModel.Web;
 
 namespace GarreLix.RDB.Data.AspNetMember
 {

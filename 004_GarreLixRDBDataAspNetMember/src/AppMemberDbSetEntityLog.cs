@@ -1,14 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Web;
-using System.ComponentModel.DataAnnotations;
-using System.Data.SqlClient;
-using System.Linq.Expressions;
-using System.Collections.Concurrent;
 using System.Runtime.Serialization;
-using System.Runtime.Serialization.Json;
-using System.ServiceModel;
-using System.ServiceModel.Web;
 
 namespace GarreLix.RDB.Data.AspNetMember
 {

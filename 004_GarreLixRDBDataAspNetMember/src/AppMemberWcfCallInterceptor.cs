@@ -1,13 +1,5 @@
 using System;
-using System.Web;
-using System.ComponentModel.DataAnnotations;
-using System.Data.SqlClient;
-using System.Linq.Expressions;
-using System.Collections.Concurrent;
 using System.Runtime.Serialization;
-using System.Runtime.Serialization.Json;
-using System.ServiceModel;
-using System.ServiceModel.Web;
 
 namespace GarreLix.RDB.Data.AspNetMember
 {

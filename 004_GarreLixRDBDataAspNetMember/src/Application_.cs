@@ -21,24 +21,24 @@ namespace GarreLix.RDB.Data.AspNetMember {
 			get { return _isPersisted; }
 			set { _isPersisted = value; }
 		}
-		
+
 		public bool StartAutoUpdating {
 			get { return _startAutoUpdating; }
 			set { _startAutoUpdating = value; }
 		}
-		
+
 		[DataMember]
 		public int UpdateIndex {
 			get { return _updateIndex; }
 			set { _updateIndex = value; }
 		}
 
-		public string CacheKey { 
+		public string CacheKey {
 			get {
 				return ID;
 			}
-		}			
-		
+		}
+
 		public string SignatureString {
 			get {
 				string p = "";
@@ -62,7 +62,7 @@ namespace GarreLix.RDB.Data.AspNetMember {
 
 		private string GetDistinctString(bool ShowPathInfo) {
 			return this.Name.Trim();
-		}		
+		}
 
 		[DataMember]
 		public bool IsEntityChanged {
@@ -89,25 +89,25 @@ namespace GarreLix.RDB.Data.AspNetMember {
 
 		public Application_() {
 
-		}							
+		}
 
-		public Application_ (	SerializationInfo info, StreamingContext context) {   
-  		
+		public Application_ (	SerializationInfo info, StreamingContext context) {
+
   			DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(Application_));
-  			MemoryStream ms = new MemoryStream();  			
+  			MemoryStream ms = new MemoryStream();
   			byte[] data = (byte[])info.GetValue("data", typeof(byte[]));
   			ms.Write(data, 0, data.Length);
   			ms.Position = 0;
   			Application_ t = ser.ReadObject(ms) as Application_;
-  			IsPersisted = false; StartAutoUpdating = false;			        	
+  			IsPersisted = false; StartAutoUpdating = false;
         	MergeChanges(t, this);
         	StartAutoUpdating = true;
 		}
 
-		public void GetObjectData(SerializationInfo info, StreamingContext context) {		    			
+		public void GetObjectData(SerializationInfo info, StreamingContext context) {
 
 			DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(Application_));
-			MemoryStream ms = new MemoryStream();  			
+			MemoryStream ms = new MemoryStream();
 			ser.WriteObject(ms, ShallowCopy());
 			info.AddValue("data", ms.ToArray(), typeof(byte[]));
 		}
@@ -116,7 +116,7 @@ namespace GarreLix.RDB.Data.AspNetMember {
 
 		#region Fields
 
-		string _ID = null; 		                               	
+		string _ID = null;
 
 
 		[DataMember(IsRequired=true)]
@@ -128,14 +128,14 @@ namespace GarreLix.RDB.Data.AspNetMember {
 			}
 			set {
 				if (_ID != value) {
-					_ID = value;				
+					_ID = value;
 				}
-				
-			}			
+
+			}
 		}
 
 
-		string _Name = null; 		                               	
+		string _Name = null;
 
 
 		[DataMember(IsRequired=true)]
@@ -148,14 +148,14 @@ namespace GarreLix.RDB.Data.AspNetMember {
 			}
 			set {
 				if (_Name != value) {
-					_Name = value;				
+					_Name = value;
 				}
-				
-			}			
+
+			}
 		}
 
 
-		string _DisplayName = null; 		                               	
+		string _DisplayName = null;
 		bool _isDisplayNameModified = false;
 
 		[DataMember(IsRequired=false)]
@@ -171,11 +171,11 @@ namespace GarreLix.RDB.Data.AspNetMember {
 				if (_DisplayName != value)
 				{
 					_DisplayName = value;
-					if(StartAutoUpdating) IsDisplayNameModified = true;								
+					if(StartAutoUpdating) IsDisplayNameModified = true;
 				}
-				
+
 			}
-			
+
 		}
 		[DataMember]
 		public bool IsDisplayNameModified
@@ -188,15 +188,15 @@ namespace GarreLix.RDB.Data.AspNetMember {
 			{
 				_isDisplayNameModified = value;
 			}
-			
+
 		}
 
 		#endregion
 
 		#region Relations
-		
-		
-		EventLogSet _EventLogs = null;		
+
+
+		EventLogSet _EventLogs = null;
 		[DataMember]
 		public EventLogSet EventLogs
 		{
@@ -211,17 +211,17 @@ namespace GarreLix.RDB.Data.AspNetMember {
 				_EventLogs = value;
 			}
 		}
-		
+
 		IEnumerable<EventLog> _EventLogEnum;
 		public IEnumerable<EventLog> EventLogEnum { get => _EventLogEnum; set => _EventLogEnum = value; }
 
-		
+
 		EventLog[] _ChangedEventLogs;
 		[DataMember]
 		public EventLog[] ChangedEventLogs { get => _ChangedEventLogs; set => _ChangedEventLogs = value; }
 
-		
-		RoleSet _Roles = null;		
+
+		RoleSet _Roles = null;
 		[DataMember]
 		public RoleSet Roles
 		{
@@ -236,17 +236,17 @@ namespace GarreLix.RDB.Data.AspNetMember {
 				_Roles = value;
 			}
 		}
-		
+
 		IEnumerable<Role> _RoleEnum;
 		public IEnumerable<Role> RoleEnum { get => _RoleEnum; set => _RoleEnum = value; }
 
-		
+
 		Role[] _ChangedRoles;
 		[DataMember]
 		public Role[] ChangedRoles { get => _ChangedRoles; set => _ChangedRoles = value; }
 
-		
-		UserAppMemberSet _UserAppMembers = null;		
+
+		UserAppMemberSet _UserAppMembers = null;
 		[DataMember]
 		public UserAppMemberSet UserAppMembers
 		{
@@ -261,17 +261,17 @@ namespace GarreLix.RDB.Data.AspNetMember {
 				_UserAppMembers = value;
 			}
 		}
-		
+
 		IEnumerable<UserAppMember> _UserAppMemberEnum;
 		public IEnumerable<UserAppMember> UserAppMemberEnum { get => _UserAppMemberEnum; set => _UserAppMemberEnum = value; }
 
-		
+
 		UserAppMember[] _ChangedUserAppMembers;
 		[DataMember]
 		public UserAppMember[] ChangedUserAppMembers { get => _ChangedUserAppMembers; set => _ChangedUserAppMembers = value; }
 
-		
-		UserProfileSet _UserProfiles = null;		
+
+		UserProfileSet _UserProfiles = null;
 		[DataMember]
 		public UserProfileSet UserProfiles
 		{
@@ -286,65 +286,65 @@ namespace GarreLix.RDB.Data.AspNetMember {
 				_UserProfiles = value;
 			}
 		}
-		
+
 		IEnumerable<UserProfile> _UserProfileEnum;
 		public IEnumerable<UserProfile> UserProfileEnum { get => _UserProfileEnum; set => _UserProfileEnum = value; }
 
-		
+
 		UserProfile[] _ChangedUserProfiles;
 		[DataMember]
 		public UserProfile[] ChangedUserProfiles { get => _ChangedUserProfiles; set => _ChangedUserProfiles = value; }
 
-		
+
 		#endregion
 
 		public bool IsEntityIdentical(Application_ other) {
-	
+
 			if (other == null)
 				return false;
-		
+
 			if (this.ID != other.ID)
 				return false;
-			
+
 			return true;
 		}
-		
+
 		public bool IsEntityTheSame(Application_ other) {
-		
+
 			if (other == null)
 				return false;
-				
+
 			if ((this.Name != other.Name))
 				return false;
-			
+
 			return true;
-		}				
+		}
 
 
 		#region Individual Merge
 
-		public static void MergeChanges(Application_ from, Application_ to) {                    
+		public static void MergeChanges(Application_ from, Application_ to) {
 
 			if(to.IsPersisted) {
 				if(from.IsDisplayNameModified && !to.IsDisplayNameModified) {
 					to.DisplayName = from.DisplayName;
 					to.IsDisplayNameModified = true;
-				}				
+				}
 			} else {
-				to.IsPersisted = from.IsPersisted;            
+				to.IsPersisted = from.IsPersisted;
 
-				to.ID = from.ID;            
-				to.Name = from.Name;            
-				to.DisplayName = from.DisplayName;            
-				to.IsDisplayNameModified = from.IsDisplayNameModified; 
+				to.ID = from.ID;
+				to.Name = from.Name;
+				to.DisplayName = from.DisplayName;
+				to.IsDisplayNameModified = from.IsDisplayNameModified;
 			}
-			
+
 		}
 		#endregion
-		
+
 		public void UpdateChanges(Application_ newdata)
-		{			                        			
-			int changeCount = 0;                        
+		{
+			int changeCount = 0;
 
 			if(this.DisplayName != newdata.DisplayName) {
 				this.DisplayName = newdata.DisplayName;
@@ -356,11 +356,11 @@ namespace GarreLix.RDB.Data.AspNetMember {
 		}
 
 		public void NormalizeValues()
-		{			                        			
+		{
 			StartAutoUpdating = false;
-                                    
-			if(this.Name == null) this.Name = "";                        
-			if(!IsEntityChanged) IsEntityChanged = IsDisplayNameModified;			
+
+			if(this.Name == null) this.Name = "";
+			if(!IsEntityChanged) IsEntityChanged = IsDisplayNameModified;
 			StartAutoUpdating = true;
 		}
 
@@ -370,24 +370,24 @@ namespace GarreLix.RDB.Data.AspNetMember {
 
 		public Application_ ShallowCopy(bool allData = false, bool preserveState = false, bool checkLoadState = false) {
 			Application_ t = new Application_();
-			t.StartAutoUpdating = false;                            
+			t.StartAutoUpdating = false;
 
-			t.ID = this.ID;                                
-			t.Name = this.Name;                                
-			t.DisplayName = this.DisplayName;                
+			t.ID = this.ID;
+			t.Name = this.Name;
+			t.DisplayName = this.DisplayName;
 			if(preserveState) t.IsDisplayNameModified = this.IsDisplayNameModified;
-			else t.IsDisplayNameModified = false;				
-			t.DistinctString = GetDistinctString(true);				
-			
-			t.IsPersisted = this.IsPersisted;			
+			else t.IsDisplayNameModified = false;
+			t.DistinctString = GetDistinctString(true);
+
+			t.IsPersisted = this.IsPersisted;
 			if(preserveState) t.IsEntityChanged = this.IsEntityChanged;
 			else t.IsEntityChanged = false;
 			t.StartAutoUpdating = true;
-			
+
 			return t;
-		
+
 		}
-		
+
 		public override string ToString() {
 			StringBuilder p = new StringBuilder();
 			p.Append("\r\n----===== [[Application_]] =====----\r\n  ID = '" + this.ID  + "'\r\n" +
@@ -395,7 +395,7 @@ namespace GarreLix.RDB.Data.AspNetMember {
 			p.Append("\r\n  DisplayName = '" + (this.DisplayName != null ? this.DisplayName : "null") + "'");
 			if(IsDisplayNameModified) p.Append(" (modified)"); else p.Append(" (unchanged)");
 			p.Append("\r\n");
-			return p.ToString();                       
+			return p.ToString();
 		}
 	}
 }

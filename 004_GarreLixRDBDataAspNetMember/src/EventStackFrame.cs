@@ -1,17 +1,11 @@
 #pragma warning disable 1591
 namespace GarreLix.RDB.Data.AspNetMember {
 	using System;
-	using System.Linq;
 	using System.Text;
 	using System.IO;
 	using System.ComponentModel.DataAnnotations;
-	using System.Xml.Serialization;
 	using System.Runtime.Serialization;
-	using System.Web.Script.Serialization;
 	using System.Runtime.Serialization.Json;
-	using GarreLix.RDB.Data;
-	using System.Reflection;
-    using GarreLix.RDB;
 
 	/// <summary>
 	/// Data contract for one logged stack frame of a recorded event, keyed by ID together with

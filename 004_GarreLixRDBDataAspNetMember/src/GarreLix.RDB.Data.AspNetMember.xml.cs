@@ -3,11 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.ServiceModel;
-using System.ServiceModel.Web;
-using System.ServiceModel.Channels;
-using System.ComponentModel.DataAnnotations;
-using GarreLix.RDB.Data;
-using GarreLix.RDB.Data.AspNetMember;
 
 namespace GarreLix.RDB.Data.AspNetMember
 {

@@ -2,13 +2,7 @@
 namespace GarreLix.RDB.Data.AspNetMember {
 	using System;
 	using System.Collections.Generic;
-	using System.ComponentModel.DataAnnotations;
-	using System.Xml.Serialization;
 	using System.Runtime.Serialization;
-	using System.Web.Script.Serialization;
-	using System.Runtime.Serialization.Json;
-	using GarreLix.RDB.Data;
-    using GarreLix.RDB;
 
     /// <summary>
     /// Describes a paged, filtered view of the roles table, with its size settings, sort tokens and

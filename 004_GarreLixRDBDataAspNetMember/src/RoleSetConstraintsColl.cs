@@ -1,13 +1,7 @@
 #pragma warning disable 1591
 namespace GarreLix.RDB.Data.AspNetMember {
 	using System;
-	using System.ComponentModel.DataAnnotations;
-	using System.Xml.Serialization;
 	using System.Runtime.Serialization;
-	using System.Web.Script.Serialization;
-	using System.Runtime.Serialization.Json;
-	using GarreLix.RDB.Data;
-    using GarreLix.RDB;
 
     /// <summary>
     /// One page of the available constraint combinations, with a total count and a token for

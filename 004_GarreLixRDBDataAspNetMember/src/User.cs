@@ -1,16 +1,10 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Text;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.IO;
 using System.ComponentModel.DataAnnotations;
-
-using GarreLix.RDB.Common;
-using GarreLix.RDB.Iface;
-using GarreLix.RDB.MetaData;
-using GarreLix.RDB.Data.AspNetMember;
 
 namespace GarreLix.RDB.Data.AspNetMember {
 

@@ -2,9 +2,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using System.Data.Common;
-using AspNetMemberShared;
 using System.ComponentModel;
-using AspNetMemberRepo.Generic;
 
 namespace GarreLix.RDB.Data.AspNetMember.Demo
 {
@@ -468,6 +466,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
 
         public void RepoLoadDependentsRecurs(CallContext cntx, Application_ entity, EntitySetType[] excludedSets, EntitySetRelation[] futherDrillSets)
         {
+            if (entity == null) return;
             if (excludedSets == null || !excludedSets.Contains(EntitySetType.EventLog_))
             {
                 // Shallow copies are taken so that filling the large fields below does not change

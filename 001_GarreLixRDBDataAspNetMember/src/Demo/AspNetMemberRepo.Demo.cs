@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
-using GarreLix.RDB.Infrastructure;
 using GarreLix.RDB.Data.AspNetMember;
 namespace GarreLix.RDB.Data.AspNetMember.Demo
 {
@@ -39,11 +38,11 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
 					int e_RoleID = d.RoleID;
 					// The key is copied into a local first so that the lambda resolves the role by
 					// the value captured now, not by whatever RoleID holds later.
-					d.AutoLoadRoleRef = () => RoleRepo.DataList.Where(d => d.ID == e_RoleID).SingleOrDefault();
+					d.AutoLoadRoleRef = () => RoleRepo.DataList.Where(r => r.ID == e_RoleID).SingleOrDefault();
 				}
 				{
 					string e_UserID = d.UserID;
-					d.AutoLoadUserRef = () => UserRepo.DataList.Where(d => d.ID == e_UserID).SingleOrDefault();
+					d.AutoLoadUserRef = () => UserRepo.DataList.Where(r => r.ID == e_UserID).SingleOrDefault();
 				}
 				//associations
 				d.DistinctString = null;
@@ -339,10 +338,10 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
 			{
 				var repo = new RoleRepo();
 				
-				// If the role no longer exists, the loader returns null and the next line throws
-				// NullReferenceException.
+				// If the role no longer exists, the loader returns null, which the role repo's loaders
+				// pass over.
 				if (entity.RoleRef == null) entity.RoleRef = LoadUpperRoleRef(cntx, entity);
-				if (!entity.RoleRef.IsDescriptionLoaded) 
+				if (entity.RoleRef != null && !entity.RoleRef.IsDescriptionLoaded) 
 				{ 
 					entity.RoleRef.Description = repo.RepoLoadEntityDescription(cntx, entity.RoleRef.ID).Item1; 
 					entity.RoleRef.IsDescriptionLoaded = true; 

@@ -299,6 +299,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
                 // The parent is fetched only when none is attached. The long text fields are then
                 // loaded once each and flagged so they are not read again.
                 if (entity.EventLogRef == null) entity.EventLogRef = LoadUpperEventLogRef(cntx, entity);
+                if (entity.EventLogRef == null) return;
                 if (!entity.EventLogRef.IsExceptionInfoLoaded)
                 { 
                     entity.EventLogRef.ExceptionInfo = repo.RepoLoadEntityExceptionInfo(cntx, entity.EventLogRef.ID).Item1;
@@ -361,6 +362,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
 
         public void RepoLoadDependentsRecurs(CallContext cntx, EventLocation entity, EntitySetType[] excludedSets, EntitySetRelation[] futherDrillSets)
         {
+            if (entity == null) return;
             if (excludedSets == null || !excludedSets.Contains(EntitySetType.EventStackFrame))
             {
                 var items = _QueryLowerEventStackFrames(cntx, entity, null, true).ToArray();

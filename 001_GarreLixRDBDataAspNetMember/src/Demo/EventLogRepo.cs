@@ -3,7 +3,6 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
   using System;
   using System.Collections.Generic;
   using System.Linq;
-  using GarreLix.RDB.Data.AspNetMember.Generic;
 
 	public class EventLogRepo : EventLogRepoBase
 	{
@@ -92,11 +91,11 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
 
         // The saved application may carry a different ID than the entry had, for example a newly
         // generated one. The entry is repointed so the foreign key check below finds it. When the
-        // application reports 0x40, 0x80 is set here.
+        // application was inserted (0x01), 0x80 is set here.
         if (entity.AppID != Application_UpdRet.UpdatedItem.ID)
         {
           entity.AppID = Application_UpdRet.UpdatedItem.ID;
-          if ((Application_UpdRet.OpStatus & 0x40) != 0) retv.OpStatus |= 0x80;
+          if ((Application_UpdRet.OpStatus & 0x01) != 0) retv.OpStatus |= 0x80;
         }
       }
 
@@ -296,12 +295,13 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
 		}
 
     /// <summary>
-    /// Loads one entry with both long text fields and its related application and locations. The
-    /// entity is used without a null check, so an unknown key throws here.
+    /// Loads one entry with both long text fields and its related application and locations. An
+    /// unknown key gives null.
     /// </summary>
     public override EventLog RepoLoadEntityGraphRecurs(CallContext cntx, string _ID, EntitySetType[] excludedSets, EntitySetRelation[] futherDrillSets)
     {
     var entity = RepoLookupByKey(cntx , _ID);
+    if (entity == null) return null;
 
         entity.ExceptionInfo = RepoLoadEntityExceptionInfo(cntx, _ID).Item1;
         entity.IsExceptionInfoLoaded = true;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Serialization;
-using GarreLix.RDB.Data.Demo;
 
 namespace GarreLix.RDB.Data.AspNetMember.Demo
 {
@@ -128,11 +127,11 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
             var valid = EventLocationRepo.DataList.Where(d => d.EventID == entity.EventID).SingleOrDefault() != null;
             if (valid == false)
             {
-                // With IgnoreInvalideItems set, an unmatched foreign key is reported as Ignored
-                // instead of throwing.
+                // With IgnoreInvalideItems set, an unmatched foreign key is reported with the
+                // invalid-key bit 0x20 (NotAuthorized) instead of throwing.
                 if (cntx.IgnoreInvalideItems)
                 {
-                    result.OpStatus |= OpStatus.Ignored;
+                    result.OpStatus |= OpStatus.NotAuthorized;
                     return result;
                 }
                 else throw new Exception("Foreign key invalid!");

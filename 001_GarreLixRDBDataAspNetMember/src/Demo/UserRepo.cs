@@ -631,6 +631,7 @@ entity.ChangedUsersInRoles=null;
       /// </summary>
       public void RepoLoadDependentsRecurs(CallContext cntx, User entity, EntitySetType[] excludedSets, EntitySetRelation[] futherDrillSets)
       {
+      	if(entity == null) return;
       	if(excludedSets==null || !excludedSets.Contains(EntitySetType.UserAppMember))
       	{
          	// ToArray runs the deferred query here. The elements are copies, so filling them in

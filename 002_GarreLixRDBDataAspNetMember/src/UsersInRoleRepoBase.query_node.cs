@@ -1,0 +1,809 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
+
+namespace GarreLix.RDB.Data.AspNetMember
+{
+    public abstract partial class UsersInRoleRepoBase
+    {
+        #region common SQL query sorter node
+
+        public class RoleIDSort : SortNode
+        {
+            public RoleIDSort()
+            {
+            }
+
+            public RoleIDSort(bool nullable, bool wrapped, bool isnamed)
+            {
+                IsNullable = nullable;
+                IsNullWrapped = wrapped;
+                IsItemNamed = isnamed;
+            }
+
+            public RoleIDSort(bool nullable, bool wrapped, bool isbool, bool isnamed)
+            {
+                IsNullable = nullable;
+                IsNullWrapped = wrapped;
+                IsBool = isbool;
+                IsItemNamed = isnamed;
+            }
+
+            public override SortNode CreateNode()
+            {
+                return new RoleIDSort();
+            }
+
+            override public string Name
+            {
+                get
+                {
+                    return "RoleID";
+                }
+            }
+
+            override public string Property
+            {
+                get
+                {
+                    return "RoleID";
+                }
+            }
+
+            override public SortNode Next
+            {
+                get
+                {
+                    return null;
+                }
+                set { }
+            }
+
+            public override void UpdateQuery<T>(ref IEnumerable<T> Enum, out bool Suc)
+            {
+                SortNode node;
+                Append(ref Enum, out node, out Suc);
+                if (node.CurrThenBy != null && Suc)
+                    node.CurrThenBy.UpdateQuery(ref Enum, out Suc);
+            }
+
+            public override void Append<T>(ref IEnumerable<T> Enum, out SortNode next, out bool Suc)
+            {
+                Append(ref Enum, null, out next, out Suc);
+            }
+
+            public override void Append<T>(ref IEnumerable<T> Enum, bool? Asc, out SortNode next, out bool Suc)
+            {
+                Suc = true;
+                next = this;
+                bool localAsc = Asc != null ? Asc.Value : Ascending;
+
+                var d = Provider.p == null ? Expression.Parameter(typeof(T), "d") : Provider.p;
+                var expr = Provider.Accessor == null ? Expression.PropertyOrField(d, "RoleID") as Expression
+                    : Expression.PropertyOrField(Provider.Accessor, "RoleID") as Expression;
+
+                var pred = Expression.Lambda(expr, new ParameterExpression[] { d }) as Expression<Func<T, int>>;
+                var compiledCond = pred.Compile();
+                if (Enum is IOrderedQueryable<T>)
+                {
+                    if (localAsc)
+                        Enum = (Enum as IOrderedQueryable<T>).ThenBy(pred);
+                    else
+                        Enum = (Enum as IOrderedQueryable<T>).ThenByDescending(pred);
+                }
+                else if (Enum is IQueryable<T>)
+                {
+                    if (localAsc)
+                        Enum = (Enum as IQueryable<T>).OrderBy(pred);
+                    else
+                        Enum = (Enum as IQueryable<T>).OrderByDescending(pred);
+                }
+                else if (Enum is IOrderedEnumerable<T>)
+                {
+                    if (localAsc)
+                        Enum = (Enum as IOrderedEnumerable<T>).ThenBy(compiledCond);
+                    else
+                        Enum = (Enum as IOrderedEnumerable<T>).ThenByDescending(compiledCond);
+                }
+                else
+                {
+                    if (localAsc)
+                        Enum = Enum.OrderBy(compiledCond);
+                    else
+                        Enum = Enum.OrderByDescending(compiledCond);
+                }
+            }
+
+            public override void Append<T>(ParameterExpression p, Expression cac, ref IEnumerable<T> Enum, bool? Asc, out SortNode next, out bool Suc)
+            {
+                Suc = true;
+                next = this;
+                bool localAsc = Asc != null ? Asc.Value : Ascending;
+                Provider.p = p;
+                var expr = Expression.PropertyOrField(cac, "RoleID") as Expression;
+
+                var pred = Expression.Lambda(expr, new ParameterExpression[] { p }) as Expression<Func<T, int>>;
+                var compiledCond = pred.Compile();
+                if (Enum is IOrderedQueryable<T>)
+                {
+                    if (localAsc)
+                        Enum = (Enum as IOrderedQueryable<T>).ThenBy(pred);
+                    else
+                        Enum = (Enum as IOrderedQueryable<T>).ThenByDescending(pred);
+                }
+                else if (Enum is IQueryable<T>)
+                {
+                    if (localAsc)
+                        Enum = (Enum as IQueryable<T>).OrderBy(pred);
+                    else
+                        Enum = (Enum as IQueryable<T>).OrderByDescending(pred);
+                }
+                else if (Enum is IOrderedEnumerable<T>)
+                {
+                    if (localAsc)
+                        Enum = (Enum as IOrderedEnumerable<T>).ThenBy(compiledCond);
+                    else
+                        Enum = (Enum as IOrderedEnumerable<T>).ThenByDescending(compiledCond);
+                }
+                else
+                {
+                    if (localAsc)
+                        Enum = Enum.OrderBy(compiledCond);
+                    else
+                        Enum = Enum.OrderByDescending(compiledCond);
+                }
+            }
+
+            override public void ToSql(CallContext cntx, IRepoSpecs rspecs, SqlQueryExpr sqlexpr, SetRefTree joins)
+            {
+                string spliter = sqlexpr.OrderExpr.Length > 0 ? ", " : "";
+                if (!sqlexpr.PathAppended)
+                {
+                    sqlexpr.OrderExpr.Append(spliter + rspecs.mapSchema("dbo") + rspecs._elq + "UsersInRoles" + rspecs._erq
+                                    + "." + rspecs._elq + "RoleID" + rspecs._erq + " " + (Ascending ? "ASC" : "DESC"));
+                }
+                else
+                    sqlexpr.OrderExpr.Append(spliter + sqlexpr.CurrentPath + rspecs._elq + "RoleID" + rspecs._erq + " " + (Ascending ? "ASC" : "DESC"));
+            }
+
+            protected override void loadOptions()
+            {
+                List<SortNode> optns = new List<SortNode>(
+                    new SortNode[] {
+                    new UserIDSort(false, false, false, false),
+                    }
+                );
+                optns.AddRange(new SortNode[] { new RoleRefSort(false, false, false), new UserRefSort(false, false, false) });
+
+                if (!IsTopChain)
+                {
+                    foreach (SortNode o in optns)
+                    {
+                        o.IsTopChain = false;
+                    }
+                    if (PrevBy != null)
+                    {
+                        foreach (SortNode o in PrevBy.ThenBys)
+                        {
+                            if (o is CurrTableSortBase)
+                            {
+                                optns.Add(o);
+                                break;
+                            }
+                        }
+                    }
+                }
+                _thenBys = optns.ToArray();
+            }
+        }
+
+        public class UserIDSort : SortNode
+        {
+            public UserIDSort()
+            {
+            }
+
+            public UserIDSort(bool nullable, bool wrapped, bool isnamed)
+            {
+                IsNullable = nullable;
+                IsNullWrapped = wrapped;
+                IsItemNamed = isnamed;
+            }
+
+            public UserIDSort(bool nullable, bool wrapped, bool isbool, bool isnamed)
+            {
+                IsNullable = nullable;
+                IsNullWrapped = wrapped;
+                IsBool = isbool;
+                IsItemNamed = isnamed;
+            }
+
+            public override SortNode CreateNode()
+            {
+                return new UserIDSort();
+            }
+
+            override public string Name
+            {
+                get
+                {
+                    return "UserID";
+                }
+            }
+
+            override public string Property
+            {
+                get
+                {
+                    return "UserID";
+                }
+            }
+
+            override public SortNode Next
+            {
+                get
+                {
+                    return null;
+                }
+                set { }
+            }
+
+            public override void UpdateQuery<T>(ref IEnumerable<T> Enum, out bool Suc)
+            {
+                SortNode node;
+                Append(ref Enum, out node, out Suc);
+                if (node.CurrThenBy != null && Suc)
+                    node.CurrThenBy.UpdateQuery(ref Enum, out Suc);
+            }
+
+            public override void Append<T>(ref IEnumerable<T> Enum, out SortNode next, out bool Suc)
+            {
+                Append(ref Enum, null, out next, out Suc);
+            }
+
+            public override void Append<T>(ref IEnumerable<T> Enum, bool? Asc, out SortNode next, out bool Suc)
+            {
+                Suc = true;
+                next = this;
+                bool localAsc = Asc != null ? Asc.Value : Ascending;
+
+                var d = Provider.p == null ? Expression.Parameter(typeof(T), "d") : Provider.p;
+                var expr = Provider.Accessor == null ? Expression.PropertyOrField(d, "UserID") as Expression
+                    : Expression.PropertyOrField(Provider.Accessor, "UserID") as Expression;
+
+                var pred = Expression.Lambda(expr, new ParameterExpression[] { d }) as Expression<Func<T, string>>;
+                var compiledCond = pred.Compile();
+                if (Enum is IOrderedQueryable<T>)
+                {
+                    if (localAsc)
+                        Enum = (Enum as IOrderedQueryable<T>).ThenBy(pred);
+                    else
+                        Enum = (Enum as IOrderedQueryable<T>).ThenByDescending(pred);
+                }
+                else if (Enum is IQueryable<T>)
+                {
+                    if (localAsc)
+                        Enum = (Enum as IQueryable<T>).OrderBy(pred);
+                    else
+                        Enum = (Enum as IQueryable<T>).OrderByDescending(pred);
+                }
+                else if (Enum is IOrderedEnumerable<T>)
+                {
+                    if (localAsc)
+                        Enum = (Enum as IOrderedEnumerable<T>).ThenBy(compiledCond);
+                    else
+                        Enum = (Enum as IOrderedEnumerable<T>).ThenByDescending(compiledCond);
+                }
+                else
+                {
+                    if (localAsc)
+                        Enum = Enum.OrderBy(compiledCond);
+                    else
+                        Enum = Enum.OrderByDescending(compiledCond);
+                }
+            }
+
+            public override void Append<T>(ParameterExpression p, Expression cac, ref IEnumerable<T> Enum, bool? Asc, out SortNode next, out bool Suc)
+            {
+                Suc = true;
+                next = this;
+                bool localAsc = Asc != null ? Asc.Value : Ascending;
+                Provider.p = p;
+                var expr = Expression.PropertyOrField(cac, "UserID") as Expression;
+
+                var pred = Expression.Lambda(expr, new ParameterExpression[] { p }) as Expression<Func<T, string>>;
+                var compiledCond = pred.Compile();
+                if (Enum is IOrderedQueryable<T>)
+                {
+                    if (localAsc)
+                        Enum = (Enum as IOrderedQueryable<T>).ThenBy(pred);
+                    else
+                        Enum = (Enum as IOrderedQueryable<T>).ThenByDescending(pred);
+                }
+                else if (Enum is IQueryable<T>)
+                {
+                    if (localAsc)
+                        Enum = (Enum as IQueryable<T>).OrderBy(pred);
+                    else
+                        Enum = (Enum as IQueryable<T>).OrderByDescending(pred);
+                }
+                else if (Enum is IOrderedEnumerable<T>)
+                {
+                    if (localAsc)
+                        Enum = (Enum as IOrderedEnumerable<T>).ThenBy(compiledCond);
+                    else
+                        Enum = (Enum as IOrderedEnumerable<T>).ThenByDescending(compiledCond);
+                }
+                else
+                {
+                    if (localAsc)
+                        Enum = Enum.OrderBy(compiledCond);
+                    else
+                        Enum = Enum.OrderByDescending(compiledCond);
+                }
+            }
+
+            override public void ToSql(CallContext cntx, IRepoSpecs rspecs, SqlQueryExpr sqlexpr, SetRefTree joins)
+            {
+                string spliter = sqlexpr.OrderExpr.Length > 0 ? ", " : "";
+                if (!sqlexpr.PathAppended)
+                {
+                    sqlexpr.OrderExpr.Append(spliter + rspecs.mapSchema("dbo") + rspecs._elq + "UsersInRoles" + rspecs._erq
+                                    + "." + rspecs._elq + "UserID" + rspecs._erq + " " + (Ascending ? "ASC" : "DESC"));
+                }
+                else
+                    sqlexpr.OrderExpr.Append(spliter + sqlexpr.CurrentPath + rspecs._elq + "UserID" + rspecs._erq + " " + (Ascending ? "ASC" : "DESC"));
+            }
+
+            protected override void loadOptions()
+            {
+                List<SortNode> optns = new List<SortNode>(
+                    new SortNode[] {
+                    new RoleIDSort(false, false, false, false),
+                    }
+                );
+                optns.AddRange(new SortNode[] { new RoleRefSort(false, false, false), new UserRefSort(false, false, false) });
+
+                if (!IsTopChain)
+                {
+                    foreach (SortNode o in optns)
+                    {
+                        o.IsTopChain = false;
+                    }
+                    if (PrevBy != null)
+                    {
+                        foreach (SortNode o in PrevBy.ThenBys)
+                        {
+                            if (o is CurrTableSortBase)
+                            {
+                                optns.Add(o);
+                                break;
+                            }
+                        }
+                    }
+                }
+                _thenBys = optns.ToArray();
+            }
+        }
+
+        public class RoleRefSort : SortNode
+        {
+            public RoleRefSort()
+            {
+                IsEntityAccess = true;
+                IsTopChain = false;
+            }
+
+            public RoleRefSort(bool nullable, bool wrapped, bool isnamed)
+            {
+                IsNullable = nullable;
+                IsNullWrapped = wrapped;
+                IsEntityAccess = true;
+                IsItemNamed = isnamed;
+                IsTopChain = false;
+            }
+
+            public override SortNode CreateNode()
+            {
+                return new RoleRefSort();
+            }
+
+            override public string Name
+            {
+                get
+                {
+                    return "RoleRef";
+                }
+            }
+
+            override public string Property
+            {
+                get
+                {
+                    return "RoleRef";
+                }
+            }
+
+            private SortNode _next = null;
+            override public SortNode Next
+            {
+                get
+                {
+                    return _next;
+                }
+                set
+                {
+                    _next = value;
+                }
+            }
+
+            public override void UpdateQuery<T>(ref IEnumerable<T> Enum, out bool Suc)
+            {
+                SortNode node;
+                Append(ref Enum, out node, out Suc);
+                if (node != null && node.CurrThenBy != null && Suc)
+                    node.CurrThenBy.UpdateQuery(ref Enum, out Suc);
+            }
+
+            public override void Append<T>(ref IEnumerable<T> Enum, out SortNode next, out bool Suc)
+            {
+                Append(ref Enum, null, out next, out Suc);
+            }
+
+            public override void Append<T>(ref IEnumerable<T> Enum, bool? Asc, out SortNode next, out bool Suc)
+            {
+                Suc = true;
+                next = null;
+                if (Next != null)
+                {
+                    Expression expr;
+                    var d = Provider.p == null ? Expression.Parameter(typeof(T), "d") : Provider.p;
+                    if (Provider.Accessor == null)
+                    {
+                        expr = Expression.PropertyOrField(d, "RoleRef") as Expression;
+                    }
+                    else
+                    {
+                        expr = Expression.PropertyOrField(Provider.Accessor, "RoleRef") as Expression;
+                    }
+
+                    Next.Provider.p = d;
+                    Next.Provider.Accessor = expr;
+                    Next.Append<T>(d, expr, ref Enum, Asc, out next, out Suc);
+                }
+            }
+
+            public override void Append<T>(ParameterExpression p, Expression cac, ref IEnumerable<T> Enum, bool? Asc, out SortNode next, out bool Suc)
+            {
+                Suc = true;
+                next = null;
+                if (Next != null)
+                {
+                    Provider.p = p;
+                    Provider.Accessor = cac;
+                    cac = Expression.PropertyOrField(cac, "RoleRef") as Expression;
+
+                    Next.Provider.p = p;
+                    Next.Provider.Accessor = cac;
+
+                    Next.Append(p, cac, ref Enum, Asc, out next, out Suc);
+                }
+            }
+
+            override public void ToSql(CallContext cntx, IRepoSpecs rspecs, SqlQueryExpr sqlexpr, SetRefTree joins)
+            {
+                SetRefInfo current;
+
+                if (joins.CurrentRef == null)
+                {
+                    current = joins.RefRoots.Where(d => d.MemberRef == "RoleRef").SingleOrDefault();
+                    if (current == null)
+                    {
+                        current = new SetRefInfo();
+                        current.JointSetPath_ = rspecs.mapSchema("dbo");
+                        current.JointSetName_ = "Roles";
+                        current.JointKeys_ = new string[] { "ID" };
+                        current.CurrSetPath_ = rspecs.mapSchema("dbo");
+                        current.CurrSetName_ = "UsersInRoles";
+                        current.CurrKeys_ = new string[] { "RoleID" };
+                        current.MemberRef = "RoleRef";
+                        joins.RefRoots.Add(current);
+                    }
+                }
+                else
+                {
+                    current = joins.CurrentRef.ChildRefs.Where(d => d.MemberRef == "RoleRef").SingleOrDefault();
+                    if (current == null)
+                    {
+                        current = new SetRefInfo();
+                        current.JointSetPath_ = rspecs.mapSchema("dbo");
+                        current.JointSetName_ = "Roles";
+                        current.JointKeys_ = new string[] { "ID" };
+                        current.CurrSetPath_ = rspecs.mapSchema("dbo");
+                        current.CurrSetName_ = "UsersInRoles";
+                        current.CurrKeys_ = new string[] { "RoleID" };
+                        current.MemberRef = "RoleRef";
+                        joins.CurrentRef.ChildRefs.Add(current);
+                        current.ParentRef = joins.CurrentRef;
+                    }
+                }
+                joins.CurrentRef = current;
+                sqlexpr.CurrentPath = current.GetRefPath("_") + ".";
+                sqlexpr.PathAppended = true;
+            }
+
+            protected override void loadOptions()
+            {
+                List<SortToken> opts = RoleRepoBase.GetSortOptions(true);
+                List<SortNode> optns = new List<SortNode>();
+                foreach (SortToken opt in opts)
+                {
+                    optns.Add(opt.Node);
+                    opt.Node.IsTopChain = false;
+                }
+                _thenBys = optns.ToArray();
+            }
+        }
+
+        public class UserRefSort : SortNode
+        {
+            public UserRefSort()
+            {
+                IsEntityAccess = true;
+                IsTopChain = false;
+            }
+
+            public UserRefSort(bool nullable, bool wrapped, bool isnamed)
+            {
+                IsNullable = nullable;
+                IsNullWrapped = wrapped;
+                IsEntityAccess = true;
+                IsItemNamed = isnamed;
+                IsTopChain = false;
+            }
+
+            public override SortNode CreateNode()
+            {
+                return new UserRefSort();
+            }
+
+            override public string Name
+            {
+                get
+                {
+                    return "UserRef";
+                }
+            }
+
+            override public string Property
+            {
+                get
+                {
+                    return "UserRef";
+                }
+            }
+
+            private SortNode _next = null;
+            override public SortNode Next
+            {
+                get
+                {
+                    return _next;
+                }
+                set
+                {
+                    _next = value;
+                }
+            }
+
+            public override void UpdateQuery<T>(ref IEnumerable<T> Enum, out bool Suc)
+            {
+                SortNode node;
+                Append(ref Enum, out node, out Suc);
+                if (node != null && node.CurrThenBy != null && Suc)
+                    node.CurrThenBy.UpdateQuery(ref Enum, out Suc);
+            }
+
+            public override void Append<T>(ref IEnumerable<T> Enum, out SortNode next, out bool Suc)
+            {
+                Append(ref Enum, null, out next, out Suc);
+            }
+
+            public override void Append<T>(ref IEnumerable<T> Enum, bool? Asc, out SortNode next, out bool Suc)
+            {
+                Suc = true;
+                next = null;
+                if (Next != null)
+                {
+                    Expression expr;
+                    var d = Provider.p == null ? Expression.Parameter(typeof(T), "d") : Provider.p;
+                    if (Provider.Accessor == null)
+                    {
+                        expr = Expression.PropertyOrField(d, "UserRef") as Expression;
+                    }
+                    else
+                    {
+                        expr = Expression.PropertyOrField(Provider.Accessor, "UserRef") as Expression;
+                    }
+
+                    Next.Provider.p = d;
+                    Next.Provider.Accessor = expr;
+                    Next.Append<T>(d, expr, ref Enum, Asc, out next, out Suc);
+                }
+            }
+
+            public override void Append<T>(ParameterExpression p, Expression cac, ref IEnumerable<T> Enum, bool? Asc, out SortNode next, out bool Suc)
+            {
+                Suc = true;
+                next = null;
+                if (Next != null)
+                {
+                    Provider.p = p;
+                    Provider.Accessor = cac;
+                    cac = Expression.PropertyOrField(cac, "UserRef") as Expression;
+
+                    Next.Provider.p = p;
+                    Next.Provider.Accessor = cac;
+
+                    Next.Append(p, cac, ref Enum, Asc, out next, out Suc);
+                }
+            }
+
+            override public void ToSql(CallContext cntx, IRepoSpecs rspecs, SqlQueryExpr sqlexpr, SetRefTree joins)
+            {
+                SetRefInfo current;
+
+                if (joins.CurrentRef == null)
+                {
+                    current = joins.RefRoots.Where(d => d.MemberRef == "UserRef").SingleOrDefault();
+                    if (current == null)
+                    {
+                        current = new SetRefInfo();
+                        current.JointSetPath_ = rspecs.mapSchema("dbo");
+                        current.JointSetName_ = "Users";
+                        current.JointKeys_ = new string[] { "ID" };
+                        current.CurrSetPath_ = rspecs.mapSchema("dbo");
+                        current.CurrSetName_ = "UsersInRoles";
+                        current.CurrKeys_ = new string[] { "UserID" };
+                        current.MemberRef = "UserRef";
+                        joins.RefRoots.Add(current);
+                    }
+                }
+                else
+                {
+                    current = joins.CurrentRef.ChildRefs.Where(d => d.MemberRef == "UserRef").SingleOrDefault();
+                    if (current == null)
+                    {
+                        current = new SetRefInfo();
+                        current.JointSetPath_ = rspecs.mapSchema("dbo");
+                        current.JointSetName_ = "Users";
+                        current.JointKeys_ = new string[] { "ID" };
+                        current.CurrSetPath_ = rspecs.mapSchema("dbo");
+                        current.CurrSetName_ = "UsersInRoles";
+                        current.CurrKeys_ = new string[] { "UserID" };
+                        current.MemberRef = "UserRef";
+                        joins.CurrentRef.ChildRefs.Add(current);
+                        current.ParentRef = joins.CurrentRef;
+                    }
+                }
+                joins.CurrentRef = current;
+                sqlexpr.CurrentPath = current.GetRefPath("_") + ".";
+                sqlexpr.PathAppended = true;
+            }
+
+            protected override void loadOptions()
+            {
+                List<SortToken> opts = UserRepoBase.GetSortOptions(true);
+                List<SortNode> optns = new List<SortNode>();
+                foreach (SortToken opt in opts)
+                {
+                    optns.Add(opt.Node);
+                    opt.Node.IsTopChain = false;
+                }
+                _thenBys = optns.ToArray();
+            }
+        }
+
+        public class CurrTableSort : CurrTableSortBase
+        {
+            override public string SetTypeID
+            {
+                get
+                {
+                    return "UsersInRoleSetDS";
+                }
+            }
+
+            private SortNode _next = null;
+
+            public CurrTableSort()
+            {
+                IsEntityAccess = true;
+            }
+
+            override public string Name
+            {
+                get
+                {
+                    return "CurrentTable";
+                }
+            }
+
+            override public string Property
+            {
+                get
+                {
+                    return "CurrentTable";
+                }
+            }
+
+            override public SortNode Next
+            {
+                get
+                {
+                    return _next;
+                }
+                set
+                {
+                    _next = value;
+                }
+            }
+
+            override public SortNode CreateNode()
+            {
+                return new CurrTableSort();
+            }
+
+            override public void UpdateQuery<T>(ref IEnumerable<T> Enum, out bool Suc)
+            {
+                SortNode node;
+                Append(ref Enum, out node, out Suc);
+                if (node != null && node.CurrThenBy != null && Suc)
+                    node.CurrThenBy.UpdateQuery(ref Enum, out Suc);
+            }
+
+            override public void Append<T>(ref IEnumerable<T> Enum, out SortNode next, out bool Suc)
+            {
+                Append(ref Enum, null, out next, out Suc);
+            }
+
+            override public void Append<T>(ref IEnumerable<T> Enum, bool? Asc, out SortNode next, out bool Suc)
+            {
+                Suc = true;
+                next = null;
+                if (Next != null)
+                {
+                    Next.Provider.p = Provider.p;
+                    Next.Provider.Accessor = null;
+                    Next.Append<T>(ref Enum, Asc, out next, out Suc);
+                }
+            }
+
+            override public void Append<T>(ParameterExpression p, Expression cac, ref IEnumerable<T> Enum, bool? Asc, out SortNode next, out bool Suc)
+            {
+                Suc = true;
+                next = null;
+                if (Next != null)
+                {
+                    Next.Provider.p = p;
+                    Next.Provider.Accessor = null;
+                    Next.Append<T>(ref Enum, Asc, out next, out Suc);
+                }
+            }
+
+            override public void ToSql(CallContext cntx, IRepoSpecs rspecs, SqlQueryExpr sqlexpr, SetRefTree joins)
+            {
+                joins.CurrentRef = null;
+                sqlexpr.CurrentPath = "";
+                sqlexpr.PathAppended = false;
+            }
+
+            protected override void loadOptions()
+            {
+            }
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,42 @@
+using System;
+using System.ServiceModel;
+using System.ServiceModel.Activation;
+
+namespace GarreLix.RDB.Data.AspNetMember
+{
+    [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple, IncludeExceptionDetailInFaults = true)]
+    public class AspNetMemberService2 : AspNetMemberServiceImpl, IAspNetMemberService2
+    {
+        internal override void HandleException(Exception e)
+        {
+            var tmsg = "";
+            while (e != null)
+            {
+                tmsg += e.GetType().Name + "\r\n";
+                tmsg += e.Message + "\r\n";
+                tmsg += e.StackTrace + "\r\n";
+                e = e.InnerException;
+            }
+            throw new FaultException(tmsg);
+        }
+    }
+
+    [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple, IncludeExceptionDetailInFaults = true)]
+    public class AspNetMemberService3 : AspNetMemberServiceImpl, IAspNetMemberService3
+    {
+        internal override void HandleException(Exception e)
+        {
+            var tmsg = "";
+            while (e != null)
+            {
+                tmsg += e.GetType().Name + "\r\n";
+                tmsg += e.Message + "\r\n";
+                tmsg += e.StackTrace + "\r\n";
+                e = e.InnerException;
+            }
+            throw new FaultException(tmsg);
+        }
+    }
+}
