@@ -356,12 +356,9 @@ namespace GarreLix.RDB.Data.AspNetMember
     {
         public PredicateMap(string schemaName, string setName, string name, string text, IExpressionNode predicate = null)
         {
-            Name = name;
             Text = text;
             Predicate = predicate;
         }
-
-        public string Name { get; private set; }
 
         public string Text { get; private set; }
 

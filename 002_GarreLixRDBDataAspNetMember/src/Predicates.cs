@@ -10,8 +10,8 @@ namespace GarreLix.RDB.Data.AspNetMember
     /// <summary>
     /// The "&lt;operator&gt; &lt;value&gt;" part of a filter term on one member. The value is a
     /// literal, "null", or a "lastItem.&lt;path&gt;" operand that reads the member exprOperand of
-    /// the parallel lastItem expression. A comparison with a null value is false, except for
-    /// "==" and "!=".
+    /// the parallel lastItem expression. Against a null value the order operators treat null as
+    /// the least value ("&gt; null" is "!= null"); a null member compared with a value gives false.
     /// </summary>
     public abstract class PredicateBase : IExpressionNode
     {
@@ -19,12 +19,9 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         protected readonly string _schemaName;
         protected readonly string _setName;
-        protected readonly Type _hostType;
-        protected readonly Type _valueType;
         protected readonly string _property;
         protected readonly string _exprOperand;
         protected readonly bool _nullable;
-        protected readonly bool _isArray;
 
         // 0: operator expected, 1: value expected, 2: complete
         protected int _state = 0;
@@ -38,12 +35,9 @@ namespace GarreLix.RDB.Data.AspNetMember
         {
             _schemaName = schemaName;
             _setName = setName;
-            _hostType = hostType;
-            _valueType = valueType;
             _property = property;
             _exprOperand = exprOperand;
             _nullable = nullable;
-            _isArray = isArray;
         }
 
         public IExpressionNode Parent_ { get; set; }
