@@ -141,16 +141,16 @@ namespace GarreLix.RDB.Tests
             Assert.False(child.IsTheSameAs(root));
             Assert.False(root.IsTheSameAs(child));
 
-            UserProfileSetConstraints Profile(int type) => new UserProfileSetConstraints
+            UserProfileSetConstraints Profile(int type, int count) => new UserProfileSetConstraints
             {
                 ApplicationIDWrap = new ForeignKeyData<string> { KeyValue = "app" },
                 TypeIDWrap = new ForeignKeyData<int> { KeyValue = type },
                 UserIDWrap = new ForeignKeyData<string> { KeyValue = new string("u9".ToCharArray()) },
-                ItemCount = type
+                ItemCount = count
             };
-            Assert.Equal("app_3_u9_", Profile(3).CacheKey);
-            Assert.True(Profile(3).IsTheSameAs(new UserProfileSetConstraints { ApplicationIDWrap = Profile(3).ApplicationIDWrap, TypeIDWrap = Profile(3).TypeIDWrap, UserIDWrap = Profile(3).UserIDWrap }));
-            Assert.False(Profile(3).IsTheSameAs(Profile(4)));
+            Assert.Equal("app_3_u9_", Profile(3, 1).CacheKey);
+            Assert.True(Profile(3, 1).IsTheSameAs(Profile(3, 7)));
+            Assert.False(Profile(3, 1).IsTheSameAs(Profile(4, 1)));
         }
 
         [Fact]

@@ -35,9 +35,9 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
             retVal.IsDBUserPersistable = IsRepoUserPersistable;
 
             char sep = System.IO.Path.DirectorySeparatorChar;
-            // The data folder is always App_Data/AspNetMember/Data under the site root, whatever
+            // The data folder is always App_Data/AspNetMember/Data under the site root (the application folder outside ASP.NET), whatever
             // path LoadDatabase or SaveDatabase were given.
-            string dbPath = System.IO.Path.Combine(System.Web.Hosting.HostingEnvironment.ApplicationPhysicalPath, @"App_Data" + sep + @"AspNetMember" + sep + @"Data");
+            string dbPath = System.IO.Path.Combine(System.Web.Hosting.HostingEnvironment.ApplicationPhysicalPath ?? AppDomain.CurrentDomain.BaseDirectory, @"App_Data" + sep + @"AspNetMember" + sep + @"Data");
             // A missing data folder, or one with no data files, counts as loaded. Only when data
             // files exist does the static flag decide.
             if (!System.IO.Directory.Exists(dbPath) ||
