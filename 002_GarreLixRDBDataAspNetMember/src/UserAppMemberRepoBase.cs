@@ -242,6 +242,7 @@ namespace GarreLix.RDB.Data.AspNetMember
         public static TokenOptions NextFilters(QueryExpresion qexpr, string tkstr)
         {
             SortToken qptr;
+            if (qexpr.OrderTks == null || qexpr.OrderTks.Count == 0) qexpr.OrderTks = new List<QToken> { new QToken { TkName = "ApplicationID" }, new QToken { TkName = "UserID" } };
             BuildSorter(qexpr.OrderTks, out qptr);
             UserAppMemberFilter PredLambda = new UserAppMemberFilter();
             string filterString = "";

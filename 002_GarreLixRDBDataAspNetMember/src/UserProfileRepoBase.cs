@@ -234,6 +234,7 @@ namespace GarreLix.RDB.Data.AspNetMember
         public static TokenOptions NextFilters(QueryExpresion qexpr, string tkstr)
         {
             SortToken qptr;
+            if (qexpr.OrderTks == null || qexpr.OrderTks.Count == 0) qexpr.OrderTks = new List<QToken> { new QToken { TkName = "ID" } };
             BuildSorter(qexpr.OrderTks, out qptr);
             UserProfileFilter PredLambda = new UserProfileFilter();
             string filterString = "";

@@ -2118,7 +2118,7 @@ public EntityAbs<Role> LoadEntityFullHierarchyRecurs(CallContext cntx, Role enti
                                 CacheItemPolicy policy = new CacheItemPolicy();
                                 policy.AbsoluteExpiration = DateTime.Now.AddSeconds(cacheTime);
                                 policy.Priority = CacheItemPriority.Default;
-                                cache.Add(cit, policy);
+                                if (retVal_ != null) cache.Add(cit, policy);
                             }
                         _lock.ExitWriteLock();
                         weAllocateLock = false;
@@ -2195,7 +2195,7 @@ public EntityAbs<Role> LoadEntityFullHierarchyRecurs(CallContext cntx, Role enti
                                 CacheItemPolicy policy = new CacheItemPolicy();
                                 policy.AbsoluteExpiration = DateTime.Now.AddSeconds(cacheTime);
                                 policy.Priority = CacheItemPriority.Default;
-                                cache.Add(cit, policy);
+                                if (retVal_ != null) cache.Add(cit, policy);
                             }
                         _lock.ExitWriteLock();
                         weAllocateLock = false;

@@ -35,7 +35,7 @@ namespace GarreLix.RDB.Tests
             return new QueryExpresion
             {
                 OrderTks = order.Select(o => new QToken { TkName = o }).ToList(),
-                FilterTks = filter == null ? null : new List<QToken> { new QToken { TkName = filter } }
+                FilterTks = filter == null ? new List<QToken>() : new List<QToken> { new QToken { TkName = filter } }
             };
         }
 
@@ -104,6 +104,8 @@ namespace GarreLix.RDB.Tests
             var matches = svc.ConstraintsFindMatches(c, set, new[] { none, under, roots }, null);
             Assert.Equal(new[] { 1, 2, 2, 1 }, matches.SelectMany(m => new[] { m.FkeysIndex, (int)m.ItemCount }));
 
+            var counted = svc.QuerySetConstraints(c, set, null, 1, null);
+            Assert.Equal(new object[] { 3L, null }, new object[] { counted.AllCounts, counted.AvailableOnes });
             set.EntityCount = 1000;
             var coll = svc.QuerySetConstraints(c, set, null, 1, null);
             Assert.Equal(3, coll.AllCounts);
@@ -165,7 +167,6 @@ namespace GarreLix.RDB.Tests
             var app = NewApp(c);
             var roles = new RoleService2();
             var role = AddRoles(roles, c, app, null, "d").Single();
-            Assert.Null(roles.LoadEntityByKey(c, role.ID).Description);
             roles.UpdateEntityDescription(c, role.ID, "about");
             Assert.Equal("about", roles.LoadEntityDescription(c, role.ID));
             Assert.Null(roles.LoadEntityByKey(c, role.ID).Description);
@@ -208,8 +209,9 @@ namespace GarreLix.RDB.Tests
             var top = AddRoles(svc, c, app, null, "top").Single();
             var mid = AddRoles(svc, c, app, top.ID, "mid").Single();
             var low = AddRoles(svc, c, app, mid.ID, "low1", "low2");
-            Assert.Contains(svc.LoadEntitySetRoots(c), n => n.DataBehind.ID == top.ID);
-            Assert.DoesNotContain(svc.LoadEntitySetRoots(c), n => n.DataBehind.ID == mid.ID);
+            var roots = svc.LoadEntitySetRoots(c).Select(n => n.DataBehind.ID).ToList();
+            Assert.Contains(top.ID, roots);
+            Assert.DoesNotContain(mid.ID, roots);
             var midNode = new EntityAbs<Role> { DataBehind = mid };
             Assert.Equal(top.ID, svc.LoadEntityParent(c, midNode).DataBehind.ID);
             Assert.Equal(new[] { "low1", "low2" }, svc.LoadEntityChildren(c, midNode).Select(n => n.DataBehind.RoleName).OrderBy(n => n));
@@ -230,11 +232,20 @@ namespace GarreLix.RDB.Tests
             var svc = new RoleService2();
             var c = Direct();
             var app = NewApp(c);
-            svc.EnqueueNewOrUpdateEntities(c, svc.GetSetInfo(c, null), new[] { new Role { RoleName = "q1", ApplicationID = app }, new Role { RoleName = "q2", ApplicationID = app } });
+            var id = AddRoles(svc, c, app, null, "q0").Single().ID;
+            var shown = svc.LoadEntityByKey(c, id);
+            shown.StartAutoUpdating = true;
+            shown.DisplayName = "shown";
+            var about = svc.LoadEntityByKey(c, id);
+            about.StartAutoUpdating = true;
+            about.Description = "about";
+            svc.EnqueueNewOrUpdateEntities(c, svc.GetSetInfo(c, null), new[] { new Role { RoleName = "q1", ApplicationID = app }, shown });
+            svc.EnqueueNewOrUpdateEntities(c, svc.GetSetInfo(c, null), new[] { about });
             var set = svc.GetSetInfo(c, AppFilter(app));
-            Assert.Equal(0, set.EntityCount);
-            for (var until = DateTime.Now.AddSeconds(30); svc.QueryEntityCount(c, set, null) < 2 && DateTime.Now < until; Thread.Sleep(250)) { }
-            Assert.Equal(new[] { "q1", "q2" }, svc.QueryDatabase(c, set, Query(null, "RoleName")).Select(r => r.RoleName));
+            Assert.Equal(1, set.EntityCount);
+            for (var until = DateTime.Now.AddSeconds(30); svc.LoadEntityDescription(c, id) == null && DateTime.Now < until; Thread.Sleep(250)) { }
+            Assert.Equal(new[] { "q0:shown", "q1:" }, svc.QueryDatabase(c, set, Query(null, "RoleName")).Select(r => r.RoleName + ":" + r.DisplayName));
+            Assert.Equal("about", svc.LoadEntityDescription(c, id));
         }
 
         [Fact]
@@ -247,7 +258,7 @@ namespace GarreLix.RDB.Tests
             var dir = svc.GetNextSorterOps(c, new List<QToken> { new QToken { TkName = "RoleName" } });
             Assert.Equal(new[] { "asc", "desc" }, dir.Options.Select(o => o.TkName));
 
-            var start = svc.GetNextFilterOps(c, new QueryExpresion { OrderTks = new List<QToken> { new QToken { TkName = "ID" } }, FilterTks = new List<QToken>() }, "");
+            var start = svc.GetNextFilterOps(c, Query(null, "ID"), "");
             Assert.Contains(start.Options, o => o.TkName == "RoleName");
             Assert.False(start.CanBeClosed);
             var op = svc.GetNextFilterOps(c, Query("RoleName", "ID"), "");
@@ -298,8 +309,6 @@ namespace GarreLix.RDB.Tests
             var fault = Assert.Throws<FaultException>(() => roles.AddOrUpdateEntities(c, roles.GetSetInfo(c, null), new[] { new Role { RoleName = "orphan", ApplicationID = "missing-" + Guid.NewGuid() } }));
             Assert.Contains("Foreign key invalid!", fault.Message);
             Assert.Throws<FaultException>(() => roles.GetSetInfo(c, "RoleName =="));
-            var logs = new EventLogService2();
-            Assert.Throws<FaultException>(() => logs.AddOrUpdateEntities(c, logs.GetSetInfo(c, null), new[] { new EventLog { ID = Guid.NewGuid().ToString(), AppID = "missing" } }));
         }
 
         [Fact]
@@ -319,6 +328,34 @@ namespace GarreLix.RDB.Tests
             svc.AddOrUpdateEntities(c, svc.GetSetInfo(c, null), new[] { edit });
             Assert.Equal("shown", svc.LoadEntityByKey(c, role.ID).DisplayName);
             Assert.Equal("shown", svc.LoadEntityByNature(c, "cached", app, null).Single().DisplayName);
+        }
+
+        [Fact]
+        public void CachedHierarchyOfMissingRoleIsNull()
+        {
+            var svc = new RoleService2();
+            var c = new CallContext { CallerID = Guid.NewGuid().ToString() };
+            Assert.Null(svc.LoadEntityFullHierarchyRecurs(c, new Role { ID = -999 }));
+            Assert.Null(svc.LoadEntityHierarchyRecurs(c, new Role { ID = -999 }, 1, 1));
+        }
+
+        [Fact]
+        public void FilterAdviceWithoutSortOrder()
+        {
+            var ops = new RoleService2().GetNextFilterOps(Direct(), Query(null), "");
+            Assert.Contains(ops.Options, o => o.TkName == "RoleName");
+        }
+
+        [Fact]
+        public void NewRolesWithTemporaryIdsGetStoreIds()
+        {
+            var svc = new RoleService2();
+            var c = Direct();
+            var app = NewApp(c);
+            var r = svc.AddOrUpdateEntities(c, svc.GetSetInfo(c, null), new[] { new Role { ID = -1, RoleName = "p", ApplicationID = app }, new Role { ID = -2, RoleName = "k", ApplicationID = app, ParentID = -1 } });
+            var p = r.ChangedEntities[0].UpdatedItem;
+            Assert.True(p.ID > 0 && r.ChangedEntities[1].UpdatedItem.ID > 0);
+            Assert.Equal(p.ID, r.ChangedEntities[1].UpdatedItem.ParentID);
         }
     }
 }

@@ -129,7 +129,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
 			if (existing == null)
 			{
 				// An int key cannot be a GUID as in the other sets, so a new role takes the next free number.
-				if (entity.ID == 0) entity.ID = DataList.Count == 0 ? 1 : DataList.Max(d => d.ID) + 1;
+				if (entity.ID <= 0) entity.ID = DataList.Count == 0 ? 1 : DataList.Max(d => d.ID) + 1;
 				existing = entity.ShallowCopy(true, false, true);
 				DataList.Add(existing);
 				_wireRelationship(existing);

@@ -156,7 +156,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
 			if (existing == null)
 			{
 				// A long key cannot be a GUID as in the other sets, so a new profile takes the next free number.
-				if (entity.ID == 0) entity.ID = DataList.Count == 0 ? 1 : DataList.Max(d => d.ID) + 1;
+				if (entity.ID <= 0) entity.ID = DataList.Count == 0 ? 1 : DataList.Max(d => d.ID) + 1;
 				existing = entity.ShallowCopy(true, false, true);
 				DataList.Add(existing);
 				_wireRelationship(existing);
