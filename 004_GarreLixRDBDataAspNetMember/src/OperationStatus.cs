@@ -22,9 +22,6 @@ namespace GarreLix.RDB.Data.AspNetMember
     {
         public const int Inserted = 0x0001;
         public const int Updated = 0x0002;
-        /// <summary>
-        /// Set both for a refused overwrite and for a missing foreign key target.
-        /// </summary>
         public const int Ignored = 0x0004;
         public const int FrienldyError = 0x0004;
         public const int PrimaryKeyUpdated = 0x0008;

@@ -301,6 +301,43 @@ namespace GarreLix.RDB.Tests
             }
         }
 
+        private class Notices : IServiceNotificationCallback
+        {
+            public readonly List<string> Received = new List<string>();
+            public void EntityChanged(EntitySetType setType, int status, string entityJson) { lock (Received) Received.Add(entityJson); }
+        }
+
+        [Fact]
+        public void SubscriptionThroughDuplexServiceReceivesChanges()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            var address = "net.tcp://127.0.0.1:" + ((System.Net.IPEndPoint)listener.LocalEndpoint).Port + "/AspNetMemberService3";
+            listener.Stop();
+            var host = new ServiceHost(typeof(AspNetMemberService3));
+            host.AddServiceEndpoint(typeof(IAspNetMemberService3), new NetTcpBinding(SecurityMode.None), address);
+            host.Open();
+            try
+            {
+                var notices = new Notices();
+                var client = new DuplexChannelFactory<IAspNetMemberService3>(new InstanceContext(notices), new NetTcpBinding(SecurityMode.None), address).CreateChannel();
+                var c = Direct();
+                var owner = Guid.NewGuid().ToString();
+                client.SubscribeToUpdates(c, owner, "apps", new[] { new SetSubscription { EntityType = EntitySetType.Application_ } });
+                var app = NewApp(c);
+                for (var until = DateTime.Now.AddSeconds(30); DateTime.Now < until && !notices.Received.Any(n => n.Contains(app)); Thread.Sleep(100)) { }
+                Assert.Contains(notices.Received, n => n.Contains(app));
+                client.UnsubscribeToUpdates(c, owner, "apps");
+                var later = NewApp(c);
+                Thread.Sleep(500);
+                Assert.DoesNotContain(notices.Received, n => n.Contains(later));
+            }
+            finally
+            {
+                host.Close();
+            }
+        }
+
         [Fact]
         public void FailingCallSurfacesAsFaultException()
         {
