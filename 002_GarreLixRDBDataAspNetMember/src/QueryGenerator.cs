@@ -67,6 +67,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             List<string> fields = new List<string>();
             List<string> values = new List<string>();
             List<bool> ascs = new List<bool>();
+            List<string> nullRefs = new List<string>();
             SortToken[] path = Sorter.ForwardPath;
             string rowPrefix = "";
             bool nullRef = false;
@@ -84,7 +85,11 @@ namespace GarreLix.RDB.Data.AspNetMember
                 {
                     // The reference before this step is null on lastItem, so every member read
                     // through it is null.
-                    if (tk.IsEntityAccess) rowPrefix += tk.Name + ". ";
+                    if (tk.IsEntityAccess)
+                    {
+                        if (tk.Node.IsNullable) nullRefs.Add(rowPrefix + tk.Name);
+                        rowPrefix += tk.Name + ". ";
+                    }
                     else
                     {
                         fields.Add(rowPrefix + tk.Name);
@@ -103,7 +108,18 @@ namespace GarreLix.RDB.Data.AspNetMember
                     return null;
                 }
                 for (int k = i; k < i + steps; k++)
-                    if (path[k].IsEntityAccess && !(path[k].Node is CurrTableSortBase)) rowPrefix += path[k].Name + ". ";
+                    if (path[k].IsEntityAccess && !(path[k].Node is CurrTableSortBase))
+                    {
+                        if (path[k].Node.IsNullable) nullRefs.Add(rowPrefix + path[k].Name);
+                        rowPrefix += path[k].Name + ". ";
+                    }
+                if (!term && path[i + steps].IsEntityAccess)
+                {
+                    // The null reference leads to a further reference, which the loop goes on through.
+                    nullRef = true;
+                    i += steps;
+                    continue;
+                }
                 fields.Add(rowPrefix + path[i + steps].Name);
                 values.Add(val);
                 ascs.Add(path[i + steps].Ascending);
@@ -140,18 +156,30 @@ namespace GarreLix.RDB.Data.AspNetMember
             {
                 string after;
                 if (values[k] == "null")
-                    after = ascs[k] ? fields[k] + " != null" : null;
+                    after = ascs[k] ? nullTest(fields[k], nullRefs, false) : null;
                 else
-                    after = ascs[k] ? fields[k] + " > " + values[k] : "( " + fields[k] + " < " + values[k] + " || " + fields[k] + " == null )";
+                    after = ascs[k] ? fields[k] + " > " + values[k] : "( " + fields[k] + " < " + values[k] + " || " + nullTest(fields[k], nullRefs, true) + " )";
                 // Nothing sorts after a null in descending order.
                 if (after == null) continue;
                 List<string> parts = new List<string>();
-                for (int j = 0; j < k; j++) parts.Add(fields[j] + " == " + values[j]);
+                for (int j = 0; j < k; j++) parts.Add(values[j] == "null" ? nullTest(fields[j], nullRefs, true) : fields[j] + " == " + values[j]);
                 parts.Add(after);
                 ors.Add("( " + string.Join(" && ", parts) + " )");
             }
             if (ors.Count == 0) return "( " + fields[0] + " == null && " + fields[0] + " != null )";
             return string.Join(" || ", ors);
+        }
+
+        /// <summary>
+        /// "field == null" (isNull) or "field != null" on the rows. A member read through a
+        /// reference matches only where the reference exists, so a null nullable reference on
+        /// the field's path, which the ordering reads as a null key, counts as a null field.
+        /// </summary>
+        private static string nullTest(string field, List<string> nullRefs, bool isNull)
+        {
+            List<string> parts = nullRefs.Where(r => field.StartsWith(r + ". ")).Distinct().Concat(new string[] { field })
+                .Select(f => f + (isNull ? " == null" : " != null")).ToList();
+            return parts.Count == 1 ? parts[0] : "( " + string.Join(isNull ? " || " : " && ", parts) + " )";
         }
     }
 }

@@ -263,7 +263,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                             RoleRepoBase repo = (cntx.CurrentDBContext as AspNetMemberRepoBase).CreateRoleRepo();
                             item0.Application_Ref = repo.LoadUpperApplication_Ref(cntx, item0);
                         }
-                        if (item0.Application_Ref == null) { term = false; return "null"; }
+                        if (item0.Application_Ref == null) { term = false; expr = false; return "null"; }
                         if (Prefix)
                         {
                             string code1 = Node.CurrThenBy.Provider.GetEntityProperty(cntx, item0, Node.CurrThenBy, false, ref steps, ref term, out expr, out suc);
@@ -286,7 +286,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                             RoleRepoBase repo = (cntx.CurrentDBContext as AspNetMemberRepoBase).CreateRoleRepo();
                             item0.UpperRef = repo.LoadUpperUpperRef(cntx, item0);
                         }
-                        if (item0.UpperRef == null) { term = false; return "null"; }
+                        if (item0.UpperRef == null) { term = false; expr = false; return "null"; }
                         if (Prefix)
                         {
                             string code1 = Node.CurrThenBy.Provider.GetEntityProperty(cntx, item0, Node.CurrThenBy, false, ref steps, ref term, out expr, out suc);

@@ -1064,7 +1064,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                 {
                     Provider.p = p;
                     Provider.Accessor = cac;
-                    cac = Expression.PropertyOrField(cac, "Application_Ref") as Expression;
+                    cac = NullSafeRef(cac, "Application_Ref");
 
                     Next.Provider.p = p;
                     Next.Provider.Accessor = cac;
@@ -1202,11 +1202,11 @@ namespace GarreLix.RDB.Data.AspNetMember
                     var d = Provider.p == null ? Expression.Parameter(typeof(T), "d") : Provider.p;
                     if (Provider.Accessor == null)
                     {
-                        expr = Expression.PropertyOrField(d, "UpperRef") as Expression;
+                        expr = NullSafeRef(d, "UpperRef");
                     }
                     else
                     {
-                        expr = Expression.PropertyOrField(Provider.Accessor, "UpperRef") as Expression;
+                        expr = NullSafeRef(Provider.Accessor, "UpperRef");
                     }
 
                     Next.Provider.p = d;
@@ -1223,7 +1223,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                 {
                     Provider.p = p;
                     Provider.Accessor = cac;
-                    cac = Expression.PropertyOrField(cac, "UpperRef") as Expression;
+                    cac = NullSafeRef(cac, "UpperRef");
 
                     Next.Provider.p = p;
                     Next.Provider.Accessor = cac;

@@ -260,6 +260,17 @@ namespace GarreLix.RDB.Data.AspNetMember
             get { return null; }
         }
 
+        /// <summary>
+        /// Reads a reference that may be null on a row as a blank entity there, so the members read
+        /// through it sort as their default value: a null key (an identity key reads 0, below the
+        /// stored keys), first ascending and last descending.
+        /// </summary>
+        protected static Expression NullSafeRef(Expression target, string member)
+        {
+            Expression reference = Expression.PropertyOrField(target, member);
+            return Expression.Coalesce(reference, Expression.New(reference.Type));
+        }
+
         public QueryGenerator Provider { get; set; }
 
         public bool Ascending { get; internal set; }

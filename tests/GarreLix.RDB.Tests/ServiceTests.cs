@@ -87,6 +87,32 @@ namespace GarreLix.RDB.Tests
         }
 
         [Fact]
+        public void RolePagingByUpperRefKeepsRootRoles()
+        {
+            var svc = new RoleService2();
+            var c = Direct();
+            var app = NewApp(c);
+            var roots = AddRoles(svc, c, app, null, "a", "b");
+            AddRoles(svc, c, app, roots[0].ID, "a1", "a2");
+            AddRoles(svc, c, app, roots[1].ID, "b1");
+            var set = svc.GetSetInfo(c, AppFilter(app));
+            set.PageSize_ = 2;
+            var expected = new Dictionary<string, string[]> { { "asc", new[] { "a", "b", "a1", "a2", "b1" } }, { "desc", new[] { "b1", "a2", "a1", "b", "a" } } };
+            foreach (var dir in expected.Keys)
+            {
+                var q = Query(null, "UpperRef", "ID", dir);
+                var seen = new List<string>();
+                Role last = null;
+                for (var page = svc.GetPageItems(c, set, q, null).ToList(); page.Count > 0 && seen.Count < 10; page = svc.GetPageItems(c, set, q, last).ToList())
+                {
+                    seen.AddRange(page.Select(r => r.RoleName));
+                    last = page.Last();
+                }
+                Assert.Equal(expected[dir], seen);
+            }
+        }
+
+        [Fact]
         public void RoleConstraintQueries()
         {
             var svc = new RoleService2();
