@@ -174,7 +174,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
                     else j++;
                 }
                 entity.ChangedEventLogs = changedEventLogs.ToArray();
-                entity.ChangedEventLogs = null;
+                if (changedEventLogs.Count == 0) entity.ChangedEventLogs = null;
             }
 
             if (entity.ChangedRoles != null)
@@ -192,7 +192,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
                     else j++;
                 }
                 entity.ChangedRoles = changedRoles.ToArray();
-                entity.ChangedRoles = null;
+                if (changedRoles.Count == 0) entity.ChangedRoles = null;
             }
 
             if (entity.ChangedUserAppMembers != null)
@@ -210,7 +210,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
                     else j++;
                 }
                 entity.ChangedUserAppMembers = changedUserAppMembers.ToArray();
-                entity.ChangedUserAppMembers = null;
+                if (changedUserAppMembers.Count == 0) entity.ChangedUserAppMembers = null;
             }
 
             if (entity.ChangedUserProfiles != null)
@@ -228,7 +228,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
                     else j++;
                 }
                 entity.ChangedUserProfiles = changedUserProfiles.ToArray();
-                entity.ChangedUserProfiles = null;
+                if (changedUserProfiles.Count == 0) entity.ChangedUserProfiles = null;
             }
             return res;
         }
@@ -581,7 +581,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
                     items = DataList.Select(d => shallowCopy ? d.ShallowCopy() : d);
                     if (maxcount != null)
                         items = items.Take(maxcount.Value);
-                    return items;
+                    return items.ToList();
                 }
                 items = DataList.Select(d => d);
                 var provider = queryptr.Provider as Application_RepoBase.QueryProvider;
