@@ -434,10 +434,9 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
 					// instances, and changing them changes the stored data.
 					repoResult1 = DataList.Select(d => shallowCopy ? d.ShallowCopy(false) : d);
 					if (maxcount != null) repoResult1 = repoResult1.Take(maxcount.Value);
-					// The returned sequence is lazy. Filtering, Take and any ShallowCopy run when
-					// the caller enumerates, outside SyncRoot, so a concurrent add or remove can
-					// make enumeration throw.
-					return repoResult1;
+					// The result is built into a list while SyncRoot is held, so Take and any
+					// ShallowCopy run under the lock.
+					return repoResult1.ToList();
 				}
 				var dataSet1 = DataList.Select(d => d);
 				var qp1 = queryptr.Provider as UsersInRoleRepoBase.QueryProvider;
@@ -531,6 +530,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
 					(constraints.UserIDWrap != null ? d.UserID == constraints.UserIDWrap.KeyValue : true))
 					.Select(d => shallowCopy ? d.ShallowCopy(false) : d);
 					if (maxcount != null) repoResult1 = repoResult1.Take(maxcount.Value);
+					repoResult1 = repoResult1.ToList();
 
 					return repoResult1;
 				}
