@@ -222,9 +222,9 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
           }
 
         entity.ChangedEventLocations = NewChangedEventLocations.ToArray();
-        // The list of failed locations is discarded, so ChangedEventLocations is always null after
+        // When every location saved, ChangedEventLocations is null after
         // a save.
-        entity.ChangedEventLocations = null;
+        if (NewChangedEventLocations.Count == 0) entity.ChangedEventLocations = null;
       }
 
       return retv;
@@ -521,8 +521,8 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
     }
 
       /// <summary>
-      /// shallowCopy false returns the live stored objects. The query is deferred, so enumeration
-      /// happens after the lock is released.
+      /// shallowCopy false returns the live stored objects. Without a queryptr the results are
+      /// materialized under the lock; a provider query is deferred and enumerated after the lock is released.
       /// </summary>
       private IEnumerable<EventLog> _Query(CallContext cntx, SortToken queryptr, int? maxcount = null, bool shallowCopy = true)
       {
@@ -537,7 +537,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
                       select shallowCopy? d.ShallowCopy():d;
             if (maxcount.HasValue)
               tmp = tmp.Take(maxcount.Value);
-            return tmp;
+            return tmp.ToList();
           }
           IEnumerable<EventLog> queryable = from d in DataList select d;
           var qp = queryptr.Provider as EventLogRepoBase.QueryProvider;
