@@ -367,7 +367,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
                     var nquery = DataList.Select(d => shallowCopy ? d.ShallowCopy(false, false, false) : d);
                     if (maxcount != null) nquery = nquery.Take(maxcount.Value);
 
-                    return nquery;
+                    return nquery.ToList();
                 }
                 else
                 {
@@ -381,7 +381,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
                     {
                         if (maxcount != null) pquery = pquery.Take(maxcount.Value);
 
-                        return pquery.Select(d => shallowCopy ? d.ShallowCopy(false, false, false) : d);
+                        return pquery.Select(d => shallowCopy ? d.ShallowCopy(false, false, false) : d).ToList();
                     }
                     else throw new Exception("syntax error");
                 }
@@ -470,7 +470,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
                             ).Select(d => shallowCopy ? d.ShallowCopy(false, false, false) : d);
 
                     if (maxcount != null) result = result.Take(maxcount.Value);
-                    return result;
+                    return result.ToList();
                 }
 
                 var query = DataList.Where(d =>
@@ -485,7 +485,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
                 {
                     if (maxcount != null) pquery = pquery.Take(maxcount.Value);
 
-                    return pquery.Select(d => shallowCopy ? d.ShallowCopy(false, false, false) : d);
+                    return pquery.Select(d => shallowCopy ? d.ShallowCopy(false, false, false) : d).ToList();
                 }
                 else throw new Exception("syntax error");
             }
