@@ -491,8 +491,8 @@ entity.ChangedUsersInRoles=null;
       }
 		
       /// <summary>
-      /// The result is a deferred query. Only its construction happens under the lock; it is
-      /// enumerated after the lock is released. When shallowCopy is false the stored dependent
+      /// The result is built and turned into a list while the lock is held. When shallowCopy is
+      /// false the stored dependent
       /// objects themselves are returned. A provider that reports the query as not queryable causes
       /// an exception.
       /// </summary>
@@ -520,6 +520,7 @@ entity.ChangedUsersInRoles=null;
 					   result = from d in result select shallowCopy == false ? d : d.ShallowCopy();
 					else throw new Exception("syntax error");
             }
+            result = result.ToList();
          }
 
          return result;
@@ -727,8 +728,8 @@ entity.ChangedUsersInRoles=null;
 		/// <summary>
 		/// When queryptr is given, the provider filters the stored objects and copying happens
 		/// afterwards. RepoQuery passes false and receives stored objects, while RepoQueryAll
-		/// passes true and receives copies. The result is deferred, so Take and the query run when
-		/// the caller enumerates it.
+		/// passes true and receives copies. Take and the query run while the lock is held, and
+		/// the result is returned as a list.
 		/// </summary>
 		private IEnumerable<User> _Query(CallContext cntx, SortToken queryptr, int? maxcount = null, bool shallowCopy = true)
       {
@@ -757,6 +758,7 @@ entity.ChangedUsersInRoles=null;
 				   result = selector;
 
             if(maxcount!=null) result = result.Take(maxcount.Value);
+            result = result.ToList();
          }
 
          return result;
