@@ -258,7 +258,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                         m.GetParameters()[0].ParameterType.IsGenericType && m.GetParameters()[1].ParameterType.IsGenericType && 
                         m.GetParameters()[0].ParameterType.GetGenericTypeDefinition() == typeof(IQueryable<>) && 
                         m.GetParameters()[1].ParameterType.GetGenericTypeDefinition() == typeof(Expression<>)).Single();
-                    finfo = finfo.MakeGenericMethod(typeof(EventStackFrame), typeof(Func<EventStackFrame, bool>));
+                    finfo = finfo.MakeGenericMethod(typeof(EventStackFrame));
                 }
                 MethodCallExpression expr = Expression.Call(null, finfo, collecexpr, le);
                 strexpr = translatestr ? 
