@@ -135,6 +135,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             /// </summary>
             static protected Dictionary<IExpressionNode, ArrayList> Predicates = new Dictionary<IExpressionNode, ArrayList>();
             static protected Dictionary<string, ArrayList> SeqFilters = new Dictionary<string, ArrayList>();
+            static private readonly object _cacheLock = new object();
 
             protected string[] _keys = null;
             protected SortToken[] _skeys = null;
@@ -183,6 +184,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                     // A cached entry is reused only if it was built on the same lambda parameter.
                     // A different parameter would leave the cached body pointing at a foreign
                     // parameter when combined with _currFilter.
+                    lock (_cacheLock)
                     if (!SeqFilters.TryGetValue(SeqHashKey, out SeqFilter) || (SeqFilter[2] as ParameterExpression) != d)
                     {
                         IExpressionNode PredLambda = CreateParser();
@@ -419,6 +421,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                 LocalFilterExpr = pexpr;
                 ArrayList exprFilter;
                 IExpressionNode rekey = pexpr != null ? pexpr : _nullExprKey;
+                lock (_cacheLock)
                 if (refresh || !Predicates.TryGetValue(rekey, out exprFilter))
                 {
                     exprFilter = new ArrayList();
@@ -485,14 +488,15 @@ namespace GarreLix.RDB.Data.AspNetMember
             /// </summary>
             public static string InitGlobalFilter(IExpressionNode pexpr)
             {
+                lock (_cacheLock)
+                if (Predicates != null)
+                    Predicates.Clear();
                 if( pexpr == null)
                 {
                     BuildinFilter = null;
                     BuildinFilter0 = null;
                     return "";
                 }
-                if (Predicates != null)
-                    Predicates.Clear();
 
                 string code;
                 if (BuildinFilter == null)
@@ -515,7 +519,8 @@ namespace GarreLix.RDB.Data.AspNetMember
 
             public void RemoveFilter(IExpressionNode key)
             {
-                Predicates.Remove(key);
+                lock (_cacheLock)
+                    Predicates.Remove(key);
             }
 
 
