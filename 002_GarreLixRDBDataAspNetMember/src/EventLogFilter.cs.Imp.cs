@@ -267,9 +267,8 @@ public class EventLogFilter: FilterExpr
 	{
 		if (_Application_Ref != null)
 		{
-			// A join to the single parent row keeps the results unique; the one-to-many
-			// EventLocation branch below sets this to true instead.
-			joins.UniqueRequired = false;
+			// A join to the single parent row keeps the results unique, so it leaves UniqueRequired
+			// as it is; the one-to-many EventLocation branch below sets it to true.
 			EventLogRepoBase repo = (cntx.CurrentDBContext as AspNetMemberRepoBase).CreateEventLogRepo();
 			EventLog item = entity as EventLog;
 			if (item != null)
