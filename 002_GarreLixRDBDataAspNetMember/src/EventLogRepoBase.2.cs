@@ -70,7 +70,9 @@ namespace GarreLix.RDB.Data.AspNetMember
                
                // Cache entries are looked up by the expression node itself, so equality of
                // IExpressionNode decides reuse; refresh forces a rebuild even on a hit.
-               if (refresh || !Predicates.TryGetValue(key, out arr))
+               bool found;
+               lock (Predicates) found = Predicates.TryGetValue(key, out arr);
+               if (refresh || !found)
                {  
                   arr = new ArrayList();
                   
@@ -121,12 +123,15 @@ namespace GarreLix.RDB.Data.AspNetMember
             	    arr.Add(FilterExprCode); 
 		            arr.Add(_currFilter0); 
            
-                    // On refresh the key may already be present, so it is overwritten rather than
-                    // added; Dictionary.Add would throw on a duplicate key.
-                    if (!refresh || !Predicates.ContainsKey(key))
+                    // The key may already be present (on refresh or when added concurrently), so it
+                    // is overwritten rather than added; Dictionary.Add would throw on a duplicate key.
+                    lock (Predicates)
+                    {
+                    if (!Predicates.ContainsKey(key))
                        Predicates.Add(key, arr);
                     else
                        Predicates[key] = arr;
+                    }
                }
                else
                {
@@ -147,13 +152,13 @@ namespace GarreLix.RDB.Data.AspNetMember
               {
                   BuildinFilter = null;
                   BuildinFilter0 = null;
+                  if (Predicates != null) lock (Predicates) Predicates.Clear();
                   return "";
               }
               
               // Cached per-query filters embed the old global filter body, so the cache is emptied
-              // whenever the global filter changes. Clearing with a null argument does not happen,
-              // so stale entries may outlive a reset.
-              if (Predicates != null) Predicates.Clear();
+              // whenever the global filter changes, including a reset with a null argument.
+              if (Predicates != null) lock (Predicates) Predicates.Clear();
               
               string globalfilterExprCode;
               // Successive calls accumulate: each new global predicate is ANDed onto the existing
@@ -182,7 +187,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             
             public void RemoveFilter(IExpressionNode key)
             {
-            	Predicates.Remove(key);
+            	lock (Predicates) Predicates.Remove(key);
             }                        
             
             
