@@ -265,6 +265,10 @@ namespace GarreLix.RDB.Data.AspNetMember
             {
                 InitQuery(pexpr, false);
             }
+            private static bool TryGetPredicate(IExpressionNode key, out ArrayList predata)
+            {
+                lock (Predicates) return Predicates.TryGetValue(key, out predata);
+            }
             public void InitQuery(IExpressionNode pexpr, bool refresh)
             {
                 LocalFilterExpr = pexpr;
@@ -276,7 +280,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                 // Predicates is static and keyed by the filter node, so every provider instance
                 // shares compiled filters. refresh forces a rebuild even when a cached entry
                 // exists.
-                if (refresh || !Predicates.TryGetValue(key, out predata))
+                if (refresh || !TryGetPredicate(key, out predata))
                 {
                     predata = new ArrayList();
                     Expression<Func<User, bool>> pred = null;
@@ -322,11 +326,14 @@ namespace GarreLix.RDB.Data.AspNetMember
                     predata.Add(FilterExprCode);
                     predata.Add(_currFilter0);
     
-                    // Without refresh, reaching here means the key was absent, so Add can't
-                    // collide. With refresh, an existing entry is overwritten in place.
-                    if (!refresh || !Predicates.ContainsKey(key))
+                    // An absent key is added. An existing entry, whether refreshed or added by
+                    // another call since the lookup, is overwritten in place.
+                    lock (Predicates)
+                    {
+                    if (!Predicates.ContainsKey(key))
                         Predicates.Add(key, predata);
                     else Predicates[key] = predata;
+                    }
                 }
                 else
                 {
@@ -347,14 +354,15 @@ namespace GarreLix.RDB.Data.AspNetMember
             {
                 if (pexpr == null)
                 {
+                    if (Predicates != null) lock (Predicates) Predicates.Clear();
                     BuildinFilter = null;
                     BuildinFilter0 = null;
                     return "";
                 }
                 // Every cached predicate was built against the previous global filter, so the
-                // cache must be cleared before the global filter changes. Note that the null-reset
-                // path above returns before this and leaves the cache intact.
-                if (Predicates != null) Predicates.Clear();
+                // cache must be cleared before the global filter changes. The null-reset path
+                // above clears it as well before returning.
+                if (Predicates != null) lock (Predicates) Predicates.Clear();
                 string repr;
                 if (BuildinFilter == null)
                 {
@@ -378,7 +386,7 @@ namespace GarreLix.RDB.Data.AspNetMember
     
             public void RemoveFilter(IExpressionNode key)
             {
-                Predicates.Remove(key);
+                lock (Predicates) Predicates.Remove(key);
             }
     
             public Func<IDbEntity, bool> EntityFilter
