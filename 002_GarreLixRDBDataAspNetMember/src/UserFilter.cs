@@ -624,10 +624,9 @@ namespace GarreLix.RDB.Data.AspNetMember
                 == typeof(Expression<>)
             ); 
           
-          // Queryable.Any takes one type argument. Passing two here makes MakeGenericMethod throw
-          // ArgumentException whenever the collection is queryable.
+          // Queryable.Any takes one type argument.
           anyMethod = anyMethod.MakeGenericMethod
-            ( typeof(UserAppMember), typeof(Func<UserAppMember, bool>) );
+            ( typeof(UserAppMember) );
         }
         
         // A static call, so the instance argument is null. The result reads as
@@ -705,7 +704,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             ); 
           
           anyMethod = anyMethod.MakeGenericMethod
-            ( typeof(UserProfile), typeof(Func<UserProfile, bool>) );
+            ( typeof(UserProfile) );
         }
         
         MethodCallExpression rtExpr = Expression.Call
@@ -779,7 +778,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             ); 
           
           anyMethod = anyMethod.MakeGenericMethod
-            ( typeof(UsersInRole), typeof(Func<UsersInRole, bool>) );
+            ( typeof(UsersInRole) );
         }
         
         MethodCallExpression rtExpr = Expression.Call
