@@ -208,15 +208,21 @@ namespace GarreLix.RDB.Data.AspNetMember
             // The global write lock is held until EnqueueUpdates returns, and that call waits on
             // the update thread's signal. Cached reads on every instance block for that time.
             _lock.EnterWriteLock();
-            UpdateManager man = null;
-            if (!UpdateManagerTable.TryGetValue(cntx.CallerID, out man))
+            try
             {
-                man = new UpdateManager(this);
-                man.CContext = cntx;
-                UpdateManagerTable.Add(cntx.CallerID, man);
+                UpdateManager man = null;
+                if (!UpdateManagerTable.TryGetValue(cntx.CallerID, out man))
+                {
+                    man = new UpdateManager(this);
+                    man.CContext = cntx;
+                    UpdateManagerTable.Add(cntx.CallerID, man);
+                }
+                man.EnqueueUpdates(entities);
             }
-            man.EnqueueUpdates(entities);
-            _lock.ExitWriteLock();
+            finally
+            {
+                _lock.ExitWriteLock();
+            }
         }
 
         public ChangeOpResults<Application_UpdateResult> AddOrUpdateEntities(CallContext cntx, Application_Set set, Application_[] entities)
@@ -1571,23 +1577,22 @@ namespace GarreLix.RDB.Data.AspNetMember
                     // The sleep happens outside the lock so callers can keep adding to the queue
                     // in the meantime.
                     System.Threading.Thread.Sleep(5000);//Updated after every 5000ms we have some new updates exists in queue
+                    Application_[] batch;
                     lock (SyncRoot)
                     {
-                        try
-                        {
-                            // The batch is saved with a new empty set and the first caller's
-                            // context. Errors are swallowed, and the queue is cleared either way,
-                            // so a failed batch is not retried.
-                            svc.AddOrUpdateEntities(CContext, new Application_Set(), updates.ToArray());
-                            //updates will be cleared in ant case
-                        }
-                        catch
-                        {
-                        }
-                        finally
-                        {
-                            updates.Clear();
-                        }
+                        batch = updates.ToArray();
+                        //updates will be cleared in ant case
+                        updates.Clear();
+                    }
+                    try
+                    {
+                        // The batch is saved with a new empty set and the first caller's
+                        // context. Errors are swallowed, and the queue is cleared either way,
+                        // so a failed batch is not retried.
+                        svc.AddOrUpdateEntities(CContext, new Application_Set(), batch);
+                    }
+                    catch
+                    {
                     }
                     // The thread waits a further 5 seconds before deciding whether to exit.
                     System.Threading.Thread.Sleep(5000);
