@@ -181,24 +181,23 @@ namespace GarreLix.RDB.Data.AspNetMember {
 				while (true)
 				{
 					System.Threading.Thread.Sleep(5000);
+					EventLog[] batch;
 					lock (SyncRoot)
 					{
-						try
-						{
-							// A fresh EventLogSet is passed because the batch carries no set of
-							// its own. The per-entity results and conflicts returned here are not
-							// kept.
-							svc.AddOrUpdateEntities(CContext, new EventLogSet(), updates.ToArray());
-						}
-						catch
-						{
-						}
-						finally
-						{
-							// The queue is emptied whether or not the write succeeded, so entities
-							// from a failed batch are not sent again.
-							updates.Clear();
-						}
+						// The queue is emptied whether or not the write succeeds, so entities
+						// from a failed batch are not sent again.
+						batch = updates.ToArray();
+						updates.Clear();
+					}
+					try
+					{
+						// A fresh EventLogSet is passed because the batch carries no set of
+						// its own. The per-entity results and conflicts returned here are not
+						// kept.
+						svc.AddOrUpdateEntities(CContext, new EventLogSet(), batch);
+					}
+					catch
+					{
 					}
 					System.Threading.Thread.Sleep(5000);
 					lock (SyncRoot)
