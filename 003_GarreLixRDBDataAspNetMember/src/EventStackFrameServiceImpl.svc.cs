@@ -381,24 +381,23 @@ namespace GarreLix.RDB.Data.AspNetMember
                 while (true)
                 {
                     Thread.Sleep(5000);
+                    EventStackFrame[] batch;
                     lock (SyncRoot)
                     {
-                        try
-                        {
-                            // Goes through the synchronous AddOrUpdateEntities, so the disable
-                            // switch, cache invalidation and transaction settings apply to
-                            // background batches too.
-                            svc.AddOrUpdateEntities(CContext, new EventStackFrameSet(), updates.ToArray());
-                        }
-                        catch
-                        {
-                        }
-                        finally
-                        {
-                            // The queue is cleared whether or not the write succeeded. Entities
-                            // from a batch that threw are not retried.
-                            updates.Clear();
-                        }
+                        batch = updates.ToArray();
+                        // The queue is cleared whether or not the write succeeded. Entities
+                        // from a batch that threw are not retried.
+                        updates.Clear();
+                    }
+                    try
+                    {
+                        // Goes through the synchronous AddOrUpdateEntities, so the disable
+                        // switch, cache invalidation and transaction settings apply to
+                        // background batches too.
+                        svc.AddOrUpdateEntities(CContext, new EventStackFrameSet(), batch);
+                    }
+                    catch
+                    {
                     }
 
                     bool removeMgr = false;
@@ -725,9 +724,9 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                // The connection is closed through repo, so this path relies on the repo having
-                // been created before any failure.
-                repo.RDBContext.CloseRepoConnection(cntx);
+                // The connection is closed through repo when the repo has been created.
+                if (repo != null)
+                    repo.RDBContext.CloseRepoConnection(cntx);
             }
         }
 
