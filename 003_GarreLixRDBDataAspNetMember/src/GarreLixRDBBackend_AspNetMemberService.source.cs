@@ -265,7 +265,7 @@ using System.Threading.Tasks;
             ManualResetEventSlim evt = new ManualResetEventSlim(false);
 
             /// <summary>
-            /// Taken under SyncRoot so it never sees the queue while the worker is flushing or
+            /// Taken under SyncRoot so it never sees the queue while the worker is taking or
             /// clearing it.
             /// </summary>
             public bool IsQueueEmpty
@@ -366,22 +366,21 @@ using System.Threading.Tasks;
                 while (true)
                 {
                     System.Threading.Thread.Sleep(5000);
+                    EventLocation[] batch;
                     lock (SyncRoot)
                     {
-                        try
-                        {
-                            // A fresh empty set descriptor is passed; AddOrUpdateEntities does not
-                            // read it.
-                            svc.AddOrUpdateEntities(CContext, new EventLocationSet(), updates.ToArray());
-                        }
-                        catch { }
-                        finally
-                        {
-                            // The queue is cleared even when the write throws (the exception is
-                            // swallowed), so a failed batch is not retried.
-                            updates.Clear();
-                        }
+                        // The queue is emptied before the write and any exception is swallowed,
+                        // so a failed batch is not retried.
+                        batch = updates.ToArray();
+                        updates.Clear();
                     }
+                    try
+                    {
+                        // A fresh empty set descriptor is passed; AddOrUpdateEntities does not
+                        // read it.
+                        svc.AddOrUpdateEntities(CContext, new EventLocationSet(), batch);
+                    }
+                    catch { }
 
                     System.Threading.Thread.Sleep(5000);
                     bool endUpdateThread;
