@@ -15,7 +15,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             {
                 errMessage = errMessage + ex.GetType().Name + "\r\n";
                 errMessage = errMessage + ex.Message + "\r\n";
-                errMessage = errMessage + ex.StackTrace + "\r\n";
+                System.Diagnostics.Trace.TraceError(ex.GetType().Name + ": " + ex.Message + "\r\n" + ex.StackTrace);
                 ex = ex.InnerException;
             }
             throw new FaultException(errMessage);
