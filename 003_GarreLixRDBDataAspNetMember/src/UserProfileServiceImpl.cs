@@ -180,23 +180,22 @@ namespace GarreLix.RDB.Data.AspNetMember
                 {
                     // Gives other enqueues time to pile up, so one write covers several calls.
                     Thread.Sleep(5000);
+                    UserProfile[] batch;
                     lock (SyncRoot)
                     {
-                        try
-                        {
-                            // Passes a fresh, empty UserProfileSet and the stored context. The
-                            // result of the write is discarded.
-                            svc.AddOrUpdateEntities(CContext, new UserProfileSet(), updates.ToArray());
-                        }
-                        catch (Exception)
-                        {
-                        }
-                        finally
-                        {
-                            // Runs even when the write throws. Items from a failed batch are
-                            // dropped and not retried.
-                            updates.Clear();
-                        }
+                        // The queue is taken and cleared here and written outside SyncRoot.
+                        // Items from a failed batch are dropped and not retried.
+                        batch = updates.ToArray();
+                        updates.Clear();
+                    }
+                    try
+                    {
+                        // Passes a fresh, empty UserProfileSet and the stored context. The
+                        // result of the write is discarded.
+                        svc.AddOrUpdateEntities(CContext, new UserProfileSet(), batch);
+                    }
+                    catch (Exception)
+                    {
                     }
                     // A quiet period. Items queued during it are written on the next pass instead
                     // of ending the task.
@@ -470,17 +469,23 @@ namespace GarreLix.RDB.Data.AspNetMember
             // The write lock is held through EnqueueUpdates, including its wait for the update
             // task. Cache reads in the whole process wait during that time.
             _lock.EnterWriteLock();
-            UpdateManager mgr = null;
-            if (!UpdateManagerTable.TryGetValue(cntx.CallerID, out mgr))
+            try
             {
-                mgr = new UpdateManager(this);
-                // The context is captured only when the manager is created. Later calls from the
-                // same CallerID reuse the first context.
-                mgr.CContext = cntx;
-                UpdateManagerTable.Add(cntx.CallerID, mgr);
+                UpdateManager mgr = null;
+                if (!UpdateManagerTable.TryGetValue(cntx.CallerID, out mgr))
+                {
+                    mgr = new UpdateManager(this);
+                    // The context is captured only when the manager is created. Later calls from the
+                    // same CallerID reuse the first context.
+                    mgr.CContext = cntx;
+                    UpdateManagerTable.Add(cntx.CallerID, mgr);
+                }
+                mgr.EnqueueUpdates(entities);
             }
-            mgr.EnqueueUpdates(entities);
-            _lock.ExitWriteLock();
+            finally
+            {
+                _lock.ExitWriteLock();
+            }
         }
 
         /// <summary>
@@ -1767,7 +1772,7 @@ namespace GarreLix.RDB.Data.AspNetMember
         
         /// <summary>
         /// Follow-up pages from QuerySetConstraints, keyed by a random GUID. Every instance shares
-        /// this plain dictionary, and nothing here locks it.
+        /// this plain dictionary, and every access to it locks on the dictionary itself.
         /// </summary>
         static Dictionary<string, UserProfileSetConstraintsColl> __dicConstr= new Dictionary<string, UserProfileSetConstraintsColl>();
         /// <summary>
@@ -1782,13 +1787,16 @@ namespace GarreLix.RDB.Data.AspNetMember
             {
                 // Each follow-up page can be read only once. An unknown or already used id returns
                 // null.
-                if (__dicConstr.TryGetValue(nextId, out r))
+                lock (__dicConstr)
                 {
-                    __dicConstr.Remove(nextId);
-                    return r;
+                    if (__dicConstr.TryGetValue(nextId, out r))
+                    {
+                        __dicConstr.Remove(nextId);
+                        return r;
+                    }
+                    else
+                        return null;
                 }
-                else
-                    return null;
             }
             else if (string.IsNullOrEmpty(set.SetFilter))
                 throw new Exception("Unlimited set is not handled.");
@@ -1836,7 +1844,10 @@ namespace GarreLix.RDB.Data.AspNetMember
                                 r.AvailableOnes = avaccons.ToArray();
                                 avaccons = new List<UserProfileSetConstraints>();
                                 r = new UserProfileSetConstraintsColl();
-                                __dicConstr[nxt] = r;
+                                lock (__dicConstr)
+                                {
+                                    __dicConstr[nxt] = r;
+                                }
                             }
                         }
                         else
