@@ -17,7 +17,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             {
                 s += e.GetType().Name + "\r\n";
                 s += e.Message + "\r\n";
-                s += e.StackTrace + "\r\n";
+                System.Diagnostics.Trace.TraceError(e.GetType().Name + ": " + e.Message + "\r\n" + e.StackTrace);
                 e = e.InnerException;
             }
             throw new WebFaultException<string>(s, HttpStatusCode.BadRequest);
@@ -35,7 +35,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             {
                 s += e.GetType().Name + "\r\n";
                 s += e.Message + "\r\n";
-                s += e.StackTrace + "\r\n";
+                System.Diagnostics.Trace.TraceError(e.GetType().Name + ": " + e.Message + "\r\n" + e.StackTrace);
                 e = e.InnerException;
             }
             throw new FaultException(s);
