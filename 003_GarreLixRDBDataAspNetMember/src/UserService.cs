@@ -9,7 +9,7 @@ using System.Web.Security;
 namespace GarreLix.RDB.Data.AspNetMember
 {
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple,
-      IncludeExceptionDetailInFaults = true)]
+      IncludeExceptionDetailInFaults = false)]
     [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
     public class UserService : UserServiceImpl, IUserService
     {
@@ -20,7 +20,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             {
                 exceptionStr += e.GetType().Name + "\r\n";
                 exceptionStr += e.Message + "\r\n";
-                exceptionStr += e.StackTrace + "\r\n";
+                System.Diagnostics.Trace.TraceError(e.GetType().Name + ": " + e.Message + "\r\n" + e.StackTrace);
                 e = e.InnerException;
             }
             throw new WebFaultException<string>(exceptionStr, System.Net.HttpStatusCode.BadRequest);
