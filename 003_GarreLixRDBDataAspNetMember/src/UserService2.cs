@@ -17,7 +17,7 @@ IncludeExceptionDetailInFaults = true)]
             {
                 exceptionStr += e.GetType().Name + "\r\n";
                 exceptionStr += e.Message + "\r\n";
-                exceptionStr += e.StackTrace + "\r\n";
+                System.Diagnostics.Trace.TraceError(e.GetType().Name + ": " + e.Message + "\r\n" + e.StackTrace);
                 e = e.InnerException;
             }
             throw new FaultException(exceptionStr);
