@@ -91,11 +91,11 @@ namespace GarreLix.RDB.Data.AspNetMember {
 
 		/// <summary>
 		/// ShowPathInfo is not read. The format is "Username (Status)" with both values trimmed;
-		/// for example "ann " and " active" give "ann (active)". Trim throws if either value is
-		/// null.
+		/// for example "ann " and " active" give "ann (active)". A null value is treated as
+		/// empty.
 		/// </summary>
 		private string GetDistinctString(bool ShowPathInfo) {
-			return string.Format("{0} ({1})", this.Username.Trim(), this.Status.Trim());
+			return string.Format("{0} ({1})", (this.Username ?? "").Trim(), (this.Status ?? "").Trim());
 		}		
 
 		[DataMember]
@@ -1395,8 +1395,8 @@ namespace GarreLix.RDB.Data.AspNetMember {
 			t.LastPasswordChangedDate = this.LastPasswordChangedDate;                
 			if(preserveState) t.IsLastPasswordChangedDateModified = this.IsLastPasswordChangedDateModified;
 			else t.IsLastPasswordChangedDateModified = false;				
-			// DistinctString is computed from this record's Username and Status. Calling Trim on
-			// them throws if either is null, so null values must be normalized before this runs.
+			// DistinctString is computed from this record's Username and Status. A null value
+			// is treated as empty.
 			t.DistinctString = GetDistinctString(true);				
 			
 			// IsPersisted is always carried over, even when preserveState is false. A copy of a
