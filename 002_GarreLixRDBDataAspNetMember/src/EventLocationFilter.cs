@@ -278,8 +278,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             if (_EventLogRef != null)
             {
                 // The join to the owning EventLog is to-one, so it cannot multiply rows and
-                // uniqueness is not demanded.
-                joins.UniqueRequired = false;
+                // it leaves UniqueRequired as it is.
                 repo = (cntx.CurrentDBContext as AspNetMemberRepoBase).CreateEventLocationRepo();
                 target = entity as EventLocation;
                 if (target != null)

@@ -146,7 +146,6 @@ public class EventStackFrameFilter: FilterExpr
 	{
 		if (_EventLocationRef != null)
 		{
-			joins.UniqueRequired = false;
 			EventStackFrameRepoBase repo = (cntx.CurrentDBContext as AspNetMemberRepoBase).CreateEventStackFrameRepo();
 			EventStackFrame item = entity as EventStackFrame;
 			if (item != null)

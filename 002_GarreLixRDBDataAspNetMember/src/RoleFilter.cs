@@ -311,7 +311,6 @@ namespace GarreLix.RDB.Data.AspNetMember
 
             if (_Application_Ref != null)
             {
-                joins.UniqueRequired = false;
                 repo = (cntx.CurrentDBContext as AspNetMemberRepoBase).CreateRoleRepo();
                 target = entity as Role;
                 if (target != null)
@@ -368,7 +367,6 @@ namespace GarreLix.RDB.Data.AspNetMember
             else
             if (_UpperRef != null)
             {
-                joins.UniqueRequired = false;
                 repo = (cntx.CurrentDBContext as AspNetMemberRepoBase).CreateRoleRepo();
                 target = entity as Role;
                 if (target != null)

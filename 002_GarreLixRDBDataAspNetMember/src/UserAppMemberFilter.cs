@@ -218,7 +218,6 @@ namespace GarreLix.RDB.Data.AspNetMember
 
             if (_Application_Ref != null)
             {
-                joins.UniqueRequired = false;
                 repo = (cntx.CurrentDBContext as AspNetMemberRepoBase).CreateUserAppMemberRepo();
                 target = entity as UserAppMember;
                 if (target != null)
@@ -275,7 +274,6 @@ namespace GarreLix.RDB.Data.AspNetMember
             else
             if (_UserRef != null)
             {
-                joins.UniqueRequired = false;
                 repo = (cntx.CurrentDBContext as AspNetMemberRepoBase).CreateUserAppMemberRepo();
                 target = entity as UserAppMember;
                 if (target != null)

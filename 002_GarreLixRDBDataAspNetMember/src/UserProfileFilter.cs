@@ -249,7 +249,6 @@ namespace GarreLix.RDB.Data.AspNetMember
 
             if (_Application_Ref != null)
             {
-                joins.UniqueRequired = false;
                 repo = (cntx.CurrentDBContext as AspNetMemberRepoBase).CreateUserProfileRepo();
                 target = entity as UserProfile;
                 if (target != null)
@@ -306,7 +305,6 @@ namespace GarreLix.RDB.Data.AspNetMember
             else
             if (_UserProfileTypeRef != null)
             {
-                joins.UniqueRequired = false;
                 repo = (cntx.CurrentDBContext as AspNetMemberRepoBase).CreateUserProfileRepo();
                 target = entity as UserProfile;
                 if (target != null)
@@ -363,7 +361,6 @@ namespace GarreLix.RDB.Data.AspNetMember
             else
             if (_UserRef != null)
             {
-                joins.UniqueRequired = false;
                 repo = (cntx.CurrentDBContext as AspNetMemberRepoBase).CreateUserProfileRepo();
                 target = entity as UserProfile;
                 if (target != null)

@@ -171,7 +171,6 @@ namespace GarreLix.RDB.Data.AspNetMember
 
             if (_RoleRef != null)
             {
-                joins.UniqueRequired = false;
                 repo = (cntx.CurrentDBContext as AspNetMemberRepoBase).CreateUsersInRoleRepo();
                 target = entity as UsersInRole;
                 if (target != null)
@@ -228,7 +227,6 @@ namespace GarreLix.RDB.Data.AspNetMember
             else
             if (_UserRef != null)
             {
-                joins.UniqueRequired = false;
                 repo = (cntx.CurrentDBContext as AspNetMemberRepoBase).CreateUsersInRoleRepo();
                 target = entity as UsersInRole;
                 if (target != null)
