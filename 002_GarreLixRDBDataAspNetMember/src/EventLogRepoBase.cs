@@ -553,6 +553,7 @@ namespace GarreLix.RDB.Data.AspNetMember
           // parsed head node. A cached entry is reused only if it was built for this same
           // parameter object, because the expression tree is bound to that parameter. Otherwise it
           // is rebuilt.
+          lock (SeqFilters)
           if ( ! SeqFilters.TryGetValue (filterKey, out li) || (li[2] as ParameterExpression) != _lambda_para )
           {
             IExpressionNode _headfilter = CreateParser ();

@@ -161,6 +161,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 					// A cached entry is reused only if it was built against the same lambda
 					// parameter; expressions built on another parameter cannot be combined with
 					// this one.
+					lock (SeqFilters)
 					if (!SeqFilters.TryGetValue(filter2, out preds) || (preds[2] as ParameterExpression) != d)
 					{
 						// build parser to parse filter expression
@@ -356,6 +357,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 				IExpressionNode key_ = pexpr != null ? pexpr : _nullExprKey;
 				// Cached by node reference, so two nodes with the same text still compile
 				// separately.
+				lock (Predicates)
 				if (refresh || !Predicates.TryGetValue(key_, out predicates))
 				{
 					predicates = new ArrayList();
@@ -425,10 +427,11 @@ namespace GarreLix.RDB.Data.AspNetMember
 			/// <returns>return expression code of <paramref name="pexpr"/></returns>
 			public static string InitGlobalFilter(IExpressionNode pexpr)
 			{
-				// Passing null clears the global filter, but cached local predicates built with
-				// the old global filter stay in Predicates.
+				// Passing null clears the global filter and empties Predicates as well, so no cached
+				// local predicate keeps the old global filter.
 				if (pexpr == null)
 				{
+					if (Predicates != null) lock (Predicates) Predicates.Clear();
 					BuildinFilter = null;
 					BuildinFilter0 = null;
 					return "";
@@ -437,7 +440,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 				// Clearing the cache makes every local filter rebuild with the new global filter
 				// the next time it is used.
 				if (Predicates != null)
-					Predicates.Clear();
+					lock (Predicates) Predicates.Clear();
 
 				string ecode;
 				ParameterExpression d1;
@@ -465,7 +468,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 			/// <summary>
 			/// Takes out one cached predicate; a key that is not present is ignored.
 			/// </summary>
-			public void RemoveFilter(IExpressionNode key){ Predicates.Remove(key); }
+			public void RemoveFilter(IExpressionNode key){ lock (Predicates) Predicates.Remove(key); }
 
 			public Func<IDbEntity, bool> EntityFilter
 			{

@@ -132,6 +132,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 
                     string SeqHashKey = lastItem.ID + "_(" + predString + ")";
                     ArrayList SeqFilter;
+                    lock (SeqFilters)
                     if (!SeqFilters.TryGetValue(SeqHashKey, out SeqFilter) || (SeqFilter[2] as ParameterExpression) != d)
                     {
                         IExpressionNode PredLambda = CreateParser();
@@ -260,6 +261,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             {
                 ArrayList exprFilter;
                 IExpressionNode rekey = pexpr != null ? pexpr : _nullExprKey;
+                lock (Predicates)
                 if (refresh || !Predicates.TryGetValue(rekey, out exprFilter))
                 {
                     exprFilter = new ArrayList();

@@ -558,6 +558,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 					// cannot be combined with the caller's tree, and one built on another instance
 					// compares with that instance's values, so it is rebuilt and the slots are
 					// overwritten.
+					lock (SeqFilters)
 					if (!SeqFilters.TryGetValue(seqid, out seq) || (seq[2] as ParameterExpression) != d || seq[4] != (object)lastItem) {
 						parser = CreateParser ();
 						IExpressionNode result = ParseBlock (parser, seqexpr);
