@@ -353,7 +353,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
                 if (queryptr == null)
                 {
                     return EventLogRepo.DataList.Where(d => d.AppID == entity.ID)
-                        .Select(d => shallowCopy ? d.ShallowCopy() : d);
+                        .Select(d => shallowCopy ? d.ShallowCopy() : d).ToList();
                 }
                 items = EventLogRepo.DataList.Where(d => d.AppID == entity.ID);
                 // The provider's Source is set on a shared provider object. This happens under the
@@ -363,7 +363,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
                 // A null prevlast means no skip position, so the provider filters from the start.
                 items = provider.GenQuery(cntx, null, out var doesSupportSkipToken);
                 if (doesSupportSkipToken)
-                    return items.Select(d => shallowCopy ? d.ShallowCopy() : d);
+                    return items.Select(d => shallowCopy ? d.ShallowCopy() : d).ToList();
                 else
                     throw new Exception("syntax error");
             }
@@ -389,14 +389,14 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
                 if (queryptr == null)
                 {
                     return RoleRepo.DataList.Where(d => d.ApplicationID == entity.ID)
-                        .Select(d => shallowCopy ? d.ShallowCopy() : d);
+                        .Select(d => shallowCopy ? d.ShallowCopy() : d).ToList();
                 }
                 items = RoleRepo.DataList.Where(d => d.ApplicationID == entity.ID);
                 var provider = queryptr.Provider as RoleRepoBase.QueryProvider;
                 provider.Source = items;
                 items = provider.GenQuery(cntx, null, out var doesSupportSkipToken);
                 if (doesSupportSkipToken)
-                    return items.Select(d => shallowCopy ? d.ShallowCopy() : d);
+                    return items.Select(d => shallowCopy ? d.ShallowCopy() : d).ToList();
                 else
                     throw new Exception("syntax error");
             }
@@ -418,14 +418,14 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
                 if (queryptr == null)
                 {
                     return UserAppMemberRepo.DataList.Where(d => d.ApplicationID == entity.ID)
-                        .Select(d => shallowCopy ? d.ShallowCopy() : d);
+                        .Select(d => shallowCopy ? d.ShallowCopy() : d).ToList();
                 }
                 items = UserAppMemberRepo.DataList.Where(d => d.ApplicationID == entity.ID);
                 var provider = queryptr.Provider as UserAppMemberRepoBase.QueryProvider;
                 provider.Source = items;
                 items = provider.GenQuery(cntx, null, out var doesSupportSkipToken);
                 if (doesSupportSkipToken)
-                    return items.Select(d => shallowCopy ? d.ShallowCopy() : d);
+                    return items.Select(d => shallowCopy ? d.ShallowCopy() : d).ToList();
                 else
                     throw new Exception("syntax error");
             }
@@ -447,14 +447,14 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
                 if (queryptr == null)
                 {
                     return UserProfileRepo.DataList.Where(d => d.ApplicationID == entity.ID)
-                        .Select(d => shallowCopy ? d.ShallowCopy() : d);
+                        .Select(d => shallowCopy ? d.ShallowCopy() : d).ToList();
                 }
                 items = UserProfileRepo.DataList.Where(d => d.ApplicationID == entity.ID);
                 var provider = queryptr.Provider as UserProfileRepoBase.QueryProvider;
                 provider.Source = items;
                 items = provider.GenQuery(cntx, null, out var doesSupportSkipToken);
                 if (doesSupportSkipToken)
-                    return items.Select(d => shallowCopy ? d.ShallowCopy() : d);
+                    return items.Select(d => shallowCopy ? d.ShallowCopy() : d).ToList();
                 else
                     throw new Exception("syntax error");
             }
@@ -591,7 +591,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
                 {
                     if (maxcount != null)
                         items = items.Take(maxcount.Value);
-                    return items.Select(d => shallowCopy ?  d.ShallowCopy() : d);
+                    return items.Select(d => shallowCopy ?  d.ShallowCopy() : d).ToList();
                 }
                 else
                     throw new Exception("syntax error");

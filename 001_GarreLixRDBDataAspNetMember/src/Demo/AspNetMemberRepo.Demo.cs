@@ -445,7 +445,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
 				if (synSucc)
 				{
 					if (maxcount != null) repoResult1 = repoResult1.Take(maxcount.Value);
-					return repoResult1.Select(d => shallowCopy ? d.ShallowCopy(false) : d);
+					return repoResult1.Select(d => shallowCopy ? d.ShallowCopy(false) : d).ToList();
 				}//admit failing as no items found
 				else
 					throw new Exception("syntax error");
@@ -543,7 +543,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
 				if (synSucc)
 				{
 					if (maxcount != null) repoResult1 = repoResult1.Take(maxcount.Value);
-					return repoResult1.Select(d => shallowCopy ? d.ShallowCopy(false) : d);
+					return repoResult1.Select(d => shallowCopy ? d.ShallowCopy(false) : d).ToList();
 				}//admit failing as no items found
 				else
 					throw new Exception("syntax error");

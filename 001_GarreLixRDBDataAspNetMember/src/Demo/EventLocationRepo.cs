@@ -193,7 +193,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
                     if (upres.ConflictItem ==null && upres.UpdatedItem!=null) orgChangeds.RemoveAt(ari); else ari++;
                 }
                 entity.ChangedEventStackFrames = orgChangeds.ToArray();
-                entity.ChangedEventStackFrames = null;
+                if (orgChangeds.Count == 0) entity.ChangedEventStackFrames = null;
             }
             return result;
         }
@@ -341,14 +341,14 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
             lock (SyncRoot)
             {
                 if (queryptr == null)
-                    return from d in EventStackFrameRepo.DataList where d.EventID == entity.EventID select shallowCopy ? d.ShallowCopy(false, false, false) : d;
+                    return (from d in EventStackFrameRepo.DataList where d.EventID == entity.EventID select shallowCopy ? d.ShallowCopy(false, false, false) : d).ToList();
                 itemset = from d in EventStackFrameRepo.DataList where d.EventID == entity.EventID select d; bool pass;
                 // The query provider is given this record's children as its source, and the query
                 // is built while the lock is held.
                 var qp = queryptr.Provider as EventStackFrameRepoBase.QueryProvider; qp.Source = itemset;
                 itemset = qp.GenQuery(cntx, null, out pass);
                 if (pass)
-                    return from d in itemset select shallowCopy ? d.ShallowCopy(false, false, false) : d;
+                    return (from d in itemset select shallowCopy ? d.ShallowCopy(false, false, false) : d).ToList();
                 // GenQuery reports an unusable sort or filter through pass = false, which surfaces
                 // as this exception.
                 throw new Exception("syntax error");
@@ -420,7 +420,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
                     // Take is applied after copying, so only the first maxcount records are
                     // returned. A maxcount of zero yields none.
                     if (maxcount.HasValue) itemset = itemset.Take(maxcount.Value);
-                    return itemset;
+                    return itemset.ToList();
                 }
                 itemset = from d in DataList select d; bool pass;
                 var qp = queryptr.Provider as EventLocationRepoBase.QueryProvider; qp.Source = itemset;
@@ -430,7 +430,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
                     // The limit is applied after the provider's filter and sort, so it keeps the
                     // first items in query order.
                     if (maxcount.HasValue) itemset = itemset.Take(maxcount.Value);
-                    return from d in itemset select shallowCopy ? d.ShallowCopy(false, false, false) : d;
+                    return (from d in itemset select shallowCopy ? d.ShallowCopy(false, false, false) : d).ToList();
                 }
                 throw new Exception("syntax error");
             }
@@ -518,7 +518,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
                                                             d.EventID == constraints.EventIDWrap.KeyValue : true)  
                                                             select shallowCopy ? d.ShallowCopy(false, false, false) : d;                  
                     if (maxcount.HasValue) itemset = itemset.Take(maxcount.Value);
-                    return itemset;
+                    return itemset.ToList();
                 }
                 itemset = from d in DataList where 
                                                             (constraints.EventIDWrap != null? 
@@ -529,7 +529,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
                 if (pass)
                 {
                     if (maxcount.HasValue) itemset = itemset.Take(maxcount.Value);
-                    return from d in itemset select shallowCopy ? d.ShallowCopy(false, false, false) : d;
+                    return (from d in itemset select shallowCopy ? d.ShallowCopy(false, false, false) : d).ToList();
                 }
                 throw new Exception("syntax error");
             }

@@ -424,8 +424,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
     }
     
     /// <summary>
-    /// The results are deferred and run after the lock is released. The lock only covers building
-    /// the query, not enumerating it. A query provider that is not an
+    /// The results are built into a list while the lock is held. A query provider that is not an
     /// EventLocationRepoBase.QueryProvider gives null and throws at qp.Source.
     /// </summary>
     private IEnumerable<EventLocation> _QueryLowerEventLocations(CallContext cntx, EventLog entity, SortToken queryptr, bool shallowCopy)
@@ -438,7 +437,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
         {
         return (from d in EventLocationRepo.DataList where 
 	        d.EventID == entity.ID
-        select shallowCopy? d.ShallowCopy(): d);
+        select shallowCopy? d.ShallowCopy(): d).ToList();
         }
 
       IEnumerable<EventLocation> queryable = from d in EventLocationRepo.DataList where
@@ -450,7 +449,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
       queryable = qp.GenQuery(cntx, null , out doNormalQuery);
       if(doNormalQuery)
       {
-      return (from d in queryable select shallowCopy? d.ShallowCopy(): d);
+      return (from d in queryable select shallowCopy? d.ShallowCopy(): d).ToList();
       }
       else throw new Exception("syntax error");
       }
@@ -521,8 +520,8 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
     }
 
       /// <summary>
-      /// shallowCopy false returns the live stored objects. Without a queryptr the results are
-      /// materialized under the lock; a provider query is deferred and enumerated after the lock is released.
+      /// shallowCopy false returns the live stored objects. With or without a queryptr the results
+      /// are materialized under the lock.
       /// </summary>
       private IEnumerable<EventLog> _Query(CallContext cntx, SortToken queryptr, int? maxcount = null, bool shallowCopy = true)
       {
@@ -548,8 +547,8 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
           {
             if (maxcount.HasValue)
               queryable = queryable.Take(maxcount.Value);
-            return from d in queryable
-                   select shallowCopy? d.ShallowCopy(): d;
+            return (from d in queryable
+                   select shallowCopy? d.ShallowCopy(): d).ToList();
           }
           else throw new Exception("syntax error");
         }
@@ -654,7 +653,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
            
         select shallowCopy? d.ShallowCopy():d;
         if (maxcount.HasValue) queryable = queryable.Take(maxcount.Value);
-        return queryable;
+        return queryable.ToList();
         }
       IEnumerable<EventLog> queryable2 =  from d in DataList
                  where (constraints.AppIDWrap != null ? d.AppID == constraints.AppIDWrap.KeyValue  : true)
@@ -667,8 +666,8 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
       if(doNormalQuery)
       {
         if (maxcount.HasValue) queryable2 = queryable2.Take(maxcount.Value);
-      return from d in queryable2
-      select shallowCopy? d.ShallowCopy():d;
+      return (from d in queryable2
+      select shallowCopy? d.ShallowCopy():d).ToList();
       }
       else throw new Exception("syntax error");
       }

@@ -179,22 +179,28 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
 			if (entity.ChangedRoles != null)
 			{
 				var roleRepo = RDBContext.CreateRoleRepo();
+				var failedRoles = new List<Role>();
 				foreach (var c in entity.ChangedRoles)
 				{
 					c.ParentID = entity.ID;
-					roleRepo.RepoAddOrUpdate(cntx, c);
+					var upd = roleRepo.RepoAddOrUpdate(cntx, c);
+					if (upd.ConflictItem != null || upd.UpdatedItem == null) failedRoles.Add(c);
 				}
-				entity.ChangedRoles = null;
+				entity.ChangedRoles = failedRoles.ToArray();
+				if (failedRoles.Count == 0) entity.ChangedRoles = null;
 			}
 			if (entity.ChangedUsersInRoles != null)
 			{
 				var usersInRoleRepo = RDBContext.CreateUsersInRoleRepo();
+				var failedUsersInRoles = new List<UsersInRole>();
 				foreach (var c in entity.ChangedUsersInRoles)
 				{
 					c.RoleID = entity.ID;
-					usersInRoleRepo.RepoAddOrUpdate(cntx, c);
+					var upd = usersInRoleRepo.RepoAddOrUpdate(cntx, c);
+					if (upd.ConflictItem != null || upd.UpdatedItem == null) failedUsersInRoles.Add(c);
 				}
-				entity.ChangedUsersInRoles = null;
+				entity.ChangedUsersInRoles = failedUsersInRoles.ToArray();
+				if (failedUsersInRoles.Count == 0) entity.ChangedUsersInRoles = null;
 			}
 			return retVal;
 		}
@@ -342,7 +348,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
 					items = provider.GenQuery(cntx, null, out bool synSucc);
 					if (!synSucc) throw new Exception("syntax error");
 				}
-				return items.Select(d => d.ShallowCopy());
+				return items.Select(d => d.ShallowCopy()).ToList();
 			}
 		}
 		public override IEnumerable<Role> RepoQueryAllLowerRoles(CallContext cntx, Role entity, SortToken queryptr)
@@ -362,7 +368,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
 					items = provider.GenQuery(cntx, null, out bool synSucc);
 					if (!synSucc) throw new Exception("syntax error");
 				}
-				return items.Select(d => d.ShallowCopy());
+				return items.Select(d => d.ShallowCopy()).ToList();
 			}
 		}
 		public override IEnumerable<UsersInRole> RepoQueryAllLowerUsersInRoles(CallContext cntx, Role entity, SortToken queryptr)
@@ -499,7 +505,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
 					if (!synSucc) throw new Exception("syntax error");
 				}
 				if (maxcount != null) repoResult1 = repoResult1.Take(maxcount.Value);
-				return repoResult1.Select(d => d.ShallowCopy(false));
+				return repoResult1.Select(d => d.ShallowCopy(false)).ToList();
 			}
 		}
 
@@ -562,7 +568,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
 					if (!synSucc) throw new Exception("syntax error");
 				}
 				if (maxcount != null) repoResult1 = repoResult1.Take(maxcount.Value);
-				return repoResult1.Select(d => d.ShallowCopy(false));
+				return repoResult1.Select(d => d.ShallowCopy(false)).ToList();
 			}
 		}
 

@@ -349,7 +349,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
 					if (!synSucc) throw new Exception("syntax error");
 				}
 				if (maxcount != null) repoResult1 = repoResult1.Take(maxcount.Value);
-				return repoResult1.Select(d => d.ShallowCopy(false));
+				return repoResult1.Select(d => d.ShallowCopy(false)).ToList();
 			}
 		}
 
@@ -412,7 +412,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
 					if (!synSucc) throw new Exception("syntax error");
 				}
 				if (maxcount != null) repoResult1 = repoResult1.Take(maxcount.Value);
-				return repoResult1.Select(d => d.ShallowCopy(false));
+				return repoResult1.Select(d => d.ShallowCopy(false)).ToList();
 			}
 		}
 

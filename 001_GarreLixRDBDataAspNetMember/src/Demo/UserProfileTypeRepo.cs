@@ -79,12 +79,15 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
 			if (entity.ChangedUserProfiles != null)
 			{
 				var userProfileRepo = RDBContext.CreateUserProfileRepo();
+				var failedUserProfiles = new List<UserProfile>();
 				foreach (var c in entity.ChangedUserProfiles)
 				{
 					c.TypeID = entity.ID;
-					userProfileRepo.RepoAddOrUpdate(cntx, c);
+					var upd = userProfileRepo.RepoAddOrUpdate(cntx, c);
+					if (upd.ConflictItem != null || upd.UpdatedItem == null) failedUserProfiles.Add(c);
 				}
-				entity.ChangedUserProfiles = null;
+				entity.ChangedUserProfiles = failedUserProfiles.ToArray();
+				if (failedUserProfiles.Count == 0) entity.ChangedUserProfiles = null;
 			}
 			return retVal;
 		}
@@ -148,7 +151,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
 					items = provider.GenQuery(cntx, null, out bool synSucc);
 					if (!synSucc) throw new Exception("syntax error");
 				}
-				return items.Select(d => d.ShallowCopy());
+				return items.Select(d => d.ShallowCopy()).ToList();
 			}
 		}
 		public override IEnumerable<UserProfile> RepoQueryAllLowerUserProfiles(CallContext cntx, UserProfileType entity, SortToken queryptr)
@@ -214,7 +217,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
 					if (!synSucc) throw new Exception("syntax error");
 				}
 				if (maxcount != null) repoResult1 = repoResult1.Take(maxcount.Value);
-				return repoResult1.Select(d => d.ShallowCopy(false));
+				return repoResult1.Select(d => d.ShallowCopy(false)).ToList();
 			}
 		}
 

@@ -315,11 +315,11 @@ __repItem.UserID = entity.ID;
 var __addOrUpdate=UserAppMemberRepoBase.RepoAddOrUpdate(cntx, __repItem);
 if((__addOrUpdate.ConflictItem==null)&&(__addOrUpdate.UpdatedItem!=null)  )  __tmplst.RemoveAt(__idx); else __idx++;
 }
-// The leftover list is stored and then immediately replaced with null, so children that failed are
-// not kept on the entity.
+// The leftover list is stored and replaced with null only when it is empty, so children that failed
+// are kept on the entity.
 entity.ChangedUserAppMembers = __tmplst.ToArray();
 // Reset IsChanged flag
-entity.ChangedUserAppMembers=null;
+if (__tmplst.Count == 0) entity.ChangedUserAppMembers=null;
 }
 
       	// Update UserProfile[0..*,uk_Userproperty_Userid_Propname] repeated
@@ -338,7 +338,7 @@ if((__addOrUpdate.ConflictItem==null)&&(__addOrUpdate.UpdatedItem!=null)  )  __t
 }
 entity.ChangedUserProfiles = __tmplst.ToArray();
 // Reset IsChanged flag
-entity.ChangedUserProfiles=null;
+if (__tmplst.Count == 0) entity.ChangedUserProfiles=null;
 }
 
       	// Update UsersInRole[0..*,uk_Usersinrole_Userid_Rolename] repeated
@@ -357,7 +357,7 @@ if((__addOrUpdate.ConflictItem==null)&&(__addOrUpdate.UpdatedItem!=null)  )  __t
 }
 entity.ChangedUsersInRoles = __tmplst.ToArray();
 // Reset IsChanged flag
-entity.ChangedUsersInRoles=null;
+if (__tmplst.Count == 0) entity.ChangedUsersInRoles=null;
 }
 
 
@@ -567,6 +567,7 @@ entity.ChangedUsersInRoles=null;
 					   result = from d in result select shallowCopy == false ? d : d.ShallowCopy();
 					else throw new Exception("syntax error");
             }
+            result = result.ToList();
          }
 
          return result;
@@ -613,6 +614,7 @@ entity.ChangedUsersInRoles=null;
 					   result = from d in result select shallowCopy == false ? d : d.ShallowCopy();
 					else throw new Exception("syntax error");
             }
+            result = result.ToList();
          }
 
          return result;
