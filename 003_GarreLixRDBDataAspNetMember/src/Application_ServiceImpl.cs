@@ -282,7 +282,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             catch (Exception e)
             {
                 // Rolled back only under the same condition that began the transaction.
-                if (cntx.UpdateTransaction) repo.RDBContext.RollbackRepoAction(cntx);
+                if (cntx.UpdateTransaction && repo != null) repo.RDBContext.RollbackRepoAction(cntx);
                 HandleException(e);
                 return null;
             }
@@ -318,7 +318,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             catch (Exception e)
             {
-                repo.RDBContext.RollbackRepoAction(cntx);
+                if (repo != null) repo.RDBContext.RollbackRepoAction(cntx);
                 HandleException(e);
                 // Returns the operation messages on failure as well, so callers read the outcome
                 // from OpResults instead of a null.
@@ -398,7 +398,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                repo.RDBContext.CloseRepoConnection(cntx);
+                if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
             }
         }
 
@@ -466,7 +466,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                repo.RDBContext.CloseRepoConnection(cntx);
+                if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
             }
         }
 
@@ -538,7 +538,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                repo.RDBContext.CloseRepoConnection(cntx);
+                if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
             }
         }
 
@@ -606,7 +606,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                repo.RDBContext.CloseRepoConnection(cntx);
+                if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
             }
         }
 
@@ -676,7 +676,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                repo.RDBContext.CloseRepoConnection(cntx);
+                if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
             }
         }
         #endregion
@@ -776,7 +776,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                repo.RDBContext.CloseRepoConnection(cntx);
+                if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
             }
         }
 
@@ -873,7 +873,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 			}
 			finally
 			{
-				repo.RDBContext.CloseRepoConnection(cntx);
+				if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
 			}
 		}
 
@@ -970,7 +970,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 			}
 			finally
 			{
-				repo.RDBContext.CloseRepoConnection(cntx);
+				if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
 			}
 		}
 
@@ -1085,7 +1085,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 			}
 			finally
 			{
-				repo.RDBContext.CloseRepoConnection(cntx);
+				if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
 			}
 		}
 
@@ -1180,7 +1180,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 			}
 			finally
 			{
-				repo.RDBContext.CloseRepoConnection(cntx);
+				if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
 			}
 		}
 

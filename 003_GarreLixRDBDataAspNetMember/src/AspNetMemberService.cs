@@ -5,7 +5,7 @@ using System.ServiceModel.Activation;
 namespace GarreLix.RDB.Data.AspNetMember
 {
     [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple, IncludeExceptionDetailInFaults = true)]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple, IncludeExceptionDetailInFaults = false)]
     public class AspNetMemberService2 : AspNetMemberServiceImpl, IAspNetMemberService2
     {
         internal override void HandleException(Exception e)
@@ -15,7 +15,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             {
                 tmsg += e.GetType().Name + "\r\n";
                 tmsg += e.Message + "\r\n";
-                tmsg += e.StackTrace + "\r\n";
+                System.Diagnostics.Trace.TraceError(e.GetType().Name + ": " + e.Message + "\r\n" + e.StackTrace);
                 e = e.InnerException;
             }
             throw new FaultException(tmsg);
@@ -23,7 +23,7 @@ namespace GarreLix.RDB.Data.AspNetMember
     }
 
     [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple, IncludeExceptionDetailInFaults = true)]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple, IncludeExceptionDetailInFaults = false)]
     public class AspNetMemberService3 : AspNetMemberServiceImpl, IAspNetMemberService3
     {
         internal override void HandleException(Exception e)
@@ -33,7 +33,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             {
                 tmsg += e.GetType().Name + "\r\n";
                 tmsg += e.Message + "\r\n";
-                tmsg += e.StackTrace + "\r\n";
+                System.Diagnostics.Trace.TraceError(e.GetType().Name + ": " + e.Message + "\r\n" + e.StackTrace);
                 e = e.InnerException;
             }
             throw new FaultException(tmsg);

@@ -13,7 +13,7 @@ namespace GarreLix.RDB.Data.AspNetMember
     [ServiceBehavior(
     InstanceContextMode = InstanceContextMode.PerCall,
     ConcurrencyMode = ConcurrencyMode.Multiple,
-    IncludeExceptionDetailInFaults = true)]
+    IncludeExceptionDetailInFaults = false)]
     [AspNetCompatibilityRequirements(RequirementsMode =
          AspNetCompatibilityRequirementsMode.Allowed)]
     public class EventLocationService : EventLocationServiceImpl, IEventLocationService
@@ -26,7 +26,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             {
                 s += e.GetType().Name + "\r\n";
                 s += e.Message + "\r\n";
-                s += e.StackTrace + "\r\n";
+                System.Diagnostics.Trace.TraceError(e.GetType().Name + ": " + e.Message + "\r\n" + e.StackTrace);
 
                 e = e.InnerException;
             }
@@ -37,7 +37,7 @@ namespace GarreLix.RDB.Data.AspNetMember
     [ServiceBehavior(
     InstanceContextMode = InstanceContextMode.PerCall,
     ConcurrencyMode = ConcurrencyMode.Multiple,
-    IncludeExceptionDetailInFaults = true)]
+    IncludeExceptionDetailInFaults = false)]
     [AspNetCompatibilityRequirements(RequirementsMode =
          AspNetCompatibilityRequirementsMode.Allowed)]
     public class EventLocationService2 : EventLocationServiceImpl, IEventLocationService2
@@ -50,7 +50,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             {
                 s += e.GetType().Name + "\r\n";
                 s += e.Message + "\r\n";
-                s += e.StackTrace + "\r\n";
+                System.Diagnostics.Trace.TraceError(e.GetType().Name + ": " + e.Message + "\r\n" + e.StackTrace);
 
                 e = e.InnerException;
             }

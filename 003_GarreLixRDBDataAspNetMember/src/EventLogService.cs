@@ -14,7 +14,7 @@ namespace GarreLix.RDB.Data.AspNetMember
     /// <summary>
     /// PerCall gives each request its own instance, so no state is shared between concurrent calls.
     /// </summary>
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple, IncludeExceptionDetailInFaults = true)]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple, IncludeExceptionDetailInFaults = false)]
     [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
     public class EventLogService : EventLogServiceImpl, IEventLogService
     {        
@@ -27,16 +27,16 @@ namespace GarreLix.RDB.Data.AspNetMember
             {
                 r += e.GetType().Name + "\r\n";
                 r += e.Message + "\r\n";                
-                r += e.StackTrace + "\r\n";
+                System.Diagnostics.Trace.TraceError(e.GetType().Name + ": " + e.Message + "\r\n" + e.StackTrace);
                 e = e.InnerException;
             }
             // WebFaultException sends the text as the body with HTTP 400, so REST-style callers of
-            // IEventLogService get the full type, message and stack trace of every nested error.
+            // IEventLogService get the type and message of every nested error.
             throw new WebFaultException<String>(r,HttpStatusCode.BadRequest);
         }
     }
 
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple, IncludeExceptionDetailInFaults = true)]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple, IncludeExceptionDetailInFaults = false)]
     [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
     public class EventLogService2 : EventLogServiceImpl, IEventLogService2
     {        
@@ -47,7 +47,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             {
                 r += e.GetType().Name + "\r\n";
                 r += e.Message + "\r\n";                
-                r += e.StackTrace + "\r\n";
+                System.Diagnostics.Trace.TraceError(e.GetType().Name + ": " + e.Message + "\r\n" + e.StackTrace);
                 e = e.InnerException;
             }
             // FaultException sends the same text as a SOAP fault to IEventLogService2 callers.

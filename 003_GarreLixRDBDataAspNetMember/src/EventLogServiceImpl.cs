@@ -251,17 +251,21 @@ namespace GarreLix.RDB.Data.AspNetMember {
 			// The write lock is held across lookup, creation and enqueue, so two calls with the
 			// same CallerID cannot both add a manager and trip a duplicate-key exception in Add.
 			_lock.EnterWriteLock();
-
-			UpdateManager mng = null;
-			if (!UpdateManagerTable.TryGetValue(cntx.CallerID, out mng))
+			try
 			{
-				mng = new UpdateManager(this);
-				mng.CContext = cntx;
-				UpdateManagerTable.Add(cntx.CallerID, mng);
+				UpdateManager mng = null;
+				if (!UpdateManagerTable.TryGetValue(cntx.CallerID, out mng))
+				{
+					mng = new UpdateManager(this);
+					mng.CContext = cntx;
+					UpdateManagerTable.Add(cntx.CallerID, mng);
+				}
+				mng.EnqueueUpdates(entities);
 			}
-			mng.EnqueueUpdates(entities);
-
-			_lock.ExitWriteLock();
+			finally
+			{
+				_lock.ExitWriteLock();
+			}
 		}
 
 #endregion
@@ -547,8 +551,8 @@ namespace GarreLix.RDB.Data.AspNetMember {
 			}
 			catch (System.Exception e)
 			{
-				if (cntx.UpdateTransaction)
-					repo.RDBContext.RollbackRepoAction(cntx);
+				if (cntx.UpdateTransaction && repo != null)
+					if (repo != null) repo.RDBContext.RollbackRepoAction(cntx);
 				HandleException(e);
 				return null;
 			}
@@ -616,7 +620,7 @@ namespace GarreLix.RDB.Data.AspNetMember {
 			}
 			catch (System.Exception e)
 			{
-				repo.RDBContext.RollbackRepoAction(cntx);
+				if (repo != null) repo.RDBContext.RollbackRepoAction(cntx);
 				HandleException(e);
 				return cntx.OpResults;
 			}
@@ -717,7 +721,7 @@ namespace GarreLix.RDB.Data.AspNetMember {
 			}
 			finally
 			{
-				repo.RDBContext.CloseRepoConnection(cntx);
+				if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
 			}
 		}
 
@@ -806,7 +810,7 @@ namespace GarreLix.RDB.Data.AspNetMember {
 			}
 			finally
 			{
-				repo.RDBContext.CloseRepoConnection(cntx);
+				if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
 			}
 		}
 
@@ -904,7 +908,7 @@ namespace GarreLix.RDB.Data.AspNetMember {
 			}
 			finally
 			{
-				repo.RDBContext.CloseRepoConnection(cntx);
+				if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
 			}
 		}
 
@@ -992,7 +996,7 @@ namespace GarreLix.RDB.Data.AspNetMember {
 			}
 			finally
 			{
-				repo.RDBContext.CloseRepoConnection(cntx);
+				if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
 			}
 		}
 		
@@ -1081,7 +1085,7 @@ namespace GarreLix.RDB.Data.AspNetMember {
 			}
 			finally
 			{
-				repo.RDBContext.CloseRepoConnection(cntx);
+				if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
 			}
 		}
 		
@@ -1170,7 +1174,7 @@ namespace GarreLix.RDB.Data.AspNetMember {
 			}
 			finally
 			{
-				repo.RDBContext.CloseRepoConnection(cntx);
+				if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
 			}
 		}
 
@@ -1272,7 +1276,7 @@ namespace GarreLix.RDB.Data.AspNetMember {
 			}
 			finally
 			{
-				repo.RDBContext.CloseRepoConnection(cntx);
+				if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
 			}
 		}
 		
@@ -1361,7 +1365,7 @@ namespace GarreLix.RDB.Data.AspNetMember {
 			}
 			finally
 			{
-				repo.RDBContext.CloseRepoConnection(cntx);
+				if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
 			}
 		}
 
@@ -1449,7 +1453,7 @@ namespace GarreLix.RDB.Data.AspNetMember {
 			}
 			finally
 			{
-				repo.RDBContext.CloseRepoConnection(cntx);
+				if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
 			}
 		}
 
@@ -1546,7 +1550,7 @@ namespace GarreLix.RDB.Data.AspNetMember {
 			}
 			finally
 			{
-				repo.RDBContext.CloseRepoConnection(cntx);
+				if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
 			}
 		}
 #endregion
@@ -1669,7 +1673,7 @@ namespace GarreLix.RDB.Data.AspNetMember {
 			}
 			finally
 			{
-				repo.RDBContext.CloseRepoConnection(cntx);
+				if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
 			}
 		}
 #endregion

@@ -13,7 +13,7 @@ namespace GarreLix.RDB.Data.AspNetMember
     /// instance state is never shared between calls.
     /// </summary>
     [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple, IncludeExceptionDetailInFaults = true)]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple, IncludeExceptionDetailInFaults = false)]
     public class EventStackFrameService : EventStackFrameServiceImpl, IEventStackFrameService
     {
         internal override void HandleException(Exception e)
@@ -25,7 +25,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                 // first.
                 tmsg += e.GetType().Name + "\r\n";
                 tmsg += e.Message + "\r\n";
-                tmsg += e.StackTrace + "\r\n";
+                System.Diagnostics.Trace.TraceError(e.GetType().Name + ": " + e.Message + "\r\n" + e.StackTrace);
                 e = e.InnerException;
             }
 

@@ -8,7 +8,7 @@ using System.Runtime.Caching;
 namespace GarreLix.RDB.Data.AspNetMember
 {
     [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple, IncludeExceptionDetailInFaults = true)]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple, IncludeExceptionDetailInFaults = false)]
     public class EventStackFrameService2 : EventStackFrameServiceImpl, IEventStackFrameService2
     {
         /// <summary>
@@ -23,7 +23,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             {
                 tmsg += e.GetType().Name + "\r\n";
                 tmsg += e.Message + "\r\n";
-                tmsg += e.StackTrace + "\r\n";
+                System.Diagnostics.Trace.TraceError(e.GetType().Name + ": " + e.Message + "\r\n" + e.StackTrace);
                 e = e.InnerException;
             }
 

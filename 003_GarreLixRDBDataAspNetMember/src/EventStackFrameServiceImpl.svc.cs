@@ -465,19 +465,23 @@ namespace GarreLix.RDB.Data.AspNetMember
              * should be terminated too. The update threads are singletons in the service environment,
              * and concurrency checking should be done here */
             _lock.EnterWriteLock();
-
-            UpdateManager mgr = null;
-            // The first call for a CallerID creates the manager, and that call's context is used
-            // for all later background writes for the caller.
-            if (!UpdateManagerTable.TryGetValue(cntx.CallerID, out mgr))
+            try
             {
-                mgr = new UpdateManager(this);
-                mgr.CContext = cntx;
-                UpdateManagerTable.Add(cntx.CallerID, mgr);
+                UpdateManager mgr = null;
+                // The first call for a CallerID creates the manager, and that call's context is used
+                // for all later background writes for the caller.
+                if (!UpdateManagerTable.TryGetValue(cntx.CallerID, out mgr))
+                {
+                    mgr = new UpdateManager(this);
+                    mgr.CContext = cntx;
+                    UpdateManagerTable.Add(cntx.CallerID, mgr);
+                }
+                mgr.EnqueueUpdates(entities);
             }
-            mgr.EnqueueUpdates(entities);
-
-            _lock.ExitWriteLock();
+            finally
+            {
+                _lock.ExitWriteLock();
+            }
         }
 
         /// <summary>
@@ -551,8 +555,8 @@ namespace GarreLix.RDB.Data.AspNetMember
             {
                 // Rolls back only when a transaction was requested. Errors are then reported
                 // through HandleException, and the method returns null, not a result object.
-                if (cntx.UpdateTransaction)
-                    repo.RDBContext.RollbackRepoAction(cntx);
+                if (cntx.UpdateTransaction && repo != null)
+                    if (repo != null) repo.RDBContext.RollbackRepoAction(cntx);
                 HandleException(ex);
                 return null;
             }
@@ -614,7 +618,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             catch (Exception ex)
             {
-                repo.RDBContext.RollbackRepoAction(cntx);
+                if (repo != null) repo.RDBContext.RollbackRepoAction(cntx);
                 HandleException(ex);
 
                 return cntx.OpResults;
@@ -829,7 +833,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                repo.RDBContext.CloseRepoConnection(cntx);
+                if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
             }
         }
 
@@ -931,7 +935,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                repo.RDBContext.CloseRepoConnection(cntx);
+                if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
             }
         }
 
@@ -1031,7 +1035,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                repo.RDBContext.CloseRepoConnection(cntx);
+                if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
             }
         }
 
@@ -1131,7 +1135,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                repo.RDBContext.CloseRepoConnection(cntx);
+                if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
             }
         }
         public long ConstraintQueryEntityCount(CallContext cntx, EventStackFrameSet set, EventStackFrameSetConstraints constraints, QueryExpresion qexpr)
@@ -1225,7 +1229,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                repo.RDBContext.CloseRepoConnection(cntx);
+                if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
             }
         }
         public ConstraintsPtr[] ConstraintsFindMatches(CallContext cntx, EventStackFrameSet set, EventStackFrameSetConstraints[] cnstSets, QueryExpresion qexpr)
@@ -1330,7 +1334,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                repo.RDBContext.CloseRepoConnection(cntx);
+                if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
             }
         }
 
@@ -1428,7 +1432,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                repo.RDBContext.CloseRepoConnection(cntx);
+                if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
             }
         }
         public IEnumerable<EventStackFrame> ConstraintQueryLimited(CallContext cntx, EventStackFrameSet set, EventStackFrameSetConstraints constraints, QueryExpresion qexpr, int maxRecords)
@@ -1525,7 +1529,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                repo.RDBContext.CloseRepoConnection(cntx);
+                if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
             }
         }
 
@@ -1620,7 +1624,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                repo.RDBContext.CloseRepoConnection(cntx);
+                if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
             }
         }
 

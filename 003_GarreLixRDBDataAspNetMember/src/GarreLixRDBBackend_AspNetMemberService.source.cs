@@ -431,17 +431,23 @@ using System.Threading.Tasks;
             // The write lock is held across EnqueueUpdates, so lookup or creation of the manager
             // and queueing are done as one step for each caller.
             _lock.EnterWriteLock();
-            UpdateManager us = null;
-            if (!UpdateManagerTable.TryGetValue(cntx.CallerID, out us))
+            try
             {
-                // The first call for a CallerID fixes the CallContext used for all later
-                // background writes from that caller.
-                us = new UpdateManager(this);
-                us.CContext = cntx;
-                UpdateManagerTable.Add(cntx.CallerID, us);
+                UpdateManager us = null;
+                if (!UpdateManagerTable.TryGetValue(cntx.CallerID, out us))
+                {
+                    // The first call for a CallerID fixes the CallContext used for all later
+                    // background writes from that caller.
+                    us = new UpdateManager(this);
+                    us.CContext = cntx;
+                    UpdateManagerTable.Add(cntx.CallerID, us);
+                }
+                us.EnqueueUpdates(entities);
             }
-            us.EnqueueUpdates(entities);
-            _lock.ExitWriteLock();
+            finally
+            {
+                _lock.ExitWriteLock();
+            }
         }
 
         System.Nullable<bool> _disableAddOrUpdateOp = null;
@@ -552,8 +558,8 @@ using System.Threading.Tasks;
             {
                 // Rollback only mirrors a transaction that was begun. The result on failure is
                 // null rather than partial results.
-                if (cntx.UpdateTransaction)
-                    repo.RDBContext.RollbackRepoAction(cntx);
+                if (cntx.UpdateTransaction && repo != null)
+                    if (repo != null) repo.RDBContext.RollbackRepoAction(cntx);
                 HandleException(e);
                 return null;
             }
@@ -635,7 +641,7 @@ using System.Threading.Tasks;
             }
             catch (Exception e)
             {
-                repo.RDBContext.RollbackRepoAction(cntx);
+                if (repo != null) repo.RDBContext.RollbackRepoAction(cntx);
                 HandleException(e);
                 // On failure the operation messages gathered so far are returned, not null.
                 return cntx.OpResults;
@@ -765,7 +771,7 @@ using System.Threading.Tasks;
             }
             finally
             {
-                repo.RDBContext.CloseRepoConnection(cntx);
+                if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
             }
         }
 
@@ -887,7 +893,7 @@ using System.Threading.Tasks;
             }
             finally
             {
-                repo.RDBContext.CloseRepoConnection(cntx);
+                if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
             }
         }
 
@@ -1005,7 +1011,7 @@ using System.Threading.Tasks;
             }
             finally
             {
-                repo.RDBContext.CloseRepoConnection(cntx);
+                if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
             }
         }
 
@@ -1117,7 +1123,7 @@ using System.Threading.Tasks;
             }
             finally
             {
-                repo.RDBContext.CloseRepoConnection(cntx);
+                if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
             }
         }
 
@@ -1236,7 +1242,7 @@ using System.Threading.Tasks;
             }
             finally
             {
-                repo.RDBContext.CloseRepoConnection(cntx);
+                if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
             }
         }
         /// <summary>
@@ -1353,7 +1359,7 @@ using System.Threading.Tasks;
             }
             finally
             {
-                repo.RDBContext.CloseRepoConnection(cntx);
+                if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
             }
         }
 
@@ -1458,7 +1464,7 @@ using System.Threading.Tasks;
             }
             finally
             {
-                repo.RDBContext.CloseRepoConnection(cntx);
+                if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
             }
         }
         /// <summary>
@@ -1575,7 +1581,7 @@ using System.Threading.Tasks;
             }
             finally
             {
-                repo.RDBContext.CloseRepoConnection(cntx);
+                if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
             }
         }
 
@@ -1669,7 +1675,7 @@ using System.Threading.Tasks;
             }
             finally
             {
-                repo.RDBContext.CloseRepoConnection(cntx);
+                if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
             }
         }
 
@@ -1771,7 +1777,7 @@ using System.Threading.Tasks;
             }
             finally
             {
-                repo.RDBContext.CloseRepoConnection(cntx);
+                if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
             }
         }
 
@@ -1897,7 +1903,7 @@ using System.Threading.Tasks;
             }
             finally
             {
-                repo.RDBContext.CloseRepoConnection(cntx);
+                if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
             }
         }
 

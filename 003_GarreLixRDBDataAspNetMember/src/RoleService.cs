@@ -6,7 +6,7 @@ using System.ServiceModel.Web;
 namespace GarreLix.RDB.Data.AspNetMember
 {
 	[ServiceBehavior( InstanceContextMode = InstanceContextMode.PerCall,
-		  ConcurrencyMode = ConcurrencyMode.Multiple, IncludeExceptionDetailInFaults = true ),
+		  ConcurrencyMode = ConcurrencyMode.Multiple, IncludeExceptionDetailInFaults = false ),
 	AspNetCompatibilityRequirements( RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed )]
 
 	public class RoleService : RoleServiceImpl, IRoleService
@@ -18,7 +18,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 			{
 				s += e.GetType().Name + "\r\n";
 				s += e.Message + "\r\n";
-				s += e.StackTrace + "\r\n";
+				System.Diagnostics.Trace.TraceError(e.GetType().Name + ": " + e.Message + "\r\n" + e.StackTrace);
 				e = e.InnerException;
 			}
 			throw new WebFaultException<string>( s, System.Net.HttpStatusCode.BadRequest );

@@ -149,20 +149,20 @@ namespace GarreLix.RDB.Data.AspNetMember
                     // The first write happens about 5 seconds after the thread starts, so updates
                     // arriving in that window join the same batch.
                     Thread.Sleep(5000); // after 5 sec, the thread will do batch update
+                    Role[] batch;
                     lock (SyncRoot) {
-                        try {
-                            // A new empty RoleSet is passed because AddOrUpdateEntities does not
-                            // read the set. The batch runs under the caller context captured when
-                            // the manager was created.
-                            svc.AddOrUpdateEntities(this.CContext, new RoleSet(), this.updates.ToArray());
-                        }
-                        catch {
-                        }
-                        finally {
-                            // The queue is cleared whether or not the write succeeded, and
-                            // exceptions are discarded. A failed batch is therefore not retried.
-                            this.updates.Clear();
-                        }
+                        batch = this.updates.ToArray();
+                        // The queue is cleared whether or not the write succeeded, and
+                        // exceptions are discarded. A failed batch is therefore not retried.
+                        this.updates.Clear();
+                    }
+                    try {
+                        // A new empty RoleSet is passed because AddOrUpdateEntities does not
+                        // read the set. The batch runs under the caller context captured when
+                        // the manager was created.
+                        svc.AddOrUpdateEntities(this.CContext, new RoleSet(), batch);
+                    }
+                    catch {
                     }
                     // The thread keeps running through another 5 second quiet period. It exits
                     // only if nothing new was queued during that time.
@@ -346,18 +346,22 @@ namespace GarreLix.RDB.Data.AspNetMember
                 // The write lock is held for the whole call, including EnqueueUpdates' wait for
                 // the batch thread to signal.
                 _lock.EnterWriteLock();
-                UpdateManager mgr = null;
-                if(!UpdateManagerTable.TryGetValue(cntx.CallerID, out mgr)) {
-                    mgr = new UpdateManager(this);
-                    // The first call from a caller fixes the context for all of that manager's
-                    // later batches. Contexts from later calls are not used.
-                    mgr.CContext = cntx;
-                    UpdateManagerTable.Add(cntx.CallerID, mgr);
+                try {
+                    UpdateManager mgr = null;
+                    if(!UpdateManagerTable.TryGetValue(cntx.CallerID, out mgr)) {
+                        mgr = new UpdateManager(this);
+                        // The first call from a caller fixes the context for all of that manager's
+                        // later batches. Contexts from later calls are not used.
+                        mgr.CContext = cntx;
+                        UpdateManagerTable.Add(cntx.CallerID, mgr);
+                    }
+                    // Returns once the batch thread is running or has been signalled. The data is
+                    // written later, about 5 seconds after the thread starts.
+                    mgr.EnqueueUpdates(entities);
                 }
-                // Returns once the batch thread is running or has been signalled. The data is
-                // written later, about 5 seconds after the thread starts.
-                mgr.EnqueueUpdates(entities);
-                _lock.ExitWriteLock();
+                finally {
+                    _lock.ExitWriteLock();
+                }
             }
             /// <summary>
             /// Read once per instance and then kept, so changing the setting needs a new service
@@ -442,8 +446,8 @@ namespace GarreLix.RDB.Data.AspNetMember
                 catch(Exception e) {
                     // The rollback runs only when a transaction was started. On failure the caller
                     // receives null, not a partial result.
-                    if (cntx.UpdateTransaction)
-                        repo.RDBContext.RollbackRepoAction(cntx);
+                    if (cntx.UpdateTransaction && repo != null)
+                        if (repo != null) repo.RDBContext.RollbackRepoAction(cntx);
                     HandleException(e);
                     return null;
                 }
@@ -485,7 +489,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                     return cntx.OpResults;
                 }
                 catch(Exception e) {
-                    repo.RDBContext.RollbackRepoAction(cntx);
+                    if (repo != null) repo.RDBContext.RollbackRepoAction(cntx);
                     HandleException(e);
                     // On failure the context's OpResults are still returned, and they carry
                     // whatever HandleException recorded.
@@ -572,7 +576,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                     return null;
                 }
                 finally {
-                    repo.RDBContext.CloseRepoConnection(cntx);
+                    if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
                 }
             }
 
@@ -647,7 +651,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                     return null;
                 }
                 finally {
-                    repo.RDBContext.CloseRepoConnection(cntx);
+                    if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
                 }
             }
         #endregion
@@ -729,7 +733,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                     return -1;
                 }
                 finally {
-                    repo.RDBContext.CloseRepoConnection(cntx);
+                    if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
                 }
             }
             public IEnumerable<Role> QueryDatabase(CallContext cntx, RoleSet set, QueryExpresion qexpr) {
@@ -802,7 +806,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                     return null;
                 }
                 finally {
-                    repo.RDBContext.CloseRepoConnection(cntx);
+                    if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
                 }
             }
             public IEnumerable<Role> QueryDatabaseLimited(CallContext cntx, RoleSet set, QueryExpresion qexpr, int maxRecords) {
@@ -875,7 +879,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                     return null;
                 }
                 finally {
-                    repo.RDBContext.CloseRepoConnection(cntx);
+                    if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
                 }
             }
             public Int64 ConstraintQueryEntityCount(CallContext cntx, RoleSet set, RoleSetConstraints constraints, QueryExpresion qexpr) {
@@ -950,7 +954,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                     return -1;
                 }
                 finally {
-                    repo.RDBContext.CloseRepoConnection(cntx);
+                    if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
                 }
             }
 
@@ -1036,7 +1040,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                     return null;
                 }
                 finally {
-                    repo.RDBContext.CloseRepoConnection(cntx);
+                    if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
                 }
             }
         
@@ -1110,7 +1114,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                     return null;
                 }
                 finally {
-                    repo.RDBContext.CloseRepoConnection(cntx);
+                    if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
                 }
             }
 
@@ -1184,7 +1188,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                     return null;
                 }
                 finally {
-                    repo.RDBContext.CloseRepoConnection(cntx);
+                    if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
                 }
             }
         #endregion
@@ -1258,7 +1262,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                     return null;
                 }
                 finally {
-                    repo.RDBContext.CloseRepoConnection(cntx);
+                    if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
                 }
             }
             public Role MaterializeUpperRef(CallContext cntx, Role entity) {
@@ -1334,12 +1338,12 @@ namespace GarreLix.RDB.Data.AspNetMember
                     return null;
                 }
                 finally {
-                    repo.RDBContext.CloseRepoConnection(cntx);
+                    if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
                 }
             }
             /// <summary>
             /// Static, so continuation pages are shared by all instances and callers until someone
-            /// fetches them. Access here takes no lock.
+            /// fetches them. Every access here locks on the dictionary itself.
             /// </summary>
             static Dictionary<string, RoleSetConstraintsColl> __dicConstr = new Dictionary<string, RoleSetConstraintsColl>();
             public RoleSetConstraintsColl QuerySetConstraints(CallContext cntx, RoleSet set, QueryExpresion qexpr, int max, string nextId) {
@@ -1347,12 +1351,14 @@ namespace GarreLix.RDB.Data.AspNetMember
                 if (!String.IsNullOrEmpty(nextId)) {
                     // Each continuation page can be fetched only once, because it is removed on
                     // first read. An unknown or already used id yields null.
-                    if (__dicConstr.TryGetValue(nextId, out cnstRslt)) {
-                        __dicConstr.Remove(nextId);
-                        return cnstRslt;
+                    lock (__dicConstr) {
+                        if (__dicConstr.TryGetValue(nextId, out cnstRslt)) {
+                            __dicConstr.Remove(nextId);
+                            return cnstRslt;
+                        }
+                        else
+                            return null;
                     }
-                    else
-                        return null;
                 }
                 else {
                     // A set with no filter is rejected, so constraint enumeration never walks the
@@ -1402,7 +1408,9 @@ namespace GarreLix.RDB.Data.AspNetMember
                                     cnstRslt.AvailableOnes = pageCnstList.ToArray();
                                     pageCnstList = new List<RoleSetConstraints>();
                                     cnstRslt = new RoleSetConstraintsColl();
-                                    __dicConstr[newId] = cnstRslt;
+                                    lock (__dicConstr) {
+                                        __dicConstr[newId] = cnstRslt;
+                                    }
                                 }
                             }
                             else
@@ -1507,7 +1515,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                     return null;
                 }
                 finally {
-                    repo.RDBContext.CloseRepoConnection(cntx);
+                    if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
                 }
             }
             public UsersInRoleSet MaterializeUsersInRoles(CallContext cntx, Role entity) {
@@ -1598,7 +1606,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                     return null;
                 }
                 finally {
-                    repo.RDBContext.CloseRepoConnection(cntx);
+                    if (repo != null) repo.RDBContext.CloseRepoConnection(cntx);
                 }
             }
         #endregion
@@ -2334,7 +2342,7 @@ public EntityAbs<Role> LoadEntityFullHierarchyRecurs(CallContext cntx, Role enti
                     repo.RDBContext.CommitRepoAction(cntx);
                 }
                 catch(Exception e) {
-                    repo.RDBContext.RollbackRepoAction(cntx);
+                    if (repo != null) repo.RDBContext.RollbackRepoAction(cntx);
                     HandleException(e);
                 }
                 finally {

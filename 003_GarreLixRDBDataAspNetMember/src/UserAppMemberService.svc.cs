@@ -13,7 +13,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 {
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall
         , ConcurrencyMode = ConcurrencyMode.Multiple
-        , IncludeExceptionDetailInFaults = true)]
+        , IncludeExceptionDetailInFaults = false)]
     [AspNetCompatibilityRequirements(RequirementsMode
       = AspNetCompatibilityRequirementsMode.Allowed)]
     public class UserAppMemberService : UserAppMemberServiceImpl, IUserAppMemberService
@@ -26,7 +26,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             {
                 exceptionDetails += e.GetType().Name + "\r\n";
                 exceptionDetails += e.Message + "\r\n";
-                exceptionDetails += e.StackTrace + "\r\n";
+                System.Diagnostics.Trace.TraceError(e.GetType().Name + ": " + e.Message + "\r\n" + e.StackTrace);
                 e = e.InnerException;
             }
             throw new WebFaultException<string>(exceptionDetails, HttpStatusCode.BadRequest);

@@ -10,7 +10,7 @@ namespace GarreLix.RDB.Data.AspNetMember
     using System.ServiceModel.Web;
     using System.Web;
 
-    [ServiceBehavior(InstanceContextMode=InstanceContextMode.PerCall, ConcurrencyMode=ConcurrencyMode.Multiple, IncludeExceptionDetailInFaults=true)]
+    [ServiceBehavior(InstanceContextMode=InstanceContextMode.PerCall, ConcurrencyMode=ConcurrencyMode.Multiple, IncludeExceptionDetailInFaults=false)]
     [AspNetCompatibilityRequirements(RequirementsMode=AspNetCompatibilityRequirementsMode.Allowed)]
     public class UserAppMemberService2 : UserAppMemberServiceImpl, IUserAppMemberService2
     {
@@ -21,7 +21,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             {
                 exceptionDetails = exceptionDetails + e.GetType().Name + "\r\n";
                 exceptionDetails = exceptionDetails + e.Message + "\r\n";
-                exceptionDetails = exceptionDetails + e.StackTrace + "\r\n";
+                System.Diagnostics.Trace.TraceError(e.GetType().Name + ": " + e.Message + "\r\n" + e.StackTrace);
                 e = e.InnerException;
             }
             throw new FaultException(exceptionDetails);

@@ -154,15 +154,21 @@ namespace GarreLix.RDB.Data.AspNetMember
             if (!string.IsNullOrEmpty(ConfigurationManager.AppSettings["DisableAddOrUpdateOp"]) && ConfigurationManager.AppSettings["DisableAddOrUpdateOp"] == "true")
                 throw new Exception("Add or update is disabled for the service!");
             _lock.EnterWriteLock();
-            UpdateManager man = null;
-            if (!UpdateManagerTable.TryGetValue(cntx.CallerID, out man))
+            try
             {
-                man = new UpdateManager(this);
-                man.CContext = cntx;
-                UpdateManagerTable.Add(cntx.CallerID, man);
+                UpdateManager man = null;
+                if (!UpdateManagerTable.TryGetValue(cntx.CallerID, out man))
+                {
+                    man = new UpdateManager(this);
+                    man.CContext = cntx;
+                    UpdateManagerTable.Add(cntx.CallerID, man);
+                }
+                man.EnqueueUpdates(entities);
             }
-            man.EnqueueUpdates(entities);
-            _lock.ExitWriteLock();
+            finally
+            {
+                _lock.ExitWriteLock();
+            }
         }
 
         public ChangeOpResults<UserAppMemberUpdateResult> AddOrUpdateEntities(CallContext cntx, UserAppMemberSet set, UserAppMember[] entities)
@@ -211,7 +217,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             catch (Exception e)
             {
-                if (cntx.UpdateTransaction) repo.RDBContext.RollbackRepoAction(cntx);
+                if (cntx.UpdateTransaction && repo != null) repo.RDBContext.RollbackRepoAction(cntx);
                 HandleException(e);
                 return null;
             }
@@ -245,7 +251,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             catch (Exception e)
             {
-                repo.RDBContext.RollbackRepoAction(cntx);
+                if (repo != null) repo.RDBContext.RollbackRepoAction(cntx);
                 HandleException(e);
                 return cntx.OpResults;
             }
@@ -1013,13 +1019,16 @@ namespace GarreLix.RDB.Data.AspNetMember
             UserAppMemberSetConstraintsColl r = null;
             if (!string.IsNullOrEmpty(nextId))
             {
-                if (__dicConstr.TryGetValue(nextId, out r))
+                lock (__dicConstr)
                 {
-                    __dicConstr.Remove(nextId);
-                    return r;
+                    if (__dicConstr.TryGetValue(nextId, out r))
+                    {
+                        __dicConstr.Remove(nextId);
+                        return r;
+                    }
+                    else
+                        return null;
                 }
-                else
-                    return null;
             }
             else if (string.IsNullOrEmpty(set.SetFilter))
                 throw new Exception("Unlimited set is not handled.");
@@ -1058,7 +1067,10 @@ namespace GarreLix.RDB.Data.AspNetMember
                                 r.AvailableOnes = avaccons.ToArray();
                                 avaccons = new List<UserAppMemberSetConstraints>();
                                 r = new UserAppMemberSetConstraintsColl();
-                                __dicConstr[nxt] = r;
+                                lock (__dicConstr)
+                                {
+                                    __dicConstr[nxt] = r;
+                                }
                             }
                         }
                         else
@@ -1382,7 +1394,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             catch (Exception e)
             {
-                repo.RDBContext.RollbackRepoAction(cntx);
+                if (repo != null) repo.RDBContext.RollbackRepoAction(cntx);
                 HandleException(e);
             }
             finally
@@ -1516,19 +1528,18 @@ namespace GarreLix.RDB.Data.AspNetMember
                 while (true)
                 {
                     System.Threading.Thread.Sleep(5000);
+                    UserAppMember[] batch;
                     lock (SyncRoot)
                     {
-                        try
-                        {
-                            svc.AddOrUpdateEntities(CContext, new UserAppMemberSet(), updates.ToArray());
-                        }
-                        catch
-                        {
-                        }
-                        finally
-                        {
-                            updates.Clear();
-                        }
+                        batch = updates.ToArray();
+                        updates.Clear();
+                    }
+                    try
+                    {
+                        svc.AddOrUpdateEntities(CContext, new UserAppMemberSet(), batch);
+                    }
+                    catch
+                    {
                     }
                     System.Threading.Thread.Sleep(5000);
                     bool closeThread;

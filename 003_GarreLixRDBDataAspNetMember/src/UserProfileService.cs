@@ -7,7 +7,7 @@ namespace GarreLix.RDB.Data.AspNetMember
     using System.ServiceModel.Web;
 
     [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
-    [ServiceBehavior(IncludeExceptionDetailInFaults = true, InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple)]
+    [ServiceBehavior(IncludeExceptionDetailInFaults = false, InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple)]
     public class UserProfileService : UserProfileServiceImpl, IUserProfileService
     {
         internal override void HandleException(Exception ex)

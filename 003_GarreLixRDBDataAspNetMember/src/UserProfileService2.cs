@@ -5,7 +5,7 @@ namespace GarreLix.RDB.Data.AspNetMember
     using System.ServiceModel.Activation;
 
     [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
-    [ServiceBehavior(IncludeExceptionDetailInFaults = true, InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple)]
+    [ServiceBehavior(IncludeExceptionDetailInFaults = false, InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple)]
     public class UserProfileService2 : UserProfileServiceImpl, IUserProfileService2
     {
         internal override void HandleException(Exception ex)

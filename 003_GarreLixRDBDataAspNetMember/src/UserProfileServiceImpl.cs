@@ -567,8 +567,8 @@ namespace GarreLix.RDB.Data.AspNetMember
             catch (Exception e)
             {
                 // The rollback is attempted only when a transaction was begun.
-                if (cntx.UpdateTransaction)
-                    rp.RDBContext.RollbackRepoAction(cntx);
+                if (cntx.UpdateTransaction && rp != null)
+                    if (rp != null) rp.RDBContext.RollbackRepoAction(cntx);
                 HandleException(e);
                 return null;
             }
@@ -626,7 +626,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             catch (Exception e)
             {
-                rp.RDBContext.RollbackRepoAction(cntx);
+                if (rp != null) rp.RDBContext.RollbackRepoAction(cntx);
                 HandleException(e);
                 return cntx.OpResults;
             }
@@ -729,9 +729,9 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                // Closed through rp, which is still null if the failure happened before the repo
+                // Closed through rp, and skipped when the failure happened before the repo
                 // was created.
-                rp.RDBContext.CloseRepoConnection(cntx);
+                if (rp != null) rp.RDBContext.CloseRepoConnection(cntx);
             }
         }
         
@@ -827,7 +827,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                rp.RDBContext.CloseRepoConnection(cntx);
+                if (rp != null) rp.RDBContext.CloseRepoConnection(cntx);
             }
         }
 
@@ -927,7 +927,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                rp.RDBContext.CloseRepoConnection(cntx);
+                if (rp != null) rp.RDBContext.CloseRepoConnection(cntx);
             }
         }
         
@@ -1019,7 +1019,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                rp.RDBContext.CloseRepoConnection(cntx);
+                if (rp != null) rp.RDBContext.CloseRepoConnection(cntx);
             }
         }
 
@@ -1112,7 +1112,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                rp.RDBContext.CloseRepoConnection(cntx);
+                if (rp != null) rp.RDBContext.CloseRepoConnection(cntx);
             }
         }
         
@@ -1205,7 +1205,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                rp.RDBContext.CloseRepoConnection(cntx);
+                if (rp != null) rp.RDBContext.CloseRepoConnection(cntx);
             }
         }
 
@@ -1310,7 +1310,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                rp.RDBContext.CloseRepoConnection(cntx);
+                if (rp != null) rp.RDBContext.CloseRepoConnection(cntx);
             }
         }
         
@@ -1397,7 +1397,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                rp.RDBContext.CloseRepoConnection(cntx);
+                if (rp != null) rp.RDBContext.CloseRepoConnection(cntx);
             }
         }
 
@@ -1486,7 +1486,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                rp.RDBContext.CloseRepoConnection(cntx);
+                if (rp != null) rp.RDBContext.CloseRepoConnection(cntx);
             }
         }
         #endregion // DBQuery methods
@@ -1580,7 +1580,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                rp.RDBContext.CloseRepoConnection(cntx);
+                if (rp != null) rp.RDBContext.CloseRepoConnection(cntx);
             }
         }
         /// <summary>
@@ -1670,7 +1670,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                rp.RDBContext.CloseRepoConnection(cntx);
+                if (rp != null) rp.RDBContext.CloseRepoConnection(cntx);
             }
         }
         /// <summary>
@@ -1765,7 +1765,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                rp.RDBContext.CloseRepoConnection(cntx);
+                if (rp != null) rp.RDBContext.CloseRepoConnection(cntx);
             }
         }
         #endregion // foreign entity materialize methods
@@ -2402,8 +2402,8 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             catch (Exception e)
             {
-                // rp is still null here if the failure happened before the repo was created.
-                rp.RDBContext.RollbackRepoAction(cntx);
+                // Skipped when the failure happened before the repo was created.
+                if (rp != null) rp.RDBContext.RollbackRepoAction(cntx);
                 HandleException(e);
             }
             finally
@@ -2434,7 +2434,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             catch (Exception e)
             {
-                rp.RDBContext.RollbackRepoAction(cntx);
+                if (rp != null) rp.RDBContext.RollbackRepoAction(cntx);
                 HandleException(e);
             }
             finally

@@ -7,7 +7,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 {
     [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple,
-IncludeExceptionDetailInFaults = true)]
+IncludeExceptionDetailInFaults = false)]
     public class UserService2 : UserServiceImpl, IUserService2
     {
         internal override void HandleException(Exception e)

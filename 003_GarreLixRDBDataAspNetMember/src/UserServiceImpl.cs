@@ -154,15 +154,21 @@ namespace GarreLix.RDB.Data.AspNetMember
             if (!string.IsNullOrEmpty(ConfigurationManager.AppSettings["DisableAddOrUpdateOp"]) && ConfigurationManager.AppSettings["DisableAddOrUpdateOp"] == "true")
                 throw new Exception("Add or update is disabled for the service!");
             _lock.EnterWriteLock();
-            UpdateManager man = null;
-            if (!UpdateManagerTable.TryGetValue(cntx.CallerID, out man))
+            try
             {
-                man = new UpdateManager(this);
-                man.CContext = cntx;
-                UpdateManagerTable.Add(cntx.CallerID, man);
+                UpdateManager man = null;
+                if (!UpdateManagerTable.TryGetValue(cntx.CallerID, out man))
+                {
+                    man = new UpdateManager(this);
+                    man.CContext = cntx;
+                    UpdateManagerTable.Add(cntx.CallerID, man);
+                }
+                man.EnqueueUpdates(entities);
             }
-            man.EnqueueUpdates(entities);
-            _lock.ExitWriteLock();
+            finally
+            {
+                _lock.ExitWriteLock();
+            }
         }
 
         public ChangeOpResults<UserUpdateResult> AddOrUpdateEntities(CallContext cntx, UserSet set, User[] entities)
@@ -211,7 +217,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             catch (Exception e)
             {
-                if (cntx.UpdateTransaction) repo.RDBContext.RollbackRepoAction(cntx);
+                if (cntx.UpdateTransaction && repo != null) repo.RDBContext.RollbackRepoAction(cntx);
                 HandleException(e);
                 return null;
             }
@@ -245,7 +251,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             catch (Exception e)
             {
-                repo.RDBContext.RollbackRepoAction(cntx);
+                if (repo != null) repo.RDBContext.RollbackRepoAction(cntx);
                 HandleException(e);
                 return cntx.OpResults;
             }
@@ -1219,19 +1225,18 @@ namespace GarreLix.RDB.Data.AspNetMember
                 while (true)
                 {
                     System.Threading.Thread.Sleep(5000);
+                    User[] batch;
                     lock (SyncRoot)
                     {
-                        try
-                        {
-                            svc.AddOrUpdateEntities(CContext, new UserSet(), updates.ToArray());
-                        }
-                        catch
-                        {
-                        }
-                        finally
-                        {
-                            updates.Clear();
-                        }
+                        batch = updates.ToArray();
+                        updates.Clear();
+                    }
+                    try
+                    {
+                        svc.AddOrUpdateEntities(CContext, new UserSet(), batch);
+                    }
+                    catch
+                    {
                     }
                     System.Threading.Thread.Sleep(5000);
                     bool closeThread;
