@@ -223,6 +223,20 @@ namespace GarreLix.RDB.Tests
         }
 
         [Fact]
+        public void QueryResultIsTakenWhileTheStoreIsLocked()
+        {
+            var family = Open(out var cntx);
+            var repo = family.CreateApplication_Repo();
+            repo.RepoAddOrUpdate(cntx, new Application_ { Name = "a" + Key() });
+            using (var items = repo.RepoQueryAll(cntx, null).GetEnumerator())
+            {
+                Assert.True(items.MoveNext());
+                repo.RepoAddOrUpdate(cntx, new Application_ { Name = "a" + Key() });
+                while (items.MoveNext()) { }
+            }
+        }
+
+        [Fact]
         public void SaveThenLoadDatabaseRestoresSetsAndRelations()
         {
             var family = Open(out var cntx);

@@ -127,6 +127,7 @@ namespace GarreLix.RDB.Tests
             var logCopy = log.ShallowCopy(true, false, true);
             Assert.Equal(new[] { "boom", "long" }, new[] { logCopy.ExceptionInfo, logCopy.MessageLong });
             Assert.Null(log.ShallowCopy().ExceptionInfo);
+            Assert.Equal("ann ()", new User { Username = "ann " }.ShallowCopy().DistinctString);
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.ServiceModel;
 using System.Threading;
+using System.Threading.Tasks;
 using GarreLix.RDB.Data.AspNetMember;
 using Xunit;
 
@@ -371,7 +372,21 @@ namespace GarreLix.RDB.Tests
             var roles = new RoleService2();
             var fault = Assert.Throws<FaultException>(() => roles.AddOrUpdateEntities(c, roles.GetSetInfo(c, null), new[] { new Role { RoleName = "orphan", ApplicationID = "missing-" + Guid.NewGuid() } }));
             Assert.Contains("Foreign key invalid!", fault.Message);
+            Assert.DoesNotContain("RoleServiceImpl", fault.Message);
             Assert.Throws<FaultException>(() => roles.GetSetInfo(c, "RoleName =="));
+        }
+
+        [Fact]
+        public async Task FailedEnqueueLeavesCachedReadsWorking()
+        {
+            var svc = new RoleService2();
+            var c = new CallContext { CallerID = Guid.NewGuid().ToString() };
+            var app = NewApp(c);
+            var role = AddRoles(svc, c, app, null, "kept").Single();
+            Assert.ThrowsAny<Exception>(() => svc.EnqueueNewOrUpdateEntities(new CallContext(), svc.GetSetInfo(c, null), new[] { new Role { RoleName = "lost", ApplicationID = app } }));
+            var read = Task.Run(() => svc.LoadEntityByKey(c, role.ID));
+            Assert.Same(read, await Task.WhenAny(read, Task.Delay(TimeSpan.FromSeconds(10))));
+            Assert.Equal("kept", (await read).RoleName);
         }
 
         [Fact]
