@@ -299,12 +299,12 @@ namespace GarreLix.RDB.Data.AspNetMember
         }
 
         /// <summary>
-        /// The ShowPathInfo argument is not used. EventID.Trim() throws when EventID is null.
+        /// The ShowPathInfo argument is not used. A null EventID is treated as empty.
         /// </summary>
         private string GetDistinctString(bool ShowPathInfo)
         {
             return String.Format("EventID = {0}",
-                    EventID.Trim()
+                    (EventID ?? "").Trim()
                     );
         }
 
@@ -369,8 +369,6 @@ namespace GarreLix.RDB.Data.AspNetMember
             DataContractJsonSerializer _serializer_ = new DataContractJsonSerializer(typeof(EventLocation));
             MemoryStream _stream_ = new MemoryStream();
 
-            // ShallowCopy touches DistinctString, which calls EventID.Trim(), so serializing with
-            // a null EventID throws.
             _serializer_.WriteObject(_stream_, this.ShallowCopy());
             info.AddValue("data", _stream_.ToArray(), typeof(byte[]));
             

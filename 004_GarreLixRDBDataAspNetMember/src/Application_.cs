@@ -61,7 +61,7 @@ namespace GarreLix.RDB.Data.AspNetMember {
 		}
 
 		private string GetDistinctString(bool ShowPathInfo) {
-			return this.Name.Trim();
+			return (this.Name ?? "").Trim();
 		}
 
 		[DataMember]

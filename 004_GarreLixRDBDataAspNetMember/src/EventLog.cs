@@ -76,7 +76,7 @@ namespace GarreLix.RDB.Data.AspNetMember
         private string GetDistinctString(bool ShowPathInfo)
         {
             return String.Format("ID = {0}",
-                    ID.Trim()
+                    (ID ?? "").Trim()
                     );
         }
 

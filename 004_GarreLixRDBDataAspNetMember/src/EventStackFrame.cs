@@ -54,9 +54,8 @@ namespace GarreLix.RDB.Data.AspNetMember {
         private string _distinctString = null;
         
         private string GetDistinctString(bool ShowPathInfo) {
-            // Calls Trim on EventID, so a null EventID throws here, whereas SignatureString
-            // tolerates it.
-            return string.Format("ID = {0}, EventID = {1}", ID, EventID.Trim());
+            // A null EventID is treated as empty, as in SignatureString.
+            return string.Format("ID = {0}, EventID = {1}", ID, (EventID ?? "").Trim());
         }
         
         [DataMember]
