@@ -5,8 +5,8 @@ set -e
 cd "$(dirname "$0")"
 PORT=${PORT:-8080}
 FCGI_PORT=${FCGI_PORT:-$((PORT + 1))}
-SITE=${SITE:-$PWD/005_GarreLixRDBView}
-[ -n "$NO_BUILD" ] || dotnet build "$PWD/005_GarreLixRDBView/GarreLix.RDB.View.csproj" -nologo -v q
+SITE=${SITE:-$PWD/GarreLix.RDB.View}
+[ -n "$NO_BUILD" ] || dotnet build "$PWD/GarreLix.RDB.View/GarreLix.RDB.View.csproj" -nologo -v q
 RUN=$(mktemp -d)
 cat > "$RUN/nginx.conf" <<EOF
 daemon off;
