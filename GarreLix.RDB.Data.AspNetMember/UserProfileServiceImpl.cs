@@ -541,10 +541,10 @@ namespace GarreLix.RDB.Data.AspNetMember
                     else
                     {
                         done.Add(ds);
-                        // When bit 2 of OpStatus is set, the key-based and the
+                        // When the Updated bit of OpStatus is set, the key-based and the
                         // PropName/UserID-based cache entries for the item are evicted. Other
                         // cached queries that contain it stay until they expire.
-                        if ((ds.OpStatus & 2) != 0)
+                        if ((ds.OpStatus & OpStatus.Updated) != 0)
                         {
                             _lock.EnterWriteLock();
                             cache.Remove(Md5Key("LoadEntityByKey::" + cntx.CacheKey("UserProfile") + "_" + ds.UpdatedItem.ID));

@@ -100,7 +100,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
                 orgentity.DistinctString = null;
                 // OpStatus bits used here: 1 added, 2 merged, 4 skipped as invalid, 8 ID replaced
                 // by the stored one, 1024 matched with nothing to merge. 256 is raised on delete.
-                res.OpStatus |= 1;
+                res.OpStatus |= OpStatus.Inserted;
                 this.RDBContext.OnEntityUpdated(EntitySetType.Application_, res.OpStatus, entity);
             }
             else
@@ -120,17 +120,17 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
                             if (entity.ID != orgentity.ID)
                             {
                                 entity.ID = orgentity.ID;
-                                res.OpStatus |= 8;
+                                res.OpStatus |= OpStatus.PrimaryKeyUpdated;
                             }
                             if (nameModified)
                             {
                                 Application_.MergeChanges(entity, orgentity);
                                 orgentity.IsDisplayNameModified = false;
-                                res.OpStatus |= 2;
+                                res.OpStatus |= OpStatus.Updated;
                                 this.RDBContext.OnEntityUpdated(EntitySetType.Application_, res.OpStatus, entity);
                             }
-                            else if((res.OpStatus & 8) == 0)
-                                res.OpStatus |= 1024;
+                            else if((res.OpStatus & OpStatus.PrimaryKeyUpdated) == 0)
+                                res.OpStatus |= OpStatus.UnChanged;
                             break;
                         }
                     }
@@ -141,7 +141,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
                     // code continues. Otherwise the whole save fails before any dependent is
                     // written.
                     if (cntx.IgnoreInvalideItems)
-                        res.OpStatus |= 4;
+                        res.OpStatus |= OpStatus.Ignored;
                     else
                         throw new Exception("Overwriting existing entity is not allowed");
                 }
@@ -292,7 +292,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
                     DataList[idx].UserAppMemberEnum = null;
                     DataList[idx].UserProfileEnum = null;
                     DataList.RemoveAt(idx);
-                    this.RDBContext.OnEntityUpdated(EntitySetType.Application_, 256, entity);
+                    this.RDBContext.OnEntityUpdated(EntitySetType.Application_, OpStatus.Deleted, entity);
                 }
             }
         }

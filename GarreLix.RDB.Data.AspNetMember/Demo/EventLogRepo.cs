@@ -73,7 +73,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
 
         if (Application_UpdRet.ConflictItem != null || Application_UpdRet.UpdatedItem == null)
         {
-          retv.OpStatus |= 0x0800;
+          retv.OpStatus |= OpStatus.ConstraintsConflicted;
           retv.ConflictItem = entity;
           return retv;
         }
@@ -81,10 +81,10 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
         // Bits 0x04, 0x20, 0x0800 and 0x1000 in the application's result all stop the entry save.
         // The application's status is copied to RelatedOpStatus so the caller can see which one it
         // was.
-        if ((Application_UpdRet.OpStatus & 0x04) != 0 || (Application_UpdRet.OpStatus & 0x20) != 0 ||
-              (Application_UpdRet.OpStatus & 0x0800) != 0 || (Application_UpdRet.OpStatus & 0x1000) != 0)
+        if ((Application_UpdRet.OpStatus & OpStatus.Ignored) != 0 || (Application_UpdRet.OpStatus & OpStatus.NotAuthorized) != 0 ||
+              (Application_UpdRet.OpStatus & OpStatus.ConstraintsConflicted) != 0 || (Application_UpdRet.OpStatus & OpStatus.Errors) != 0)
         {
-          retv.OpStatus |= 0x0800;
+          retv.OpStatus |= OpStatus.ConstraintsConflicted;
           retv.RelatedOpStatus = Application_UpdRet.OpStatus;
           return retv;
         }
@@ -95,7 +95,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
         if (entity.AppID != Application_UpdRet.UpdatedItem.ID)
         {
           entity.AppID = Application_UpdRet.UpdatedItem.ID;
-          if ((Application_UpdRet.OpStatus & 0x01) != 0) retv.OpStatus |= 0x80;
+          if ((Application_UpdRet.OpStatus & OpStatus.Inserted) != 0) retv.OpStatus |= OpStatus.ForeignKeyUpdated;
         }
       }
 
@@ -105,7 +105,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
       {
         if(cntx.IgnoreInvalideItems)
         {
-          retv.OpStatus |= 0x20;
+          retv.OpStatus |= OpStatus.NotAuthorized;
           return retv;
         }
         else throw new Exception("Foreign key invalid!");
@@ -146,7 +146,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
       serv.IsPersisted = true;
       serv.IsEntityChanged = false;
       serv.DistinctString = null;
-      retv.OpStatus |= 0x01;
+      retv.OpStatus |= OpStatus.Inserted;
       // The event is raised with the caller's entity, not the stored copy.
       RDBContext.OnEntityUpdated(EntitySetType.EventLog, retv.OpStatus, entity);
     }
@@ -167,7 +167,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
       entity.ID = serv.ID;
       // 0x08 marks that the caller's ID was replaced with the stored one. When it is set, 0x0400
       // is not added.
-      retv.OpStatus |= 0x08;
+      retv.OpStatus |= OpStatus.PrimaryKeyUpdated;
       }
       if(entityIsNew)
       {
@@ -176,10 +176,10 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
         if(!entity.IsMessageLongLoaded)
          entity.MessageLong = serv.MessageLong;
     EventLog.MergeChanges(entity, serv);
-        retv.OpStatus |= 0x02;
+        retv.OpStatus |= OpStatus.Updated;
         RDBContext.OnEntityUpdated(EntitySetType.EventLog, retv.OpStatus, entity);
       }
-        else if((retv.OpStatus & 0x08) == 0) retv.OpStatus |= 0x0400;
+        else if((retv.OpStatus & OpStatus.PrimaryKeyUpdated) == 0) retv.OpStatus |= OpStatus.UnChanged;
         break;
       }
       }
@@ -188,7 +188,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
       {
         // With IgnoreInvalideItems this is reported as 0x04 instead of throwing.
         if (cntx.IgnoreInvalideItems)
-          retv.OpStatus |= 0x04;
+          retv.OpStatus |= OpStatus.Ignored;
         else throw new Exception("Overwriting existing entity is not allowed");
       }
     }
@@ -268,7 +268,7 @@ namespace GarreLix.RDB.Data.AspNetMember.Demo
         DataList[ind].AutoLoadApplication_Ref = null;
         DataList[ind].EventLocationEnum = null;
         DataList.RemoveAt(ind);
-        RDBContext.OnEntityUpdated(EntitySetType.EventLog, 0x0100 , entity);
+        RDBContext.OnEntityUpdated(EntitySetType.EventLog, OpStatus.Deleted , entity);
       }
 
     }

@@ -189,7 +189,7 @@ userRow.DistinctString = null;
                oldEntity.IsPersisted = true;
                oldEntity.IsEntityChanged = false;
                oldEntity.DistinctString = null;
-               result.OpStatus |= 1;
+               result.OpStatus |= OpStatus.Inserted;
                RDBContext.OnEntityUpdated(EntitySetType.User, result.OpStatus, entity);
             }
          }
@@ -230,7 +230,7 @@ userRow.DistinctString = null;
                      if(entity.ID != oldEntity.ID)
                      {
                         entity.ID = oldEntity.ID;
-                        result.OpStatus |= 8;
+                        result.OpStatus |= OpStatus.PrimaryKeyUpdated;
                      }
                      // Only flagged fields are merged into the stored row. The stored row's flags
                      // are then cleared so it reads as unchanged.
@@ -256,13 +256,13 @@ userRow.DistinctString = null;
                         oldEntity.IsFailedPasswordAttemptWindowStartModified=false;
                         oldEntity.IsLastLoginDateModified=false;
                         oldEntity.IsLastPasswordChangedDateModified=false;
-                        result.OpStatus |= 2;
+                        result.OpStatus |= OpStatus.Updated;
                         RDBContext.OnEntityUpdated(EntitySetType.User, result.OpStatus, entity);
 
                      }
-                     else if((result.OpStatus & 8) == 0)
+                     else if((result.OpStatus & OpStatus.PrimaryKeyUpdated) == 0)
                      {
-                           result.OpStatus |= 1024;
+                           result.OpStatus |= OpStatus.UnChanged;
                      }
                      break;
                   }
@@ -270,7 +270,7 @@ userRow.DistinctString = null;
             }
             else
             {
-                if (cntx.IgnoreInvalideItems) result.OpStatus |= 4; else throw new Exception("Overwriting existing entity is not allowed");
+                if (cntx.IgnoreInvalideItems) result.OpStatus |= OpStatus.Ignored; else throw new Exception("Overwriting existing entity is not allowed");
             }
          }
          
@@ -415,7 +415,7 @@ if (__tmplst.Count == 0) entity.ChangedUsersInRoles=null;
 
             DataList.RemoveAt(idx);
             // 256 is the status sent for a removal.
-            RDBContext.OnEntityUpdated(EntitySetType.User, 256, entity);
+            RDBContext.OnEntityUpdated(EntitySetType.User, OpStatus.Deleted, entity);
          }
       }
 
