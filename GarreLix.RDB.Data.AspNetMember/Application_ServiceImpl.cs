@@ -18,13 +18,13 @@ namespace GarreLix.RDB.Data.AspNetMember
     /// </summary>
     public abstract class Application_ServiceImpl : MarshalByRefObject
     {
-        private AspNetMemberRepoBase h;
+        private AspNetMemberRepoBase _InstanceRepoFamily;
         
         internal abstract void HandleException(Exception e);        
         public AspNetMemberRepoBase InstanceRepoFamily
         {
-            get { return h; }
-            set { h = value; }
+            get { return _InstanceRepoFamily; }
+            set { _InstanceRepoFamily = value; }
         }
         internal AspNetMemberRepoBase datastore
         {
@@ -121,16 +121,16 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private Application_Set _GetSetInfo(CallContext cntx, string filter)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             Application_RepoBase repo = null;
             try
             {
                 // The context is pointed at the store and set up before the repository is created,
                 // and every data method follows this order.
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateApplication_Repo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateApplication_Repo();
                 
-                _c.OpenRepoConnection(cntx);
+                rFamily.OpenRepoConnection(cntx);
                 Application_Set set = new Application_Set();
                 set.Sorters = new List<QToken>();
 
@@ -173,7 +173,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -229,12 +229,12 @@ namespace GarreLix.RDB.Data.AspNetMember
         {
             if (DisableAddOrUpdateOp)
                 throw new Exception("Add or update is disabled for the service!");
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             Application_RepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateApplication_Repo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateApplication_Repo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 // A transaction is opened only when the context asks for one; without it, each
@@ -288,7 +288,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -296,12 +296,12 @@ namespace GarreLix.RDB.Data.AspNetMember
         {
             if (DisableDeleteOp)
                 throw new Exception("Delete operation is disabled for the service!");
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             Application_RepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateApplication_Repo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateApplication_Repo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 // Deletes always run in a transaction, so either all listed entities are removed
@@ -326,7 +326,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -377,12 +377,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private Application_PageBlock _NextPageBlock(CallContext cntx, Application_Set set, QueryExpresion qexpr, Application_ prevlast)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             Application_RepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateApplication_Repo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateApplication_Repo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 var sorter = repo.GetRepoQuery(qexpr, set);
@@ -447,12 +447,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private IEnumerable<Application_> _GetPageItems(CallContext cntx, Application_Set set, QueryExpresion qexpr, Application_ prevlast)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             Application_RepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateApplication_Repo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateApplication_Repo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 var sorter = repo.GetRepoQuery(qexpr, set);
@@ -517,12 +517,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private long _QueryEntityCount(CallContext cntx, Application_Set set, QueryExpresion qexpr)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             Application_RepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateApplication_Repo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateApplication_Repo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 var sorter = repo.GetRepoQuery(qexpr, set);
@@ -587,12 +587,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private IEnumerable<Application_> _QueryDatabase(CallContext cntx, Application_Set set, QueryExpresion qexpr)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             Application_RepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateApplication_Repo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateApplication_Repo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 var sorter = repo.GetRepoQuery(qexpr, set);
@@ -657,12 +657,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private IEnumerable<Application_> _QueryDatabaseLimited(CallContext cntx, Application_Set set, QueryExpresion qexpr, int maxRecords)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             Application_RepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateApplication_Repo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateApplication_Repo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 var sorter = repo.GetRepoQuery(qexpr, set);
@@ -687,12 +687,12 @@ namespace GarreLix.RDB.Data.AspNetMember
         /// </summary>
         public EventLogSet MaterializeEventLogs(CallContext cntx, Application_ entity)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             Application_RepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateApplication_Repo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateApplication_Repo();
 
                 var set = new EventLogSet();
                 set.NameSpace = "dbo";
@@ -757,12 +757,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private IEnumerable<EventLog> _MaterializeAllEventLogs(CallContext cntx, Application_ entity)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             Application_RepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateApplication_Repo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateApplication_Repo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 // A null third argument passes no extra query to the related-log lookup.
@@ -786,12 +786,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 		/// </summary>
 		public RoleSet MaterializeRoles(CallContext cntx, Application_ entity)
 		{
-			AspNetMemberRepoBase _c = null;
+			AspNetMemberRepoBase rFamily = null;
 			Application_RepoBase repo = null;
 			try
 			{
-				_c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-				repo = _c.CreateApplication_Repo();
+				rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+				repo = rFamily.CreateApplication_Repo();
 
 				var set = new RoleSet();
 				set.NameSpace = "dbo";
@@ -855,12 +855,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
 		private IEnumerable<Role> _MaterializeAllRoles(CallContext cntx, Application_ entity)
 		{
-			AspNetMemberRepoBase _c = null;
+			AspNetMemberRepoBase rFamily = null;
 			Application_RepoBase repo = null;
 			try
 			{
-				_c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-				repo = _c.CreateApplication_Repo();
+				rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+				repo = rFamily.CreateApplication_Repo();
 
 				repo.RDBContext.OpenRepoConnection(cntx);
 				var list = repo.RepoQueryAllLowerRoles(cntx, entity, null);
@@ -883,12 +883,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 		/// </summary>
 		public UserAppMemberSet MaterializeUserAppMembers(CallContext cntx, Application_ entity)
 		{
-			AspNetMemberRepoBase _c = null;
+			AspNetMemberRepoBase rFamily = null;
 			Application_RepoBase repo = null;
 			try
 			{
-				_c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-				repo = _c.CreateApplication_Repo();
+				rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+				repo = rFamily.CreateApplication_Repo();
 
 				var set = new UserAppMemberSet();
 				set.NameSpace = "dbo";
@@ -952,12 +952,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
 		private IEnumerable<UserAppMember> _MaterializeAllUserAppMembers(CallContext cntx, Application_ entity)
 		{
-			AspNetMemberRepoBase _c = null;
+			AspNetMemberRepoBase rFamily = null;
 			Application_RepoBase repo = null;
 			try
 			{
-				_c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-				repo = _c.CreateApplication_Repo();
+				rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+				repo = rFamily.CreateApplication_Repo();
 
 				repo.RDBContext.OpenRepoConnection(cntx);
 				var list = repo.RepoQueryAllLowerUserAppMembers(cntx, entity, null);
@@ -976,12 +976,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
 		public UserSet MaterializeAppUsers(CallContext cntx, Application_ entity)
 		{
-			AspNetMemberRepoBase _c = null;
+			AspNetMemberRepoBase rFamily = null;
 			Application_RepoBase repo = null;
 			try
 			{
-				_c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-				repo = _c.CreateApplication_Repo();
+				rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+				repo = rFamily.CreateApplication_Repo();
 
 				var set = new UserSet();
 				set.NameSpace = "dbo";
@@ -1047,12 +1047,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
 		private IEnumerable<User> _MaterializeAllAppUsers(CallContext cntx, Application_ entity)
 		{
-			AspNetMemberRepoBase _c = null;
+			AspNetMemberRepoBase rFamily = null;
 			Application_RepoBase repo = null;
 			try
 			{
-				_c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-				repo = _c.CreateApplication_Repo();
+				rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+				repo = rFamily.CreateApplication_Repo();
 
 				repo.RDBContext.OpenRepoConnection(cntx);
 				var idlist = new List<User>();
@@ -1091,12 +1091,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
 		public UserProfileSet MaterializeUserProfiles(CallContext cntx, Application_ entity)
 		{
-			AspNetMemberRepoBase _c = null;
+			AspNetMemberRepoBase rFamily = null;
 			Application_RepoBase repo = null;
 			try
 			{
-				_c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-				repo = _c.CreateApplication_Repo();
+				rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+				repo = rFamily.CreateApplication_Repo();
 
 				var set = new UserProfileSet();
 				set.NameSpace = "dbo";
@@ -1162,12 +1162,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
 		private IEnumerable<UserProfile> _MaterializeAllUserProfiles(CallContext cntx, Application_ entity)
 		{
-			AspNetMemberRepoBase _c = null;
+			AspNetMemberRepoBase rFamily = null;
 			Application_RepoBase repo = null;
 			try
 			{
-				_c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-				repo = _c.CreateApplication_Repo();
+				rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+				repo = rFamily.CreateApplication_Repo();
 
 				repo.RDBContext.OpenRepoConnection(cntx);
 				var list = repo.RepoQueryAllLowerUserProfiles(cntx, entity, null);
@@ -1234,12 +1234,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private Application_ _LoadEntityByKey(CallContext cntx, string _ID)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             Application_RepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateApplication_Repo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateApplication_Repo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 var e = repo.RepoLookupByKey(cntx, _ID);
@@ -1252,7 +1252,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -1327,12 +1327,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private Application_ _LoadEntityGraphRecurs(CallContext cntx, string _ID, EntitySetType[] excludedSets, EntitySetRelation[] futherDrillSets)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             Application_RepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateApplication_Repo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateApplication_Repo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 var e = repo.RepoLoadEntityGraphRecurs(cntx, _ID, excludedSets, futherDrillSets);
@@ -1345,7 +1345,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -1399,12 +1399,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private List<Application_> _LoadEntityByNature(CallContext cntx, string _Name)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             Application_RepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateApplication_Repo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateApplication_Repo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 var e = repo.RepoLookupByNature(cntx, _Name);
@@ -1417,7 +1417,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 

@@ -172,17 +172,17 @@ using System.Threading.Tasks;
         // get set info with only filter
         private EventLocationSet _GetSetInfo(CallContext cntx, string filter)
         {
-            AspNetMemberRepoBase repof = null;
+            AspNetMemberRepoBase rFamily = null;
             EventLocationRepoBase repo = null;
             try
             {
-                repof = this.datastore;
-                cntx.CurrentDBContext = repof;
-                RepoLoader.SetupRepoDatabase(cntx, repof);
-                repo = repof.CreateEventLocationRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateEventLocationRepo();
 
                 // open db connection
-                repof.OpenRepoConnection(cntx, null);
+                rFamily.OpenRepoConnection(cntx, null);
 
                 EventLocationSet rv = new EventLocationSet();
 
@@ -229,8 +229,8 @@ using System.Threading.Tasks;
             }
             finally
             {
-                // Closes through the family; repof is assigned first in the try block.
-                repof.CloseRepoConnection(cntx);
+                // Closes through the family; rFamily is assigned first in the try block.
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -495,15 +495,15 @@ using System.Threading.Tasks;
                 throw new Exception("Add or update is disabled for the service!");
 
             /// create the service instance
-            AspNetMemberRepoBase repof = null;
+            AspNetMemberRepoBase rFamily = null;
             EventLocationRepoBase repo = null;
             try
             {
                 // setup the repo
-                repof = this.datastore;
-                cntx.CurrentDBContext = repof;
-                RepoLoader.SetupRepoDatabase(cntx, repof);
-                repo = repof.CreateEventLocationRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateEventLocationRepo();
 
                 // open db connection
                 repo.RDBContext.OpenRepoConnection(cntx, null);
@@ -565,7 +565,7 @@ using System.Threading.Tasks;
             }
             finally
             {
-                repof.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
 
         }
@@ -614,15 +614,15 @@ using System.Threading.Tasks;
                 throw new Exception("Delete operation is disabled for the service!");
 
             /// create the service instance
-            AspNetMemberRepoBase repof = null;
+            AspNetMemberRepoBase rFamily = null;
             EventLocationRepoBase repo = null;
             try
             {
                 // setup the repo
-                repof = this.datastore;
-                cntx.CurrentDBContext = repof;
-                RepoLoader.SetupRepoDatabase(cntx, repof);
-                repo = repof.CreateEventLocationRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateEventLocationRepo();
 
                 // open db connection
                 repo.RDBContext.OpenRepoConnection(cntx, null);
@@ -648,7 +648,7 @@ using System.Threading.Tasks;
             }
             finally
             {
-                repof.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -746,15 +746,15 @@ using System.Threading.Tasks;
             EventLocation prevlast)
         {
             /// create the service instance
-            AspNetMemberRepoBase repof = null;
+            AspNetMemberRepoBase rFamily = null;
             EventLocationRepoBase repo = null;
             try
             {
                 // setup the repo
-                repof = this.datastore;
-                cntx.CurrentDBContext = repof;
-                RepoLoader.SetupRepoDatabase(cntx, repof);
-                repo = repof.CreateEventLocationRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateEventLocationRepo();
 
                 // open db connection
                 repo.RDBContext.OpenRepoConnection(cntx, null);
@@ -868,15 +868,15 @@ using System.Threading.Tasks;
             EventLocation prevlast)
         {
             /// create the service instance
-            AspNetMemberRepoBase repof = null;
+            AspNetMemberRepoBase rFamily = null;
             EventLocationRepoBase repo = null;
             try
             {
                 // setup the repo
-                repof = this.datastore;
-                cntx.CurrentDBContext = repof;
-                RepoLoader.SetupRepoDatabase(cntx, repof);
-                repo = repof.CreateEventLocationRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateEventLocationRepo();
 
                 // open db connection
                 repo.RDBContext.OpenRepoConnection(cntx, null);
@@ -984,15 +984,15 @@ using System.Threading.Tasks;
             QueryExpresion qexpr)
         {
             /// create the service instance
-            AspNetMemberRepoBase repof = null;
+            AspNetMemberRepoBase rFamily = null;
             EventLocationRepoBase repo = null;
             try
             {
                 // setup the repo
-                repof = this.datastore;
-                cntx.CurrentDBContext = repof;
-                RepoLoader.SetupRepoDatabase(cntx, repof);
-                repo = repof.CreateEventLocationRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateEventLocationRepo();
 
                 // open db connection
                 repo.RDBContext.OpenRepoConnection(cntx, null);
@@ -1098,15 +1098,15 @@ using System.Threading.Tasks;
             QueryExpresion qexpr)
         {
             /// create the service instance
-            AspNetMemberRepoBase repof = null;
+            AspNetMemberRepoBase rFamily = null;
             EventLocationRepoBase repo = null;
             try
             {
                 // setup the repo
-                repof = this.datastore;
-                cntx.CurrentDBContext = repof;
-                RepoLoader.SetupRepoDatabase(cntx, repof);
-                repo = repof.CreateEventLocationRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateEventLocationRepo();
 
                 // open db connection
                 repo.RDBContext.OpenRepoConnection(cntx, null);
@@ -1217,15 +1217,15 @@ using System.Threading.Tasks;
             int maxRecords)
         {
             /// create the service instance
-            AspNetMemberRepoBase repof = null;
+            AspNetMemberRepoBase rFamily = null;
             EventLocationRepoBase repo = null;
             try
             {
                 // setup the repo
-                repof = this.datastore;
-                cntx.CurrentDBContext = repof;
-                RepoLoader.SetupRepoDatabase(cntx, repof);
-                repo = repof.CreateEventLocationRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateEventLocationRepo();
 
                 // open db connection
                 repo.RDBContext.OpenRepoConnection(cntx, null);
@@ -1334,15 +1334,15 @@ using System.Threading.Tasks;
             QueryExpresion qexpr)
         {
             /// create the service instance
-            AspNetMemberRepoBase repof = null;
+            AspNetMemberRepoBase rFamily = null;
             EventLocationRepoBase repo = null;
             try
             {
                 // setup the repo
-                repof = this.datastore;
-                cntx.CurrentDBContext = repof;
-                RepoLoader.SetupRepoDatabase(cntx, repof);
-                repo = repof.CreateEventLocationRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateEventLocationRepo();
 
                 // open db connection
                 repo.RDBContext.OpenRepoConnection(cntx, null);
@@ -1439,15 +1439,15 @@ using System.Threading.Tasks;
             QueryExpresion qexpr)
         {
             /// create the service instance
-            AspNetMemberRepoBase repof = null;
+            AspNetMemberRepoBase rFamily = null;
             EventLocationRepoBase repo = null;
             try
             {
                 // setup the repo
-                repof = this.datastore;
-                cntx.CurrentDBContext = repof;
-                RepoLoader.SetupRepoDatabase(cntx, repof);
-                repo = repof.CreateEventLocationRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateEventLocationRepo();
 
                 // open db connection
                 repo.RDBContext.OpenRepoConnection(cntx, null);
@@ -1556,15 +1556,15 @@ using System.Threading.Tasks;
         {
 
             /// create the service instance
-            AspNetMemberRepoBase repof = null;
+            AspNetMemberRepoBase rFamily = null;
             EventLocationRepoBase repo = null;
             try
             {
                 // setup the repo
-                repof = this.datastore;
-                cntx.CurrentDBContext = repof;
-                RepoLoader.SetupRepoDatabase(cntx, repof);
-                repo = repof.CreateEventLocationRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateEventLocationRepo();
 
                 // open db connection
                 repo.RDBContext.OpenRepoConnection(cntx, null);
@@ -1650,15 +1650,15 @@ using System.Threading.Tasks;
             int maxRecords)
         {
             /// create the service instance
-            AspNetMemberRepoBase repof = null;
+            AspNetMemberRepoBase rFamily = null;
             EventLocationRepoBase repo = null;
             try
             {
                 // setup the repo
-                repof = this.datastore;
-                cntx.CurrentDBContext = repof;
-                RepoLoader.SetupRepoDatabase(cntx, repof);
-                repo = repof.CreateEventLocationRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateEventLocationRepo();
 
                 // open db connection
                 repo.RDBContext.OpenRepoConnection(cntx, null);
@@ -1753,15 +1753,15 @@ using System.Threading.Tasks;
         private EventLog _MaterializeEventLogRef(CallContext cntx, EventLocation entity)
         {
             /// create the service instance
-            AspNetMemberRepoBase repof = null;
+            AspNetMemberRepoBase rFamily = null;
             EventLocationRepoBase repo = null;
             try
             {
                 // setup the repo
-                repof = this.datastore;
-                cntx.CurrentDBContext = repof;
-                RepoLoader.SetupRepoDatabase(cntx, repof);
-                repo = repof.CreateEventLocationRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateEventLocationRepo();
 
                 // open db connection
                 repo.RDBContext.OpenRepoConnection(cntx, null);
@@ -1788,15 +1788,15 @@ using System.Threading.Tasks;
         public EventStackFrameSet MaterializeEventStackFrames(CallContext cntx, EventLocation entity)
         {
             /// create the service instance
-            AspNetMemberRepoBase repof = null;
+            AspNetMemberRepoBase rFamily = null;
             EventLocationRepoBase repo = null;
             try
             {
                 // setup the repo
-                repof = this.datastore;
-                cntx.CurrentDBContext = repof;
-                RepoLoader.SetupRepoDatabase(cntx, repof);
-                repo = repof.CreateEventLocationRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateEventLocationRepo();
 
                 EventStackFrameSet to = new EventStackFrameSet();
                 to.NameSpace = "dbo";
@@ -1879,15 +1879,15 @@ using System.Threading.Tasks;
         private IEnumerable<EventStackFrame> _MaterializeAllEventStackFrames(CallContext cntx, EventLocation entity)
         {
             /// create the service instance
-            AspNetMemberRepoBase repof = null;
+            AspNetMemberRepoBase rFamily = null;
             EventLocationRepoBase repo = null;
             try
             {
                 // setup the repo
-                repof = this.datastore;
-                cntx.CurrentDBContext = repof;
-                RepoLoader.SetupRepoDatabase(cntx, repof);
-                repo = repof.CreateEventLocationRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateEventLocationRepo();
 
                 // open db connection
                 repo.RDBContext.OpenRepoConnection(cntx, null);
@@ -1987,15 +1987,15 @@ using System.Threading.Tasks;
         private EventLocation _LoadEntityByKey(CallContext cntx, System.String _EventID)
         {
             /// create the service instance
-            AspNetMemberRepoBase repof = null;
+            AspNetMemberRepoBase rFamily = null;
             EventLocationRepoBase repo = null;
             try
             {
                 // setup the repo
-                repof = this.datastore;
-                cntx.CurrentDBContext = repof;
-                RepoLoader.SetupRepoDatabase(cntx, repof);
-                repo = repof.CreateEventLocationRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateEventLocationRepo();
 
                 // open db connection
                 repo.RDBContext.OpenRepoConnection(cntx, null);
@@ -2011,7 +2011,7 @@ using System.Threading.Tasks;
             }
             finally
             {
-                repof.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -2104,15 +2104,15 @@ using System.Threading.Tasks;
         private EventLocation _LoadEntityGraphRecurs(CallContext cntx, System.String _EventID, EntitySetType[] excludedSets, EntitySetRelation[] futherDrillSets)
         {
             /// create the service instance
-            AspNetMemberRepoBase repof = null;
+            AspNetMemberRepoBase rFamily = null;
             EventLocationRepoBase repo = null;
             try
             {
                 // setup the repo
-                repof = this.datastore;
-                cntx.CurrentDBContext = repof;
-                RepoLoader.SetupRepoDatabase(cntx, repof);
-                repo = repof.CreateEventLocationRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateEventLocationRepo();
 
                 // open db connection
                 repo.RDBContext.OpenRepoConnection(cntx, null);
@@ -2128,7 +2128,7 @@ using System.Threading.Tasks;
             }
             finally
             {
-                repof.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -2215,15 +2215,15 @@ using System.Threading.Tasks;
         private List<EventLocation> _LoadEntityByNature(CallContext cntx, System.String _EventID)
         {
             /// create the service instance
-            AspNetMemberRepoBase repof = null;
+            AspNetMemberRepoBase rFamily = null;
             EventLocationRepoBase repo = null;
             try
             {
                 // setup the repo
-                repof = this.datastore;
-                cntx.CurrentDBContext = repof;
-                RepoLoader.SetupRepoDatabase(cntx, repof);
-                repo = repof.CreateEventLocationRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateEventLocationRepo();
 
                 // open db connection
                 repo.RDBContext.OpenRepoConnection(cntx, null);
@@ -2239,7 +2239,7 @@ using System.Threading.Tasks;
             }
             finally
             {
-                repof.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 

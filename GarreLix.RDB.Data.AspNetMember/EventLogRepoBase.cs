@@ -10,7 +10,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 {
   public abstract partial class EventLogRepoBase: IJointSet
   {
-    private AspNetMemberRepoBase il;
+    private AspNetMemberRepoBase _RDBContext;
 
     public abstract string NextJoin (string membname, string psetid);
 
@@ -34,12 +34,12 @@ namespace GarreLix.RDB.Data.AspNetMember
     {
       get
       {
-        return il;
+        return _RDBContext;
       }
 
       set
       {
-        il = value;
+        _RDBContext = value;
       }
 
     }

@@ -272,15 +272,15 @@ namespace GarreLix.RDB.Data.AspNetMember {
 
 #region family repo accessor properties
 
-		AspNetMemberRepoBase l;
+		AspNetMemberRepoBase _InstanceRepoFamily;
 		/// <summary>
 		/// Per-instance repository family. When it is null, datastore falls back to the shared
 		/// AspNetMemberServiceImpl.RepoFamily.
 		/// </summary>
 		public AspNetMemberRepoBase InstanceRepoFamily
 		{
-			get { return l; }
-			set { l = value; }
+			get { return _InstanceRepoFamily; }
+			set { _InstanceRepoFamily = value; }
 		}
 
 		internal AspNetMemberRepoBase datastore
@@ -422,18 +422,18 @@ namespace GarreLix.RDB.Data.AspNetMember {
 		/// </summary>
 		private EventLogSet _GetSetInfo(CallContext cntx, string filter)
 		{
-			AspNetMemberRepoBase creponent = null;
+			AspNetMemberRepoBase rFamily = null;
 			EventLogRepoBase repo = null;
 			try
 			{
-				creponent = datastore;
-				cntx.CurrentDBContext = creponent;
+				rFamily = datastore;
+				cntx.CurrentDBContext = rFamily;
 				// The context is bound to the repository family before any repo is created, so the
 				// repo and its connection use that database.
-				RepoLoader.SetupRepoDatabase(cntx, creponent);
+				RepoLoader.SetupRepoDatabase(cntx, rFamily);
 
-				repo = creponent.CreateEventLogRepo();
-				creponent.OpenRepoConnection(cntx);
+				repo = rFamily.CreateEventLogRepo();
+				rFamily.OpenRepoConnection(cntx);
 
 				EventLogSet set = new EventLogSet();
 
@@ -481,7 +481,7 @@ namespace GarreLix.RDB.Data.AspNetMember {
 			}
 			finally
 			{
-				creponent.CloseRepoConnection(cntx);
+				rFamily.CloseRepoConnection(cntx);
 			}
 		}
 #endregion
@@ -498,15 +498,15 @@ namespace GarreLix.RDB.Data.AspNetMember {
 			if (DisableAddOrUpdateOp)
 				throw new Exception("Add or update is disabled for the service!");
 
-			AspNetMemberRepoBase creponent = null;
+			AspNetMemberRepoBase rFamily = null;
 			EventLogRepoBase repo = null;
 			try
 			{
-				creponent = datastore;
-				cntx.CurrentDBContext = creponent;
-				RepoLoader.SetupRepoDatabase(cntx, creponent);
+				rFamily = datastore;
+				cntx.CurrentDBContext = rFamily;
+				RepoLoader.SetupRepoDatabase(cntx, rFamily);
 
-				repo = creponent.CreateEventLogRepo();
+				repo = rFamily.CreateEventLogRepo();
 				repo.RDBContext.OpenRepoConnection(cntx);
 				if (cntx.UpdateTransaction)
 					repo.RDBContext.BeginRepoTransaction(cntx);
@@ -558,7 +558,7 @@ namespace GarreLix.RDB.Data.AspNetMember {
 			}
 			finally
 			{
-				creponent.CloseRepoConnection(cntx);
+				rFamily.CloseRepoConnection(cntx);
 			}
 		}
 
@@ -601,14 +601,14 @@ namespace GarreLix.RDB.Data.AspNetMember {
 			if (DisableDeleteOp)
 				throw new Exception("Delete operation is disabled for the service!");
 
-			AspNetMemberRepoBase creponent = null;
+			AspNetMemberRepoBase rFamily = null;
 			EventLogRepoBase repo = null;
 			try
 			{
-				creponent = datastore;
-				cntx.CurrentDBContext = creponent;
-				RepoLoader.SetupRepoDatabase(cntx, creponent);
-				repo = creponent.CreateEventLogRepo();
+				rFamily = datastore;
+				cntx.CurrentDBContext = rFamily;
+				RepoLoader.SetupRepoDatabase(cntx, rFamily);
+				repo = rFamily.CreateEventLogRepo();
 				repo.RDBContext.OpenRepoConnection(cntx);
 				repo.RDBContext.BeginRepoTransaction(cntx);
 
@@ -626,7 +626,7 @@ namespace GarreLix.RDB.Data.AspNetMember {
 			}
 			finally
 			{
-				creponent.CloseRepoConnection(cntx);
+				rFamily.CloseRepoConnection(cntx);
 			}
 		}
 
@@ -700,14 +700,14 @@ namespace GarreLix.RDB.Data.AspNetMember {
 
 		private EventLogPageBlock _NextPageBlock(CallContext cntx, EventLogSet set, QueryExpresion qexpr, EventLog prevlast)
 		{
-			AspNetMemberRepoBase creponent = null;
+			AspNetMemberRepoBase rFamily = null;
 			EventLogRepoBase repo = null;
 			try
 			{
-				creponent = datastore;
-				cntx.CurrentDBContext = creponent;
-				RepoLoader.SetupRepoDatabase(cntx, creponent);
-				repo = creponent.CreateEventLogRepo();
+				rFamily = datastore;
+				cntx.CurrentDBContext = rFamily;
+				RepoLoader.SetupRepoDatabase(cntx, rFamily);
+				repo = rFamily.CreateEventLogRepo();
 				repo.RDBContext.OpenRepoConnection(cntx);
 				var tk = repo.GetRepoQuery(qexpr, set);
 				// PageSize_ sets the items per page and PageBlockSize sets how many pages one
@@ -791,14 +791,14 @@ namespace GarreLix.RDB.Data.AspNetMember {
 		
 		private IEnumerable<EventLog> _GetPageItems(CallContext cntx, EventLogSet set, QueryExpresion qexpr, EventLog prevlast)
 		{
-			AspNetMemberRepoBase creponent = null;
+			AspNetMemberRepoBase rFamily = null;
 			EventLogRepoBase repo = null;
 			try
 			{
-				creponent = datastore;
-				cntx.CurrentDBContext = creponent;
-				RepoLoader.SetupRepoDatabase(cntx, creponent);
-				repo = creponent.CreateEventLogRepo();
+				rFamily = datastore;
+				cntx.CurrentDBContext = rFamily;
+				RepoLoader.SetupRepoDatabase(cntx, rFamily);
+				repo = rFamily.CreateEventLogRepo();
 				repo.RDBContext.OpenRepoConnection(cntx);
 				var tk = repo.GetRepoQuery(qexpr, set);
 				return repo.RepoGetPageItems(cntx, set.PageSize_, tk, prevlast);
@@ -889,14 +889,14 @@ namespace GarreLix.RDB.Data.AspNetMember {
 		/// </summary>
 		private long _QueryEntityCount(CallContext cntx, EventLogSet set, QueryExpresion qexpr)
 		{
-			AspNetMemberRepoBase creponent = null;
+			AspNetMemberRepoBase rFamily = null;
 			EventLogRepoBase repo = null;
 			try
 			{
-				creponent = datastore;
-				cntx.CurrentDBContext = creponent;
-				RepoLoader.SetupRepoDatabase(cntx, creponent);
-				repo = creponent.CreateEventLogRepo();
+				rFamily = datastore;
+				cntx.CurrentDBContext = rFamily;
+				RepoLoader.SetupRepoDatabase(cntx, rFamily);
+				repo = rFamily.CreateEventLogRepo();
 				repo.RDBContext.OpenRepoConnection(cntx);
 				var tk = repo.GetRepoQuery(qexpr, set);
 				return repo.RepoQueryItemCount(cntx, tk);
@@ -977,14 +977,14 @@ namespace GarreLix.RDB.Data.AspNetMember {
 		
 		private IEnumerable<EventLog> _QueryDatabase(CallContext cntx, EventLogSet set, QueryExpresion qexpr)
 		{
-			AspNetMemberRepoBase creponent = null;
+			AspNetMemberRepoBase rFamily = null;
 			EventLogRepoBase repo = null;
 			try
 			{
-				creponent = datastore;
-				cntx.CurrentDBContext = creponent;
-				RepoLoader.SetupRepoDatabase(cntx, creponent);
-				repo = creponent.CreateEventLogRepo();
+				rFamily = datastore;
+				cntx.CurrentDBContext = rFamily;
+				RepoLoader.SetupRepoDatabase(cntx, rFamily);
+				repo = rFamily.CreateEventLogRepo();
 				repo.RDBContext.OpenRepoConnection(cntx);
 				var tk = repo.GetRepoQuery(qexpr, set);
 				return repo.RepoQueryAll(cntx, tk);
@@ -1066,14 +1066,14 @@ namespace GarreLix.RDB.Data.AspNetMember {
 		
 		private IEnumerable<EventLog> _QueryDatabaseLimited(CallContext cntx, EventLogSet set, QueryExpresion qexpr, int maxRecords)
 		{
-			AspNetMemberRepoBase creponent = null;
+			AspNetMemberRepoBase rFamily = null;
 			EventLogRepoBase repo = null;
 			try
 			{
-				creponent = datastore;
-				cntx.CurrentDBContext = creponent;
-				RepoLoader.SetupRepoDatabase(cntx, creponent);
-				repo = creponent.CreateEventLogRepo();
+				rFamily = datastore;
+				cntx.CurrentDBContext = rFamily;
+				RepoLoader.SetupRepoDatabase(cntx, rFamily);
+				repo = rFamily.CreateEventLogRepo();
 				repo.RDBContext.OpenRepoConnection(cntx);
 				var tk = repo.GetRepoQuery(qexpr, set);
 				return repo.RepoQueryAll(cntx, tk, maxRecords);
@@ -1155,14 +1155,14 @@ namespace GarreLix.RDB.Data.AspNetMember {
 		
 		private long _ConstraintQueryEntityCount(CallContext cntx, EventLogSet set, EventLogSetConstraints constraints, QueryExpresion qexpr)
 		{
-			AspNetMemberRepoBase creponent = null;
+			AspNetMemberRepoBase rFamily = null;
 			EventLogRepoBase repo = null;
 			try
 			{
-				creponent = datastore;
-				cntx.CurrentDBContext = creponent;
-				RepoLoader.SetupRepoDatabase(cntx, creponent);
-				repo = creponent.CreateEventLogRepo();
+				rFamily = datastore;
+				cntx.CurrentDBContext = rFamily;
+				RepoLoader.SetupRepoDatabase(cntx, rFamily);
+				repo = rFamily.CreateEventLogRepo();
 				repo.RDBContext.OpenRepoConnection(cntx);
 				var tk = repo.GetRepoQuery(qexpr, set);
 				return repo.RepoConstraintQueryCount(cntx, constraints, tk);
@@ -1257,14 +1257,14 @@ namespace GarreLix.RDB.Data.AspNetMember {
 
 		private ConstraintsPtr[] _ConstraintsFindMatches(CallContext cntx, EventLogSet set, EventLogSetConstraints[] cnstSets, QueryExpresion qexpr)
 		{
-			AspNetMemberRepoBase creponent = null;
+			AspNetMemberRepoBase rFamily = null;
 			EventLogRepoBase repo = null;
 			try
 			{
-				creponent = datastore;
-				cntx.CurrentDBContext = creponent;
-				RepoLoader.SetupRepoDatabase(cntx, creponent);
-				repo = creponent.CreateEventLogRepo();
+				rFamily = datastore;
+				cntx.CurrentDBContext = rFamily;
+				RepoLoader.SetupRepoDatabase(cntx, rFamily);
+				repo = rFamily.CreateEventLogRepo();
 				repo.RDBContext.OpenRepoConnection(cntx);
 				var tk = repo.GetRepoQuery(qexpr, set);
 				return repo.RepoConstraintsFindMatches(cntx, cnstSets, tk);
@@ -1346,14 +1346,14 @@ namespace GarreLix.RDB.Data.AspNetMember {
 		
 		private IEnumerable<EventLog> _ConstraintQuery(CallContext cntx, EventLogSet set, EventLogSetConstraints constraints, QueryExpresion qexpr)
 		{
-			AspNetMemberRepoBase creponent = null;
+			AspNetMemberRepoBase rFamily = null;
 			EventLogRepoBase repo = null;
 			try
 			{
-				creponent = datastore;
-				cntx.CurrentDBContext = creponent;
-				RepoLoader.SetupRepoDatabase(cntx, creponent);
-				repo = creponent.CreateEventLogRepo();
+				rFamily = datastore;
+				cntx.CurrentDBContext = rFamily;
+				RepoLoader.SetupRepoDatabase(cntx, rFamily);
+				repo = rFamily.CreateEventLogRepo();
 				repo.RDBContext.OpenRepoConnection(cntx);
 				var tk = repo.GetRepoQuery(qexpr, set);
 				return repo.RepoConstraintQueryAll(cntx, constraints, tk);
@@ -1434,14 +1434,14 @@ namespace GarreLix.RDB.Data.AspNetMember {
 		
 		private IEnumerable<EventLog> _ConstraintQueryLimited(CallContext cntx, EventLogSet set, EventLogSetConstraints constraints, QueryExpresion qexpr, int maxRecords)
 		{
-			AspNetMemberRepoBase creponent = null;
+			AspNetMemberRepoBase rFamily = null;
 			EventLogRepoBase repo = null;
 			try
 			{
-				creponent = datastore;
-				cntx.CurrentDBContext = creponent;
-				RepoLoader.SetupRepoDatabase(cntx, creponent);
-				repo = creponent.CreateEventLogRepo();
+				rFamily = datastore;
+				cntx.CurrentDBContext = rFamily;
+				RepoLoader.SetupRepoDatabase(cntx, rFamily);
+				repo = rFamily.CreateEventLogRepo();
 				repo.RDBContext.OpenRepoConnection(cntx);
 				var tk = repo.GetRepoQuery(qexpr, set);
 				return repo.RepoConstraintQueryAll(cntx, constraints, tk, maxRecords);
@@ -1532,14 +1532,14 @@ namespace GarreLix.RDB.Data.AspNetMember {
 		
 		private Application_ _MaterializeApplication_Ref(CallContext cntx, EventLog entity)
 		{
-			AspNetMemberRepoBase creponent = null;
+			AspNetMemberRepoBase rFamily = null;
 			EventLogRepoBase repo = null;
 			try
 			{
-				creponent = datastore;
-				cntx.CurrentDBContext = creponent;
-				RepoLoader.SetupRepoDatabase(cntx, creponent);
-				repo = creponent.CreateEventLogRepo();
+				rFamily = datastore;
+				cntx.CurrentDBContext = rFamily;
+				RepoLoader.SetupRepoDatabase(cntx, rFamily);
+				repo = rFamily.CreateEventLogRepo();
 				repo.RDBContext.OpenRepoConnection(cntx);
 				return repo.LoadUpperApplication_Ref(cntx, entity);
 			}
@@ -1563,14 +1563,14 @@ namespace GarreLix.RDB.Data.AspNetMember {
 		/// </summary>
 		public EventLocationSet MaterializeEventLocations(CallContext cntx, EventLog entity)
 		{
-			AspNetMemberRepoBase creponent = null;
+			AspNetMemberRepoBase rFamily = null;
 			EventLogRepoBase repo = null;
 			try
 			{
-				creponent = datastore;
-				cntx.CurrentDBContext = creponent;
-				RepoLoader.SetupRepoDatabase(cntx, creponent);
-				repo = creponent.CreateEventLogRepo();
+				rFamily = datastore;
+				cntx.CurrentDBContext = rFamily;
+				RepoLoader.SetupRepoDatabase(cntx, rFamily);
+				repo = rFamily.CreateEventLogRepo();
 				return new EventLocationSet
 							{
 								NameSpace = "dbo", 
@@ -1655,14 +1655,14 @@ namespace GarreLix.RDB.Data.AspNetMember {
 		
 		private IEnumerable<EventLocation> _MaterializeAllEventLocations(CallContext cntx, EventLog entity)
 		{
-			AspNetMemberRepoBase creponent = null;
+			AspNetMemberRepoBase rFamily = null;
 			EventLogRepoBase repo = null;
 			try
 			{
-				creponent = datastore;
-				cntx.CurrentDBContext = creponent;
-				RepoLoader.SetupRepoDatabase(cntx, creponent);
-				repo = creponent.CreateEventLogRepo();
+				rFamily = datastore;
+				cntx.CurrentDBContext = rFamily;
+				RepoLoader.SetupRepoDatabase(cntx, rFamily);
+				repo = rFamily.CreateEventLogRepo();
 				repo.RDBContext.OpenRepoConnection(cntx);
 				return repo.RepoQueryAllLowerEventLocations(cntx, entity, null);
 			}
@@ -1747,19 +1747,19 @@ namespace GarreLix.RDB.Data.AspNetMember {
 		}
 		
 		/// <summary>
-		/// This method and the other single-entity loaders close the connection through creponent
+		/// This method and the other single-entity loaders close the connection through rFamily
 		/// rather than through repo.RDBContext.
 		/// </summary>
 		private EventLog _LoadEntityByKey(CallContext cntx, System.String _ID)
 		{
-			AspNetMemberRepoBase creponent = null;
+			AspNetMemberRepoBase rFamily = null;
 			EventLogRepoBase repo = null;
 			try
 			{
-				creponent = datastore;
-				cntx.CurrentDBContext = creponent;
-				RepoLoader.SetupRepoDatabase(cntx, creponent);
-				repo = creponent.CreateEventLogRepo();
+				rFamily = datastore;
+				cntx.CurrentDBContext = rFamily;
+				RepoLoader.SetupRepoDatabase(cntx, rFamily);
+				repo = rFamily.CreateEventLogRepo();
 				repo.RDBContext.OpenRepoConnection(cntx);
 				var entity = repo.RepoLookupByKey(cntx, _ID);
 				return entity;
@@ -1771,7 +1771,7 @@ namespace GarreLix.RDB.Data.AspNetMember {
 			}
 			finally
 			{
-				creponent.CloseRepoConnection(cntx);
+				rFamily.CloseRepoConnection(cntx);
 			}
 		}
 
@@ -1874,14 +1874,14 @@ namespace GarreLix.RDB.Data.AspNetMember {
 		
 		private EventLog _LoadEntityGraphRecurs(CallContext cntx, System.String _ID, EntitySetType[] excludedSets, EntitySetRelation[] futherDrillSets)
 		{
-			AspNetMemberRepoBase creponent = null;
+			AspNetMemberRepoBase rFamily = null;
 			EventLogRepoBase repo = null;
 			try
 			{
-				creponent = datastore;
-				cntx.CurrentDBContext = creponent;
-				RepoLoader.SetupRepoDatabase(cntx, creponent);
-				repo = creponent.CreateEventLogRepo();
+				rFamily = datastore;
+				cntx.CurrentDBContext = rFamily;
+				RepoLoader.SetupRepoDatabase(cntx, rFamily);
+				repo = rFamily.CreateEventLogRepo();
 				repo.RDBContext.OpenRepoConnection(cntx);
 				var entity = repo.RepoLoadEntityGraphRecurs(cntx, _ID, excludedSets, futherDrillSets);
 				return entity;
@@ -1893,7 +1893,7 @@ namespace GarreLix.RDB.Data.AspNetMember {
 			}
 			finally
 			{
-				creponent.CloseRepoConnection(cntx);
+				rFamily.CloseRepoConnection(cntx);
 			}
 		}
 
@@ -1966,14 +1966,14 @@ namespace GarreLix.RDB.Data.AspNetMember {
 
 		private List<EventLog> _LoadEntityByNature(CallContext cntx, System.String _ID)
 		{
-			AspNetMemberRepoBase creponent = null;
+			AspNetMemberRepoBase rFamily = null;
 			EventLogRepoBase repo = null;
 			try
 			{
-				creponent = datastore;
-				cntx.CurrentDBContext = creponent;
-				RepoLoader.SetupRepoDatabase(cntx, creponent);
-				repo = creponent.CreateEventLogRepo();
+				rFamily = datastore;
+				cntx.CurrentDBContext = rFamily;
+				RepoLoader.SetupRepoDatabase(cntx, rFamily);
+				repo = rFamily.CreateEventLogRepo();
 				repo.RDBContext.OpenRepoConnection(cntx);
 				var entities = repo.RepoLookupByNature(cntx, _ID);
 				return entities;
@@ -1985,7 +1985,7 @@ namespace GarreLix.RDB.Data.AspNetMember {
 			}
 			finally
 			{
-				creponent.CloseRepoConnection(cntx);
+				rFamily.CloseRepoConnection(cntx);
 			}
 		}
 
@@ -2057,14 +2057,14 @@ namespace GarreLix.RDB.Data.AspNetMember {
 		
 		private string _LoadEntityExceptionInfo(CallContext cntx, System.String _ID)
 		{
-			AspNetMemberRepoBase creponent = null;
+			AspNetMemberRepoBase rFamily = null;
 			EventLogRepoBase repo = null;
 			try
 			{
-				creponent = datastore;
-				cntx.CurrentDBContext = creponent;
-				RepoLoader.SetupRepoDatabase(cntx, creponent);
-				repo = creponent.CreateEventLogRepo();
+				rFamily = datastore;
+				cntx.CurrentDBContext = rFamily;
+				RepoLoader.SetupRepoDatabase(cntx, rFamily);
+				repo = rFamily.CreateEventLogRepo();
 				repo.RDBContext.OpenRepoConnection(cntx);
 				var props = repo.RepoLoadEntityExceptionInfo(cntx, _ID);
 				// Item2 says whether the value was found. When it is false, the result is null
@@ -2078,7 +2078,7 @@ namespace GarreLix.RDB.Data.AspNetMember {
 			}
 			finally
 			{
-				creponent.CloseRepoConnection(cntx);
+				rFamily.CloseRepoConnection(cntx);
 			}
 		}
 
@@ -2151,14 +2151,14 @@ namespace GarreLix.RDB.Data.AspNetMember {
 		
 		private string _LoadEntityMessageLong(CallContext cntx, System.String _ID)
 		{
-			AspNetMemberRepoBase creponent = null;
+			AspNetMemberRepoBase rFamily = null;
 			EventLogRepoBase repo = null;
 			try
 			{
-				creponent = datastore;
-				cntx.CurrentDBContext = creponent;
-				RepoLoader.SetupRepoDatabase(cntx, creponent);
-				repo = creponent.CreateEventLogRepo();
+				rFamily = datastore;
+				cntx.CurrentDBContext = rFamily;
+				RepoLoader.SetupRepoDatabase(cntx, rFamily);
+				repo = rFamily.CreateEventLogRepo();
 				repo.RDBContext.OpenRepoConnection(cntx);
 				var props = repo.RepoLoadEntityMessageLong(cntx, _ID);
 				return props.Item2 ? props.Item1 : null;
@@ -2170,7 +2170,7 @@ namespace GarreLix.RDB.Data.AspNetMember {
 			}
 			finally
 			{
-				creponent.CloseRepoConnection(cntx);
+				rFamily.CloseRepoConnection(cntx);
 			}
 		}
 #endregion

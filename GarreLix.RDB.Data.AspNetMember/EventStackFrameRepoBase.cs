@@ -13,8 +13,8 @@ namespace GarreLix.RDB.Data.AspNetMember
 		/// Backing field for RDBContext; the repository reads and writes the owning context only
 		/// through that property.
 		/// </summary>
-		private AspNetMemberRepoBase lw;
-		public AspNetMemberRepoBase RDBContext { get { return lw; } set { lw = value; } }
+		private AspNetMemberRepoBase _RDBContext;
+		public AspNetMemberRepoBase RDBContext { get { return _RDBContext; } set { _RDBContext = value; } }
 		/// <summary>
 		/// Returns the join text for the member named by membname within the set identified by
 		/// psetid, as required by IJointSet.

@@ -20,7 +20,7 @@ namespace GarreLix.RDB.Data.AspNetMember
         /// This backs InstanceRepoFamily. When it is null, datastore falls back to the shared repo
         /// family.
         /// </summary>
-        private AspNetMemberRepoBase n;
+        private AspNetMemberRepoBase _InstanceRepoFamily;
 
         /// <summary>
         /// Handle error logging here for all the entity operations
@@ -33,8 +33,8 @@ namespace GarreLix.RDB.Data.AspNetMember
         /// </summary>
         public AspNetMemberRepoBase InstanceRepoFamily
         {
-            get { return n; }
-            set { n = value; }
+            get { return _InstanceRepoFamily; }
+            set { _InstanceRepoFamily = value; }
         }
 
         /// <summary>

@@ -25,10 +25,10 @@ namespace GarreLix.RDB.Data.AspNetMember
         #region Service core
         protected RoleServiceImpl() {
         }
-        private AspNetMemberRepoBase p;
+        private AspNetMemberRepoBase _InstanceRepoFamily;
         public AspNetMemberRepoBase InstanceRepoFamily { 
-                get { return this.p; }        
-                set { p = value; } 
+                get { return this._InstanceRepoFamily; }        
+                set { _InstanceRepoFamily = value; } 
                 }
         
         /// <summary>
@@ -285,14 +285,14 @@ namespace GarreLix.RDB.Data.AspNetMember
             /// sorters taken from the repository's sort options.
             /// </summary>
             private RoleSet _GetSetInfo(CallContext cntx, string filter){
-                AspNetMemberRepoBase aims = null;
+                AspNetMemberRepoBase rFamily = null;
                 RoleRepoBase repo = null;
                 try {
-                    aims = datastore;
-                    cntx.CurrentDBContext = aims;
-                    RepoLoader.SetupRepoDatabase(cntx, aims);
-                    repo = aims.CreateRoleRepo();
-                    aims.OpenRepoConnection(cntx);
+                    rFamily = datastore;
+                    cntx.CurrentDBContext = rFamily;
+                    RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                    repo = rFamily.CreateRoleRepo();
+                    rFamily.OpenRepoConnection(cntx);
                     RoleSet set = new RoleSet();
                     set.Sorters = new List<QToken>();
                     List<SortToken> tks = RoleRepoBase.GetSortOptions(false);
@@ -329,10 +329,10 @@ namespace GarreLix.RDB.Data.AspNetMember
                     return null;
                 }
                 finally {
-                    // The connection is closed whether or not the body succeeded. aims is set as
+                    // The connection is closed whether or not the body succeeded. rFamily is set as
                     // the first step in the try, so it is non-null here unless datastore itself
                     // threw.
-                    aims.CloseRepoConnection(cntx);
+                    rFamily.CloseRepoConnection(cntx);
                 }
             }
     	#endregion
@@ -378,13 +378,13 @@ namespace GarreLix.RDB.Data.AspNetMember
             public ChangeOpResults<RoleUpdateResult> AddOrUpdateEntities(CallContext cntx, RoleSet set, Role[] entities) {
                 if(DisableAddOrUpdateOp)
                     throw new Exception("Add or update is disabled for the service!");
-                AspNetMemberRepoBase aims = null;
+                AspNetMemberRepoBase rFamily = null;
                 RoleRepoBase repo = null;
                 try {
-                    aims = datastore;
-                    cntx.CurrentDBContext = aims;
-                    RepoLoader.SetupRepoDatabase(cntx, aims);
-                    repo = aims.CreateRoleRepo();
+                    rFamily = datastore;
+                    cntx.CurrentDBContext = rFamily;
+                    RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                    repo = rFamily.CreateRoleRepo();
                     repo.RDBContext.OpenRepoConnection(cntx);
                     // The transaction is optional here and depends on the caller's context.
                     // Without it, earlier rows in the batch stay written when a later one throws.
@@ -452,7 +452,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                     return null;
                 }
                 finally {
-                    aims.CloseRepoConnection(cntx);
+                    rFamily.CloseRepoConnection(cntx);
                 }
             }
             private Nullable<bool> _disableDeleteOp = null;
@@ -471,13 +471,13 @@ namespace GarreLix.RDB.Data.AspNetMember
             public OperationResults DeleteEntities(CallContext cntx, RoleSet set, Role[] entities) {
                 if(DisableDeleteOp)
 					throw new Exception("Delete operation is disabled for the service!");
-                AspNetMemberRepoBase aims = null;
+                AspNetMemberRepoBase rFamily = null;
                 RoleRepoBase repo = null;
                 try {
-                    aims = datastore;
-                    cntx.CurrentDBContext = aims;
-                    RepoLoader.SetupRepoDatabase(cntx, aims);
-                    repo = aims.CreateRoleRepo();
+                    rFamily = datastore;
+                    cntx.CurrentDBContext = rFamily;
+                    RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                    repo = rFamily.CreateRoleRepo();
                     repo.RDBContext.OpenRepoConnection(cntx);
                     // Deletes always run in one transaction, so one failing entity rolls back the
                     // whole batch.
@@ -496,7 +496,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                     return cntx.OpResults;
                 }
                 finally {
-                    aims.CloseRepoConnection(cntx);
+                    rFamily.CloseRepoConnection(cntx);
                 }
             }
     	#endregion
@@ -558,13 +558,13 @@ namespace GarreLix.RDB.Data.AspNetMember
                     }
             }
             private RolePageBlock _NextPageBlock(CallContext cntx, RoleSet set, QueryExpresion qexpr, Role prevlast){
-                AspNetMemberRepoBase aims = null;
+                AspNetMemberRepoBase rFamily = null;
                 RoleRepoBase repo = null;
                 try {
-                    aims = datastore;
-                    cntx.CurrentDBContext = aims;
-                    RepoLoader.SetupRepoDatabase(cntx, aims);
-                    repo = aims.CreateRoleRepo();
+                    rFamily = datastore;
+                    cntx.CurrentDBContext = rFamily;
+                    RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                    repo = rFamily.CreateRoleRepo();
                     repo.RDBContext.OpenRepoConnection(cntx);
                     SortToken tk = repo.GetRepoQuery(qexpr, set);
                     // Page size and block size come from the set, and prevlast anchors where the
@@ -634,13 +634,13 @@ namespace GarreLix.RDB.Data.AspNetMember
                     }
             }
             private IEnumerable<Role> _GetPageItems(CallContext cntx, RoleSet set, QueryExpresion qexpr, Role prevlast){
-                AspNetMemberRepoBase aims = null;
+                AspNetMemberRepoBase rFamily = null;
                 RoleRepoBase repo = null;
                 try {
-                    aims = datastore;
-                    cntx.CurrentDBContext = aims;
-                    RepoLoader.SetupRepoDatabase(cntx, aims);
-                    repo = aims.CreateRoleRepo();
+                    rFamily = datastore;
+                    cntx.CurrentDBContext = rFamily;
+                    RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                    repo = rFamily.CreateRoleRepo();
                     repo.RDBContext.OpenRepoConnection(cntx);
                     SortToken tk = repo.GetRepoQuery(qexpr, set);
                     // Items come after prevlast in the order given by the query token.
@@ -716,13 +716,13 @@ namespace GarreLix.RDB.Data.AspNetMember
                     }
             }
             private Int64 _QueryEntityCount(CallContext cntx, RoleSet set, QueryExpresion qexpr){
-                AspNetMemberRepoBase aims = null;
+                AspNetMemberRepoBase rFamily = null;
                 RoleRepoBase repo = null;
                 try {
-                    aims = datastore;
-                    cntx.CurrentDBContext = aims;
-                    RepoLoader.SetupRepoDatabase(cntx, aims);
-                    repo = aims.CreateRoleRepo();
+                    rFamily = datastore;
+                    cntx.CurrentDBContext = rFamily;
+                    RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                    repo = rFamily.CreateRoleRepo();
                     repo.RDBContext.OpenRepoConnection(cntx);
                     SortToken tk = repo.GetRepoQuery(qexpr, set);
                     return repo.RepoQueryItemCount(cntx, tk);                    
@@ -790,13 +790,13 @@ namespace GarreLix.RDB.Data.AspNetMember
                     }
             }
             private IEnumerable<Role> _QueryDatabase(CallContext cntx, RoleSet set, QueryExpresion qexpr){
-                AspNetMemberRepoBase aims = null;
+                AspNetMemberRepoBase rFamily = null;
                 RoleRepoBase repo = null;
                 try {
-                    aims = datastore;
-                    cntx.CurrentDBContext = aims;
-                    RepoLoader.SetupRepoDatabase(cntx, aims);
-                    repo = aims.CreateRoleRepo();
+                    rFamily = datastore;
+                    cntx.CurrentDBContext = rFamily;
+                    RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                    repo = rFamily.CreateRoleRepo();
                     repo.RDBContext.OpenRepoConnection(cntx);
                     SortToken tk = repo.GetRepoQuery(qexpr, set);
                     return repo.RepoQueryAll(cntx, tk);
@@ -863,13 +863,13 @@ namespace GarreLix.RDB.Data.AspNetMember
                     }
             }
             private IEnumerable<Role> _QueryDatabaseLimited(CallContext cntx, RoleSet set, QueryExpresion qexpr, int maxRecords){
-                AspNetMemberRepoBase aims = null;
+                AspNetMemberRepoBase rFamily = null;
                 RoleRepoBase repo = null;
                 try {
-                    aims = datastore;
-                    cntx.CurrentDBContext = aims;
-                    RepoLoader.SetupRepoDatabase(cntx, aims);
-                    repo = aims.CreateRoleRepo();
+                    rFamily = datastore;
+                    cntx.CurrentDBContext = rFamily;
+                    RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                    repo = rFamily.CreateRoleRepo();
                     repo.RDBContext.OpenRepoConnection(cntx);
                     SortToken tk = repo.GetRepoQuery(qexpr, set);
                     return repo.RepoQueryAll(cntx, tk, maxRecords);
@@ -938,13 +938,13 @@ namespace GarreLix.RDB.Data.AspNetMember
                     }
             }
             private Int64 _ConstraintQueryEntityCount(CallContext cntx, RoleSet set, RoleSetConstraints constraints, QueryExpresion qexpr){
-                AspNetMemberRepoBase aims = null;
+                AspNetMemberRepoBase rFamily = null;
                 RoleRepoBase repo = null;
                 try {
-                    aims = datastore;
-                    cntx.CurrentDBContext = aims;
-                    RepoLoader.SetupRepoDatabase(cntx, aims);
-                    repo = aims.CreateRoleRepo();
+                    rFamily = datastore;
+                    cntx.CurrentDBContext = rFamily;
+                    RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                    repo = rFamily.CreateRoleRepo();
                     repo.RDBContext.OpenRepoConnection(cntx);
                     SortToken tk = repo.GetRepoQuery(qexpr, set);
                     return repo.RepoConstraintQueryCount(cntx, constraints, tk);                    
@@ -1024,13 +1024,13 @@ namespace GarreLix.RDB.Data.AspNetMember
                 return s;
             }
             private ConstraintsPtr[] _ConstraintsFindMatches(CallContext cntx, RoleSet set, RoleSetConstraints[] cnstSets, QueryExpresion qexpr){
-                AspNetMemberRepoBase aims = null;
+                AspNetMemberRepoBase rFamily = null;
                 RoleRepoBase repo = null;
                 try {
-                    aims = datastore;
-                    cntx.CurrentDBContext = aims;
-                    RepoLoader.SetupRepoDatabase(cntx, aims);
-                    repo = aims.CreateRoleRepo();
+                    rFamily = datastore;
+                    cntx.CurrentDBContext = rFamily;
+                    RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                    repo = rFamily.CreateRoleRepo();
                     repo.RDBContext.OpenRepoConnection(cntx);
                     SortToken tk = repo.GetRepoQuery(qexpr, set);
                     return repo.RepoConstraintsFindMatches(cntx, cnstSets, tk);
@@ -1098,13 +1098,13 @@ namespace GarreLix.RDB.Data.AspNetMember
                     }
             }
             private IEnumerable<Role> _ConstraintQuery(CallContext cntx, RoleSet set, RoleSetConstraints constraints, QueryExpresion qexpr){
-                AspNetMemberRepoBase aims = null;
+                AspNetMemberRepoBase rFamily = null;
                 RoleRepoBase repo = null;
                 try {
-                    aims = datastore;
-                    cntx.CurrentDBContext = aims;
-                    RepoLoader.SetupRepoDatabase(cntx, aims);
-                    repo = aims.CreateRoleRepo();
+                    rFamily = datastore;
+                    cntx.CurrentDBContext = rFamily;
+                    RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                    repo = rFamily.CreateRoleRepo();
                     repo.RDBContext.OpenRepoConnection(cntx);
                     SortToken tk = repo.GetRepoQuery(qexpr, set);
                     return repo.RepoConstraintQueryAll(cntx, constraints, tk);
@@ -1172,13 +1172,13 @@ namespace GarreLix.RDB.Data.AspNetMember
                     }
             }
             private IEnumerable<Role> _ConstraintQueryLimited(CallContext cntx, RoleSet set, RoleSetConstraints constraints, QueryExpresion qexpr, int maxRecords){
-                AspNetMemberRepoBase aims = null;
+                AspNetMemberRepoBase rFamily = null;
                 RoleRepoBase repo = null;
                 try {
-                    aims = datastore;
-                    cntx.CurrentDBContext = aims;
-                    RepoLoader.SetupRepoDatabase(cntx, aims);
-                    repo = aims.CreateRoleRepo();
+                    rFamily = datastore;
+                    cntx.CurrentDBContext = rFamily;
+                    RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                    repo = rFamily.CreateRoleRepo();
                     repo.RDBContext.OpenRepoConnection(cntx);
                     SortToken tk = repo.GetRepoQuery(qexpr, set);
                     return repo.RepoConstraintQueryAll(cntx, constraints, tk, maxRecords);
@@ -1247,13 +1247,13 @@ namespace GarreLix.RDB.Data.AspNetMember
                     }
             }
             private Application_ _MaterializeApplication_Ref(CallContext cntx, Role entity) {
-                AspNetMemberRepoBase aims = null;
+                AspNetMemberRepoBase rFamily = null;
                 RoleRepoBase repo = null;
                 try {
-                    aims = datastore;
-                    cntx.CurrentDBContext = aims;
-                    RepoLoader.SetupRepoDatabase(cntx, aims);
-                    repo = aims.CreateRoleRepo();
+                    rFamily = datastore;
+                    cntx.CurrentDBContext = rFamily;
+                    RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                    repo = rFamily.CreateRoleRepo();
                     repo.RDBContext.OpenRepoConnection(cntx);
                     return repo.LoadUpperApplication_Ref(cntx,entity);
                 }
@@ -1323,13 +1323,13 @@ namespace GarreLix.RDB.Data.AspNetMember
                     }
             }
             private Role _MaterializeUpperRef(CallContext cntx, Role entity) {
-                AspNetMemberRepoBase aims = null;
+                AspNetMemberRepoBase rFamily = null;
                 RoleRepoBase repo = null;
                 try {
-                    aims = datastore;
-                    cntx.CurrentDBContext = aims;
-                    RepoLoader.SetupRepoDatabase(cntx, aims);
-                    repo = aims.CreateRoleRepo();
+                    rFamily = datastore;
+                    cntx.CurrentDBContext = rFamily;
+                    RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                    repo = rFamily.CreateRoleRepo();
                     repo.RDBContext.OpenRepoConnection(cntx);
                     return repo.LoadUpperUpperRef(cntx,entity);
                 }
@@ -1425,13 +1425,13 @@ namespace GarreLix.RDB.Data.AspNetMember
                 }
             }
             public RoleSet MaterializeRoles(CallContext cntx, Role entity) {
-                AspNetMemberRepoBase aims = null;
+                AspNetMemberRepoBase rFamily = null;
                 RoleRepoBase repo = null;
                 try {
-                    aims = datastore;
-                    cntx.CurrentDBContext = aims;
-                    RepoLoader.SetupRepoDatabase(cntx, aims);
-                    repo = aims.CreateRoleRepo();
+                    rFamily = datastore;
+                    cntx.CurrentDBContext = rFamily;
+                    RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                    repo = rFamily.CreateRoleRepo();
                     // Only describes the child role set through a filter on ParentID; nothing is
                     // queried here. Callers use the returned set with the query methods to get the
                     // rows.
@@ -1498,13 +1498,13 @@ namespace GarreLix.RDB.Data.AspNetMember
                     }
             }
             private IEnumerable<Role> _MaterializeAllRoles(CallContext cntx, Role entity) {
-                AspNetMemberRepoBase aims = null;
+                AspNetMemberRepoBase rFamily = null;
                 RoleRepoBase repo = null;
                 try {
-                    aims = datastore;
-                    cntx.CurrentDBContext = aims;
-                    RepoLoader.SetupRepoDatabase(cntx, aims);
-                    repo = aims.CreateRoleRepo();
+                    rFamily = datastore;
+                    cntx.CurrentDBContext = rFamily;
+                    RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                    repo = rFamily.CreateRoleRepo();
                     repo.RDBContext.OpenRepoConnection(cntx);
                     // Passing null for the last argument returns all child roles rather than a
                     // filtered subset.
@@ -1519,13 +1519,13 @@ namespace GarreLix.RDB.Data.AspNetMember
                 }
             }
             public UsersInRoleSet MaterializeUsersInRoles(CallContext cntx, Role entity) {
-                AspNetMemberRepoBase aims = null;
+                AspNetMemberRepoBase rFamily = null;
                 RoleRepoBase repo = null;
                 try {
-                    aims = datastore;
-                    cntx.CurrentDBContext = aims;
-                    RepoLoader.SetupRepoDatabase(cntx, aims);
-                    repo = aims.CreateRoleRepo();
+                    rFamily = datastore;
+                    cntx.CurrentDBContext = rFamily;
+                    RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                    repo = rFamily.CreateRoleRepo();
                     // Same idea as MaterializeRoles: this returns a set filtered on RoleID, and
                     // the rows are loaded by later queries.
                     return new UsersInRoleSet() { NameSpace="dbo", Name = "UsersInRoles " + GarreLix.RDB.Data.AspNetMember.Resources.StringResources.Table, EntityName = "UsersInRole", SetFilter = "RoleID == " + entity.ID.ToString() };
@@ -1591,13 +1591,13 @@ namespace GarreLix.RDB.Data.AspNetMember
                     }
             }
             private IEnumerable<UsersInRole> _MaterializeAllUsersInRoles(CallContext cntx, Role entity) {
-                AspNetMemberRepoBase aims = null;
+                AspNetMemberRepoBase rFamily = null;
                 RoleRepoBase repo = null;
                 try {
-                    aims = datastore;
-                    cntx.CurrentDBContext = aims;
-                    RepoLoader.SetupRepoDatabase(cntx, aims);
-                    repo = aims.CreateRoleRepo();
+                    rFamily = datastore;
+                    cntx.CurrentDBContext = rFamily;
+                    RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                    repo = rFamily.CreateRoleRepo();
                     repo.RDBContext.OpenRepoConnection(cntx);
                     return repo.RepoQueryAllLowerUsersInRoles(cntx,entity,null);
                 }
@@ -1671,13 +1671,13 @@ namespace GarreLix.RDB.Data.AspNetMember
                     }
             }
             private Role _LoadEntityByKey(CallContext cntx, int _ID){
-                AspNetMemberRepoBase aims = null;
+                AspNetMemberRepoBase rFamily = null;
                 RoleRepoBase repo = null;
                 try {
-                    aims = datastore;
-                    cntx.CurrentDBContext = aims;
-                    RepoLoader.SetupRepoDatabase(cntx, aims);
-                    repo = aims.CreateRoleRepo();
+                    rFamily = datastore;
+                    cntx.CurrentDBContext = rFamily;
+                    RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                    repo = rFamily.CreateRoleRepo();
                     repo.RDBContext.OpenRepoConnection(cntx);
                     Role retVal = repo.RepoLookupByKey(cntx, _ID);
                     return retVal;
@@ -1687,7 +1687,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                     return null;
                 }
                 finally {
-                    aims.CloseRepoConnection(cntx);
+                    rFamily.CloseRepoConnection(cntx);
                 }
             }
             public Role LoadEntityGraphRecurs(CallContext cntx, int _ID, EntitySetType[] excludedSets, EntitySetRelation[] futherDrillSets) {
@@ -1772,13 +1772,13 @@ namespace GarreLix.RDB.Data.AspNetMember
                     }
             }
             private Role _LoadEntityGraphRecurs(CallContext cntx, int _ID, EntitySetType[] excludedSets, EntitySetRelation[] futherDrillSets){
-                AspNetMemberRepoBase aims = null;
+                AspNetMemberRepoBase rFamily = null;
                 RoleRepoBase repo = null;
                 try {
-                    aims = datastore;
-                    cntx.CurrentDBContext = aims;
-                    RepoLoader.SetupRepoDatabase(cntx, aims);
-                    repo = aims.CreateRoleRepo();
+                    rFamily = datastore;
+                    cntx.CurrentDBContext = rFamily;
+                    RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                    repo = rFamily.CreateRoleRepo();
                     repo.RDBContext.OpenRepoConnection(cntx);
                     Role retVal = repo.RepoLoadEntityGraphRecurs(cntx, _ID, excludedSets, futherDrillSets);
                     return retVal;
@@ -1788,7 +1788,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                     return null;
                 }
                 finally {
-                    aims.CloseRepoConnection(cntx);
+                    rFamily.CloseRepoConnection(cntx);
                 }
             }
             public List<Role> LoadEntityByNature(CallContext cntx, string _RoleName, string _ApplicationID, Nullable<int> _ParentID) {
@@ -1851,13 +1851,13 @@ namespace GarreLix.RDB.Data.AspNetMember
                     }
             }
             private List<Role> _LoadEntityByNature(CallContext cntx, string _RoleName, string _ApplicationID, Nullable<int> _ParentID){
-                AspNetMemberRepoBase aims = null;
+                AspNetMemberRepoBase rFamily = null;
                 RoleRepoBase repo = null;
                 try {
-                    aims = datastore;
-                    cntx.CurrentDBContext = aims;
-                    RepoLoader.SetupRepoDatabase(cntx, aims);
-                    repo = aims.CreateRoleRepo();
+                    rFamily = datastore;
+                    cntx.CurrentDBContext = rFamily;
+                    RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                    repo = rFamily.CreateRoleRepo();
                     repo.RDBContext.OpenRepoConnection(cntx);
                     List<Role> retVal = repo.RepoLookupByNature(cntx, _RoleName, _ApplicationID, _ParentID);
                     return retVal;
@@ -1867,7 +1867,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                     return null;
                 }
                 finally {
-                    aims.CloseRepoConnection(cntx);
+                    rFamily.CloseRepoConnection(cntx);
                 }
             }
             
@@ -1927,13 +1927,13 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             
             private IEnumerable<EntityAbs<Role>> _LoadEntitySetRoots(CallContext cntx){
-                AspNetMemberRepoBase aims = null;
+                AspNetMemberRepoBase rFamily = null;
                 RoleRepoBase repo = null;
                 try {
-                    aims = datastore;
-                    cntx.CurrentDBContext = aims;
-                    RepoLoader.SetupRepoDatabase(cntx, aims);
-                    repo = aims.CreateRoleRepo();
+                    rFamily = datastore;
+                    cntx.CurrentDBContext = rFamily;
+                    RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                    repo = rFamily.CreateRoleRepo();
                     repo.RDBContext.OpenRepoConnection(cntx);
                     IEnumerable<EntityAbs<Role>> retVal = repo.RepoLoadRoots(cntx);
                     return retVal;
@@ -1943,7 +1943,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                     return null;
                 }
                 finally {
-                    aims.CloseRepoConnection(cntx);
+                    rFamily.CloseRepoConnection(cntx);
                 }
             }
             public EntityAbs<Role> LoadEntityParent(CallContext cntx, EntityAbs<Role> node) {
@@ -2003,13 +2003,13 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             
             private EntityAbs<Role> _LoadEntityParent(CallContext cntx, EntityAbs<Role> node){
-                AspNetMemberRepoBase aims = null;
+                AspNetMemberRepoBase rFamily = null;
                 RoleRepoBase repo = null;
                 try {
-                    aims = datastore;
-                    cntx.CurrentDBContext = aims;
-                    RepoLoader.SetupRepoDatabase(cntx, aims);
-                    repo = aims.CreateRoleRepo();
+                    rFamily = datastore;
+                    cntx.CurrentDBContext = rFamily;
+                    RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                    repo = rFamily.CreateRoleRepo();
                     repo.RDBContext.OpenRepoConnection(cntx);
                     EntityAbs<Role> retVal = repo.RepoLoadParent(cntx, node);
                     return retVal;
@@ -2019,7 +2019,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                     return null;
                 }
                 finally {
-                    aims.CloseRepoConnection(cntx);
+                    rFamily.CloseRepoConnection(cntx);
                 }
             }
             public IEnumerable<EntityAbs<Role>> LoadEntityChildren(CallContext cntx, EntityAbs<Role> node) {
@@ -2077,13 +2077,13 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             
             private IEnumerable<EntityAbs<Role>> _LoadEntityChildren(CallContext cntx, EntityAbs<Role> node){
-                AspNetMemberRepoBase aims = null;
+                AspNetMemberRepoBase rFamily = null;
                 RoleRepoBase repo = null;
                 try {
-                    aims = datastore;
-                    cntx.CurrentDBContext = aims;
-                    RepoLoader.SetupRepoDatabase(cntx, aims);
-                    repo = aims.CreateRoleRepo();
+                    rFamily = datastore;
+                    cntx.CurrentDBContext = rFamily;
+                    RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                    repo = rFamily.CreateRoleRepo();
                     repo.RDBContext.OpenRepoConnection(cntx);
                     IEnumerable<EntityAbs<Role>> retVal = repo.RepoLoadChildren(cntx, node);
                     return retVal;
@@ -2093,7 +2093,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                     return null;
                 }
                 finally {
-                    aims.CloseRepoConnection(cntx);
+                    rFamily.CloseRepoConnection(cntx);
                 }
             }
 public EntityAbs<Role> LoadEntityFullHierarchyRecurs(CallContext cntx, Role entity){
@@ -2150,13 +2150,13 @@ public EntityAbs<Role> LoadEntityFullHierarchyRecurs(CallContext cntx, Role enti
                     }
             }
             private EntityAbs<Role> _LoadEntityFullHierarchyRecurs(CallContext cntx, Role entity){
-                AspNetMemberRepoBase aims = null;
+                AspNetMemberRepoBase rFamily = null;
                 RoleRepoBase repo = null;
                 try {
-                    aims = datastore;
-                    cntx.CurrentDBContext = aims;
-                    RepoLoader.SetupRepoDatabase(cntx, aims);
-                    repo = aims.CreateRoleRepo();
+                    rFamily = datastore;
+                    cntx.CurrentDBContext = rFamily;
+                    RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                    repo = rFamily.CreateRoleRepo();
                     repo.RDBContext.OpenRepoConnection(cntx);
                     // -1 for both levels asks the repository for the full hierarchy.
                     // LoadEntityHierarchyRecurs passes explicit limits instead.
@@ -2168,7 +2168,7 @@ public EntityAbs<Role> LoadEntityFullHierarchyRecurs(CallContext cntx, Role enti
                     return null;
                 }
                 finally {
-                    aims.CloseRepoConnection(cntx);
+                    rFamily.CloseRepoConnection(cntx);
                 }
             }
             public EntityAbs<Role> LoadEntityHierarchyRecurs(CallContext cntx, Role entity, int uplev, int lowlev){
@@ -2228,13 +2228,13 @@ public EntityAbs<Role> LoadEntityFullHierarchyRecurs(CallContext cntx, Role enti
             }
             
             private EntityAbs<Role> _LoadEntityHierarchyRecurs(CallContext cntx, Role entity, int uplev, int lowlev){
-                AspNetMemberRepoBase aims = null;
+                AspNetMemberRepoBase rFamily = null;
                 RoleRepoBase repo = null;
                 try {
-                    aims = datastore;
-                    cntx.CurrentDBContext = aims;
-                    RepoLoader.SetupRepoDatabase(cntx, aims);
-                    repo = aims.CreateRoleRepo();
+                    rFamily = datastore;
+                    cntx.CurrentDBContext = rFamily;
+                    RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                    repo = rFamily.CreateRoleRepo();
                     repo.RDBContext.OpenRepoConnection(cntx);
                     EntityAbs<Role> retVal = repo.RepoLoadHierarchyRecurs(cntx, entity, uplev, lowlev);
                     return retVal;
@@ -2244,7 +2244,7 @@ public EntityAbs<Role> LoadEntityFullHierarchyRecurs(CallContext cntx, Role enti
                     return null;
                 }
                 finally {
-                    aims.CloseRepoConnection(cntx);
+                    rFamily.CloseRepoConnection(cntx);
                 }
             }
             public string LoadEntityDescription(CallContext cntx, int _ID) {
@@ -2305,13 +2305,13 @@ public EntityAbs<Role> LoadEntityFullHierarchyRecurs(CallContext cntx, Role enti
                     }
             }
             private string _LoadEntityDescription(CallContext cntx, int _ID){
-                AspNetMemberRepoBase aims = null;
+                AspNetMemberRepoBase rFamily = null;
                 RoleRepoBase repo = null;
                 try {
-                    aims = datastore;
-                    cntx.CurrentDBContext = aims;
-                    RepoLoader.SetupRepoDatabase(cntx, aims);
-                    repo = aims.CreateRoleRepo();
+                    rFamily = datastore;
+                    cntx.CurrentDBContext = rFamily;
+                    RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                    repo = rFamily.CreateRoleRepo();
                     repo.RDBContext.OpenRepoConnection(cntx);
                     Tuple<string, bool> t_ = repo.RepoLoadEntityDescription(cntx, _ID);
                     // Item2 tells whether a description exists. Without it, Item1 is not returned.
@@ -2322,17 +2322,17 @@ public EntityAbs<Role> LoadEntityFullHierarchyRecurs(CallContext cntx, Role enti
                     return null;
                 }
                 finally {
-                    aims.CloseRepoConnection(cntx);
+                    rFamily.CloseRepoConnection(cntx);
                 }
             }
             public void UpdateEntityDescription(CallContext cntx, int _ID, string data) {
-                AspNetMemberRepoBase aims = null;
+                AspNetMemberRepoBase rFamily = null;
                 RoleRepoBase repo = null;
                 try {
-                    aims = datastore;
-                    cntx.CurrentDBContext = aims;
-                    RepoLoader.SetupRepoDatabase(cntx, aims);
-                    repo = aims.CreateRoleRepo();
+                    rFamily = datastore;
+                    cntx.CurrentDBContext = rFamily;
+                    RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                    repo = rFamily.CreateRoleRepo();
                     repo.RDBContext.OpenRepoConnection(cntx);
                     // This write is always transactional and is rolled back when it throws. No
                     // cached description is evicted, so LoadEntityDescription can return the old
@@ -2346,7 +2346,7 @@ public EntityAbs<Role> LoadEntityFullHierarchyRecurs(CallContext cntx, Role enti
                     HandleException(e);
                 }
                 finally {
-                    aims.CloseRepoConnection(cntx);
+                    rFamily.CloseRepoConnection(cntx);
                 }
             }
         #endregion

@@ -11,14 +11,14 @@ namespace GarreLix.RDB.Data.AspNetMember
 {
     public abstract class UserAppMemberServiceImpl : MarshalByRefObject
     {
-        private AspNetMemberRepoBase h;
+        private AspNetMemberRepoBase _InstanceRepoFamily;
 
         internal abstract void HandleException(Exception e);
 
         public AspNetMemberRepoBase InstanceRepoFamily
         {
-            get { return h; }
-            set { h = value; }
+            get { return _InstanceRepoFamily; }
+            set { _InstanceRepoFamily = value; }
         }
 
         internal AspNetMemberRepoBase datastore
@@ -88,14 +88,14 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private UserAppMemberSet _GetSetInfo(CallContext cntx, string filter)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserAppMemberRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserAppMemberRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserAppMemberRepo();
 
-                _c.OpenRepoConnection(cntx);
+                rFamily.OpenRepoConnection(cntx);
                 UserAppMemberSet set = new UserAppMemberSet();
                 set.Sorters = new List<QToken>();
 
@@ -131,7 +131,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -175,12 +175,12 @@ namespace GarreLix.RDB.Data.AspNetMember
         {
             if (DisableAddOrUpdateOp)
                 throw new Exception("Add or update is disabled for the service!");
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserAppMemberRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserAppMemberRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserAppMemberRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 if (cntx.UpdateTransaction) repo.RDBContext.BeginRepoTransaction(cntx);
@@ -223,7 +223,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -231,12 +231,12 @@ namespace GarreLix.RDB.Data.AspNetMember
         {
             if (DisableDeleteOp)
                 throw new Exception("Delete operation is disabled for the service!");
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserAppMemberRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserAppMemberRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserAppMemberRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 repo.RDBContext.BeginRepoTransaction(cntx);
@@ -257,7 +257,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -306,12 +306,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private UserAppMemberPageBlock _NextPageBlock(CallContext cntx, UserAppMemberSet set, QueryExpresion qexpr, UserAppMember prevlast)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserAppMemberRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserAppMemberRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserAppMemberRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 var sorter = repo.GetRepoQuery(qexpr, set);
@@ -324,7 +324,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -373,12 +373,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private IEnumerable<UserAppMember> _GetPageItems(CallContext cntx, UserAppMemberSet set, QueryExpresion qexpr, UserAppMember prevlast)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserAppMemberRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserAppMemberRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserAppMemberRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 var sorter = repo.GetRepoQuery(qexpr, set);
@@ -391,7 +391,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -440,12 +440,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private long _QueryEntityCount(CallContext cntx, UserAppMemberSet set, QueryExpresion qexpr)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserAppMemberRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserAppMemberRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserAppMemberRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 var sorter = repo.GetRepoQuery(qexpr, set);
@@ -458,7 +458,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -507,12 +507,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private IEnumerable<UserAppMember> _QueryDatabase(CallContext cntx, UserAppMemberSet set, QueryExpresion qexpr)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserAppMemberRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserAppMemberRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserAppMemberRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 var sorter = repo.GetRepoQuery(qexpr, set);
@@ -525,7 +525,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -574,12 +574,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private IEnumerable<UserAppMember> _QueryDatabaseLimited(CallContext cntx, UserAppMemberSet set, QueryExpresion qexpr, int maxRecords)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserAppMemberRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserAppMemberRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserAppMemberRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 var sorter = repo.GetRepoQuery(qexpr, set);
@@ -592,7 +592,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -641,12 +641,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private long _ConstraintQueryEntityCount(CallContext cntx, UserAppMemberSet set, UserAppMemberSetConstraints constraints, QueryExpresion qexpr)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserAppMemberRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserAppMemberRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserAppMemberRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 var sorter = repo.GetRepoQuery(qexpr, set);
@@ -659,7 +659,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -708,12 +708,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private ConstraintsPtr[] _ConstraintsFindMatches(CallContext cntx, UserAppMemberSet set, UserAppMemberSetConstraints[] cnstSets, QueryExpresion qexpr)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserAppMemberRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserAppMemberRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserAppMemberRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 var sorter = repo.GetRepoQuery(qexpr, set);
@@ -726,7 +726,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -783,12 +783,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private IEnumerable<UserAppMember> _ConstraintQuery(CallContext cntx, UserAppMemberSet set, UserAppMemberSetConstraints constraints, QueryExpresion qexpr)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserAppMemberRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserAppMemberRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserAppMemberRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 var sorter = repo.GetRepoQuery(qexpr, set);
@@ -801,7 +801,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -850,12 +850,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private IEnumerable<UserAppMember> _ConstraintQueryLimited(CallContext cntx, UserAppMemberSet set, UserAppMemberSetConstraints constraints, QueryExpresion qexpr, int maxRecords)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserAppMemberRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserAppMemberRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserAppMemberRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 var sorter = repo.GetRepoQuery(qexpr, set);
@@ -868,7 +868,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -922,12 +922,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private Application_ _MaterializeApplication_Ref(CallContext cntx, UserAppMember entity)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserAppMemberRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserAppMemberRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserAppMemberRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 return repo.LoadUpperApplication_Ref(cntx, entity);
@@ -939,7 +939,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -991,12 +991,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private User _MaterializeUserRef(CallContext cntx, UserAppMember entity)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserAppMemberRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserAppMemberRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserAppMemberRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 return repo.LoadUpperUserRef(cntx, entity);
@@ -1008,7 +1008,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -1130,12 +1130,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private UserAppMember _LoadEntityByKey(CallContext cntx, string _ApplicationID, string _UserID)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserAppMemberRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserAppMemberRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserAppMemberRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 return repo.RepoLookupByKey(cntx, _ApplicationID, _UserID);
@@ -1147,7 +1147,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -1218,12 +1218,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private UserAppMember _LoadEntityGraphRecurs(CallContext cntx, string _ApplicationID, string _UserID, EntitySetType[] excludedSets, EntitySetRelation[] futherDrillSets)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserAppMemberRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserAppMemberRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserAppMemberRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 return repo.RepoLoadEntityGraphRecurs(cntx, _ApplicationID, _UserID, excludedSets, futherDrillSets);
@@ -1235,7 +1235,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -1287,12 +1287,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private List<UserAppMember> _LoadEntityByNature(CallContext cntx, string _ApplicationID, string _UserID)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserAppMemberRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserAppMemberRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserAppMemberRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 return repo.RepoLookupByNature(cntx, _ApplicationID, _UserID);
@@ -1304,7 +1304,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -1356,12 +1356,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private string _LoadEntityComment(CallContext cntx, string _ApplicationID, string _UserID)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserAppMemberRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserAppMemberRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserAppMemberRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 var r = repo.RepoLoadEntityComment(cntx, _ApplicationID, _UserID);
@@ -1374,18 +1374,18 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
         public void UpdateEntityComment(CallContext cntx, string _ApplicationID, string _UserID, string data)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserAppMemberRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserAppMemberRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserAppMemberRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 repo.RDBContext.BeginRepoTransaction(cntx);
@@ -1399,7 +1399,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 

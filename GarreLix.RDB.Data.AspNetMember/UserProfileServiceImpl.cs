@@ -242,16 +242,16 @@ namespace GarreLix.RDB.Data.AspNetMember
         internal abstract void HandleException(Exception e);
         
         // client can install repo here optionally
-        AspNetMemberRepoBase u;
+        AspNetMemberRepoBase _InstanceRepoFamily;
         public AspNetMemberRepoBase InstanceRepoFamily
         {
             get
             {
-                return u;
+                return _InstanceRepoFamily;
             }
             set
             {
-                u = value;
+                _InstanceRepoFamily = value;
             }
         }
         
@@ -388,15 +388,15 @@ namespace GarreLix.RDB.Data.AspNetMember
         /// available indexed public property/field names to sort
         private UserProfileSet _GetSetInfo(CallContext cntx, string filter)
         {
-            AspNetMemberRepoBase rfam = null;
+            AspNetMemberRepoBase rFamily = null;
             UserProfileRepoBase rp = null;
             try
             {
-                rfam = this.datastore;
-                cntx.CurrentDBContext = rfam;
-                RepoLoader.SetupRepoDatabase(cntx, rfam);
-                rp = rfam.CreateUserProfileRepo();
-                rfam.OpenRepoConnection(cntx, null);
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                rp = rFamily.CreateUserProfileRepo();
+                rFamily.OpenRepoConnection(cntx, null);
 
                 var aset = new UserProfileSet();
                 aset.Sorters = new List<QToken>();
@@ -442,9 +442,9 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                // Runs even after a handled failure. If datastore itself throws, rfam is still
+                // Runs even after a handled failure. If datastore itself throws, rFamily is still
                 // null here.
-                rfam.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -514,14 +514,14 @@ namespace GarreLix.RDB.Data.AspNetMember
             if (DisableAddOrUpdateOp)
                 throw new Exception("Add or update is disabled for the service!");
             
-            AspNetMemberRepoBase rfam = null;
+            AspNetMemberRepoBase rFamily = null;
             UserProfileRepoBase rp = null;
             try
             {
-                rfam = this.datastore; 
-                cntx.CurrentDBContext = rfam;
-                RepoLoader.SetupRepoDatabase(cntx, rfam);
-                rp = rfam.CreateUserProfileRepo();
+                rFamily = this.datastore; 
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                rp = rFamily.CreateUserProfileRepo();
 
                 rp.RDBContext.OpenRepoConnection(cntx, null);
                 // A transaction is used only when the context asks for one. Without it, items
@@ -574,7 +574,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                rfam.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -603,14 +603,14 @@ namespace GarreLix.RDB.Data.AspNetMember
             if (DisableDeleteOp)
                 throw new Exception("Delete operation is disabled for the service!");
             
-            AspNetMemberRepoBase rfam = null;
+            AspNetMemberRepoBase rFamily = null;
             UserProfileRepoBase rp = null;
             try
             {
-                rfam = this.datastore;
-                cntx.CurrentDBContext = rfam;
-                RepoLoader.SetupRepoDatabase(cntx, rfam);
-                rp = rfam.CreateUserProfileRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                rp = rFamily.CreateUserProfileRepo();
                 rp.RDBContext.OpenRepoConnection(cntx, null);
                 // Always transactional, unlike AddOrUpdateEntities, so either every removal in the
                 // batch commits or all are rolled back.
@@ -632,7 +632,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                rfam.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -707,14 +707,14 @@ namespace GarreLix.RDB.Data.AspNetMember
         }
         private UserProfilePageBlock _NextPageBlock(CallContext cntx, UserProfileSet set, QueryExpresion qexpr, UserProfile prevlast)
         {
-            AspNetMemberRepoBase rfam = null;
+            AspNetMemberRepoBase rFamily = null;
             UserProfileRepoBase rp = null;
             try
             {
-                rfam = this.datastore;
-                cntx.CurrentDBContext = rfam;
-                RepoLoader.SetupRepoDatabase(cntx, rfam);
-                rp = rfam.CreateUserProfileRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                rp = rFamily.CreateUserProfileRepo();
 
                 rp.RDBContext.OpenRepoConnection(cntx, null);
                 var st = rp.GetRepoQuery(qexpr, set);
@@ -807,14 +807,14 @@ namespace GarreLix.RDB.Data.AspNetMember
         /// </summary>
         private IEnumerable<UserProfile> _GetPageItems(CallContext cntx, UserProfileSet set, QueryExpresion qexpr, UserProfile prevlast)
         {
-            AspNetMemberRepoBase rfam = null;
+            AspNetMemberRepoBase rFamily = null;
             UserProfileRepoBase rp = null;
             try
             {
-                rfam = this.datastore;
-                cntx.CurrentDBContext = rfam;
-                RepoLoader.SetupRepoDatabase(cntx, rfam);
-                rp = rfam.CreateUserProfileRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                rp = rFamily.CreateUserProfileRepo();
 
                 rp.RDBContext.OpenRepoConnection(cntx, null);
                 var st = rp.GetRepoQuery(qexpr, set);
@@ -906,14 +906,14 @@ namespace GarreLix.RDB.Data.AspNetMember
         /// </summary>
         private long _QueryEntityCount(CallContext cntx, UserProfileSet set, QueryExpresion qexpr)
         {
-            AspNetMemberRepoBase rfam = null;
+            AspNetMemberRepoBase rFamily = null;
             UserProfileRepoBase rp = null;
             try
             {
-                rfam = this.datastore;
-                cntx.CurrentDBContext = rfam;
-                RepoLoader.SetupRepoDatabase(cntx, rfam);
-                rp = rfam.CreateUserProfileRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                rp = rFamily.CreateUserProfileRepo();
 
                 rp.RDBContext.OpenRepoConnection(cntx, null);
 
@@ -999,14 +999,14 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private IEnumerable<UserProfile> _QueryDatabase(CallContext cntx, UserProfileSet set, QueryExpresion qexpr)
         {
-            AspNetMemberRepoBase rfam = null;
+            AspNetMemberRepoBase rFamily = null;
             UserProfileRepoBase rp = null;
             try
             {
-                rfam = this.datastore;
-                cntx.CurrentDBContext = rfam;
-                RepoLoader.SetupRepoDatabase(cntx, rfam);
-                rp = rfam.CreateUserProfileRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                rp = rFamily.CreateUserProfileRepo();
 
                 rp.RDBContext.OpenRepoConnection(cntx, null);
                 var st = rp.GetRepoQuery(qexpr, set);
@@ -1092,14 +1092,14 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private IEnumerable<UserProfile> _QueryDatabaseLimited(CallContext cntx, UserProfileSet set, QueryExpresion qexpr, int maxRecords)
         {
-            AspNetMemberRepoBase rfam = null;
+            AspNetMemberRepoBase rFamily = null;
             UserProfileRepoBase rp = null;
             try
             {
-                rfam = this.datastore;
-                cntx.CurrentDBContext = rfam;
-                RepoLoader.SetupRepoDatabase(cntx, rfam);
-                rp = rfam.CreateUserProfileRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                rp = rFamily.CreateUserProfileRepo();
 
                 rp.RDBContext.OpenRepoConnection(cntx, null);
                 var st = rp.GetRepoQuery(qexpr, set);
@@ -1185,14 +1185,14 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private long _ConstraintQueryEntityCount(CallContext cntx, UserProfileSet set, UserProfileSetConstraints constraints, QueryExpresion qexpr)
         {
-            AspNetMemberRepoBase rfam = null;
+            AspNetMemberRepoBase rFamily = null;
             UserProfileRepoBase rp = null;
             try
             {
-                rfam = this.datastore;
-                cntx.CurrentDBContext = rfam;
-                RepoLoader.SetupRepoDatabase(cntx, rfam);
-                rp = rfam.CreateUserProfileRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                rp = rFamily.CreateUserProfileRepo();
 
                 rp.RDBContext.OpenRepoConnection(cntx, null);
                 var st = rp.GetRepoQuery(qexpr, set);
@@ -1290,14 +1290,14 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private ConstraintsPtr[] _ConstraintsFindMatches(CallContext cntx, UserProfileSet set, UserProfileSetConstraints[] cnstSets, QueryExpresion qexpr)
         {
-            AspNetMemberRepoBase rfam = null;
+            AspNetMemberRepoBase rFamily = null;
             UserProfileRepoBase rp = null;
             try
             {
-                rfam = this.datastore;
-                cntx.CurrentDBContext = rfam;
-                RepoLoader.SetupRepoDatabase(cntx, rfam);
-                rp = rfam.CreateUserProfileRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                rp = rFamily.CreateUserProfileRepo();
 
                 rp.RDBContext.OpenRepoConnection(cntx, null);
                 var st = rp.GetRepoQuery(qexpr, set);
@@ -1377,14 +1377,14 @@ namespace GarreLix.RDB.Data.AspNetMember
         }
         private IEnumerable<UserProfile> _ConstraintQuery(CallContext cntx, UserProfileSet set, UserProfileSetConstraints constraints, QueryExpresion qexpr)
         {
-            AspNetMemberRepoBase rfam = null;
+            AspNetMemberRepoBase rFamily = null;
             UserProfileRepoBase rp = null;
             try
             {
-                rfam = this.datastore;
-                cntx.CurrentDBContext = rfam;
-                RepoLoader.SetupRepoDatabase(cntx, rfam);
-                rp = rfam.CreateUserProfileRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                rp = rFamily.CreateUserProfileRepo();
 
                 rp.RDBContext.OpenRepoConnection(cntx, null);
                 var st = rp.GetRepoQuery(qexpr, set);
@@ -1466,14 +1466,14 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private IEnumerable<UserProfile> _ConstraintQueryLimited(CallContext cntx, UserProfileSet set, UserProfileSetConstraints constraints, QueryExpresion qexpr, int maxRecords)
         {
-            AspNetMemberRepoBase rfam = null;
+            AspNetMemberRepoBase rFamily = null;
             UserProfileRepoBase rp = null;
             try
             {
-                rfam = this.datastore;
-                cntx.CurrentDBContext = rfam;
-                RepoLoader.SetupRepoDatabase(cntx, rfam);
-                rp = rfam.CreateUserProfileRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                rp = rFamily.CreateUserProfileRepo();
 
                 rp.RDBContext.OpenRepoConnection(cntx, null);
                 var st = rp.GetRepoQuery(qexpr, set);
@@ -1561,14 +1561,14 @@ namespace GarreLix.RDB.Data.AspNetMember
         
         private Application_ _MaterializeApplication_Ref(CallContext cntx, UserProfile entity)
         {
-            AspNetMemberRepoBase rfam = null;
+            AspNetMemberRepoBase rFamily = null;
             UserProfileRepoBase rp = null;
             try
             {
-                rfam = this.datastore;
-                cntx.CurrentDBContext = rfam;
-                RepoLoader.SetupRepoDatabase(cntx, rfam);
-                rp = rfam.CreateUserProfileRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                rp = rFamily.CreateUserProfileRepo();
 
                 rp.RDBContext.OpenRepoConnection(cntx, null);
                 return rp.LoadUpperApplication_Ref(cntx, entity);
@@ -1651,14 +1651,14 @@ namespace GarreLix.RDB.Data.AspNetMember
         
         private UserProfileType _MaterializeUserProfileTypeRef(CallContext cntx, UserProfile entity)
         {
-            AspNetMemberRepoBase rfam = null;
+            AspNetMemberRepoBase rFamily = null;
             UserProfileRepoBase rp = null;
             try
             {
-                rfam = this.datastore;
-                cntx.CurrentDBContext = rfam;
-                RepoLoader.SetupRepoDatabase(cntx, rfam);
-                rp = rfam.CreateUserProfileRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                rp = rFamily.CreateUserProfileRepo();
 
                 rp.RDBContext.OpenRepoConnection(cntx, null);
                 return rp.LoadUpperUserProfileTypeRef(cntx, entity);
@@ -1746,14 +1746,14 @@ namespace GarreLix.RDB.Data.AspNetMember
         
         private User _MaterializeUserRef(CallContext cntx, UserProfile entity)
         {
-            AspNetMemberRepoBase rfam = null;
+            AspNetMemberRepoBase rFamily = null;
             UserProfileRepoBase rp = null;
             try
             {
-                rfam = this.datastore;
-                cntx.CurrentDBContext = rfam;
-                RepoLoader.SetupRepoDatabase(cntx, rfam);
-                rp = rfam.CreateUserProfileRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                rp = rFamily.CreateUserProfileRepo();
 
                 rp.RDBContext.OpenRepoConnection(cntx, null);
                 return rp.LoadUpperUserRef(cntx, entity);
@@ -1935,14 +1935,14 @@ namespace GarreLix.RDB.Data.AspNetMember
         
         private UserProfile _LoadEntityByKey(CallContext cntx, long _ID)
         {
-            AspNetMemberRepoBase rfam = null;
+            AspNetMemberRepoBase rFamily = null;
             UserProfileRepoBase rp = null;
             try
             {
-                rfam = this.datastore;
-                cntx.CurrentDBContext = rfam;
-                RepoLoader.SetupRepoDatabase(cntx, rfam);
-                rp = rfam.CreateUserProfileRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                rp = rFamily.CreateUserProfileRepo();
 
                 rp.RDBContext.OpenRepoConnection(cntx, null);
                 UserProfile r = rp.RepoLookupByKey(cntx, _ID);
@@ -1955,7 +1955,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                rfam.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -2062,14 +2062,14 @@ namespace GarreLix.RDB.Data.AspNetMember
         
         private UserProfile _LoadEntityGraphRecurs(CallContext cntx, long _ID, EntitySetType[] excludedSets, EntitySetRelation[] futherDrillSets)
         {
-            AspNetMemberRepoBase rfam = null;
+            AspNetMemberRepoBase rFamily = null;
             UserProfileRepoBase rp = null;
             try
             {
-                rfam = this.datastore;
-                cntx.CurrentDBContext = rfam;
-                RepoLoader.SetupRepoDatabase(cntx, rfam);
-                rp = rfam.CreateUserProfileRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                rp = rFamily.CreateUserProfileRepo();
 
                 rp.RDBContext.OpenRepoConnection(cntx, null);
                 UserProfile r = rp.RepoLoadEntityGraphRecurs(cntx, _ID, excludedSets, futherDrillSets);
@@ -2082,7 +2082,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                rfam.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
         #endregion // recursive load methods
@@ -2159,14 +2159,14 @@ namespace GarreLix.RDB.Data.AspNetMember
         
         private List<UserProfile> _LoadEntityByNature(CallContext cntx, string _PropName, string _UserID)
         {
-            AspNetMemberRepoBase rfam = null;
+            AspNetMemberRepoBase rFamily = null;
             UserProfileRepoBase rp = null;
             try
             {
-                rfam = this.datastore;
-                cntx.CurrentDBContext = rfam;
-                RepoLoader.SetupRepoDatabase(cntx, rfam);
-                rp = rfam.CreateUserProfileRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                rp = rFamily.CreateUserProfileRepo();
 
                 rp.RDBContext.OpenRepoConnection(cntx, null);
                 List<UserProfile> r = rp.RepoLookupByNature(cntx, _PropName, _UserID);
@@ -2179,7 +2179,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                rfam.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
         #endregion // standard entity load methods
@@ -2261,14 +2261,14 @@ namespace GarreLix.RDB.Data.AspNetMember
         /// </summary>
         private byte[] _LoadEntityBinaryValue(CallContext cntx, long _ID)
         {
-            AspNetMemberRepoBase rfam = null;
+            AspNetMemberRepoBase rFamily = null;
             UserProfileRepoBase rp = null;
             try
             {
-                rfam = this.datastore;
-                cntx.CurrentDBContext = rfam;
-                RepoLoader.SetupRepoDatabase(cntx, rfam);
-                rp = rfam.CreateUserProfileRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                rp = rFamily.CreateUserProfileRepo();
 
                 rp.RDBContext.OpenRepoConnection(cntx, null);
                 Tuple<byte[], bool> r = rp.RepoLoadEntityBinaryValue(cntx, _ID);
@@ -2281,7 +2281,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                rfam.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -2356,14 +2356,14 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private string _LoadEntityStringValue(CallContext cntx, long _ID)
         {
-            AspNetMemberRepoBase rfam = null;
+            AspNetMemberRepoBase rFamily = null;
             UserProfileRepoBase rp = null;
             try
             {
-                rfam = this.datastore;
-                cntx.CurrentDBContext = rfam;
-                RepoLoader.SetupRepoDatabase(cntx, rfam);
-                rp = rfam.CreateUserProfileRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                rp = rFamily.CreateUserProfileRepo();
 
                 rp.RDBContext.OpenRepoConnection(cntx, null);
                 Tuple<string, bool> r = rp.RepoLoadEntityStringValue(cntx, _ID);
@@ -2376,7 +2376,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                rfam.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -2386,14 +2386,14 @@ namespace GarreLix.RDB.Data.AspNetMember
         /// </summary>
         public void UpdateEntityBinaryValue(CallContext cntx, long _ID, byte[] data)
         {
-            AspNetMemberRepoBase rfam = null;
+            AspNetMemberRepoBase rFamily = null;
             UserProfileRepoBase rp = null;
             try
             {
-                rfam = this.datastore; 
-                cntx.CurrentDBContext = rfam;
-                RepoLoader.SetupRepoDatabase(cntx, rfam);
-                rp = rfam.CreateUserProfileRepo();
+                rFamily = this.datastore; 
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                rp = rFamily.CreateUserProfileRepo();
 
                 rp.RDBContext.OpenRepoConnection(cntx, null);
                 rp.RDBContext.BeginRepoTransaction(cntx);
@@ -2408,7 +2408,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                rfam.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -2418,14 +2418,14 @@ namespace GarreLix.RDB.Data.AspNetMember
         /// </summary>
         public void UpdateEntityStringValue(CallContext cntx, long _ID, string data)
         {
-            AspNetMemberRepoBase rfam = null;
+            AspNetMemberRepoBase rFamily = null;
             UserProfileRepoBase rp = null;
             try
             {
-                rfam = this.datastore;
-                cntx.CurrentDBContext = rfam;
-                RepoLoader.SetupRepoDatabase(cntx, rfam);
-                rp = rfam.CreateUserProfileRepo();
+                rFamily = this.datastore;
+                cntx.CurrentDBContext = rFamily;
+                RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                rp = rFamily.CreateUserProfileRepo();
 
                 rp.RDBContext.OpenRepoConnection(cntx, null);
                 rp.RDBContext.BeginRepoTransaction(cntx);
@@ -2439,7 +2439,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                rfam.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
         #endregion // conditional loading data value methods for binary or string typed properties, keeping property definition private

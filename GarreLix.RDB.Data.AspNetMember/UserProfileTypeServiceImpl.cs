@@ -11,14 +11,14 @@ namespace GarreLix.RDB.Data.AspNetMember
 {
     public abstract class UserProfileTypeServiceImpl : MarshalByRefObject
     {
-        private AspNetMemberRepoBase h;
+        private AspNetMemberRepoBase _InstanceRepoFamily;
 
         internal abstract void HandleException(Exception e);
 
         public AspNetMemberRepoBase InstanceRepoFamily
         {
-            get { return h; }
-            set { h = value; }
+            get { return _InstanceRepoFamily; }
+            set { _InstanceRepoFamily = value; }
         }
 
         internal AspNetMemberRepoBase datastore
@@ -88,14 +88,14 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private UserProfileTypeSet _GetSetInfo(CallContext cntx, string filter)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserProfileTypeRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserProfileTypeRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserProfileTypeRepo();
 
-                _c.OpenRepoConnection(cntx);
+                rFamily.OpenRepoConnection(cntx);
                 UserProfileTypeSet set = new UserProfileTypeSet();
                 set.Sorters = new List<QToken>();
 
@@ -131,7 +131,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -175,12 +175,12 @@ namespace GarreLix.RDB.Data.AspNetMember
         {
             if (DisableAddOrUpdateOp)
                 throw new Exception("Add or update is disabled for the service!");
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserProfileTypeRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserProfileTypeRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserProfileTypeRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 if (cntx.UpdateTransaction) repo.RDBContext.BeginRepoTransaction(cntx);
@@ -223,7 +223,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -231,12 +231,12 @@ namespace GarreLix.RDB.Data.AspNetMember
         {
             if (DisableDeleteOp)
                 throw new Exception("Delete operation is disabled for the service!");
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserProfileTypeRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserProfileTypeRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserProfileTypeRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 repo.RDBContext.BeginRepoTransaction(cntx);
@@ -257,7 +257,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -306,12 +306,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private UserProfileTypePageBlock _NextPageBlock(CallContext cntx, UserProfileTypeSet set, QueryExpresion qexpr, UserProfileType prevlast)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserProfileTypeRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserProfileTypeRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserProfileTypeRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 var sorter = repo.GetRepoQuery(qexpr, set);
@@ -324,7 +324,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -373,12 +373,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private IEnumerable<UserProfileType> _GetPageItems(CallContext cntx, UserProfileTypeSet set, QueryExpresion qexpr, UserProfileType prevlast)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserProfileTypeRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserProfileTypeRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserProfileTypeRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 var sorter = repo.GetRepoQuery(qexpr, set);
@@ -391,7 +391,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -440,12 +440,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private long _QueryEntityCount(CallContext cntx, UserProfileTypeSet set, QueryExpresion qexpr)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserProfileTypeRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserProfileTypeRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserProfileTypeRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 var sorter = repo.GetRepoQuery(qexpr, set);
@@ -458,7 +458,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -507,12 +507,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private IEnumerable<UserProfileType> _QueryDatabase(CallContext cntx, UserProfileTypeSet set, QueryExpresion qexpr)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserProfileTypeRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserProfileTypeRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserProfileTypeRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 var sorter = repo.GetRepoQuery(qexpr, set);
@@ -525,7 +525,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -574,12 +574,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private IEnumerable<UserProfileType> _QueryDatabaseLimited(CallContext cntx, UserProfileTypeSet set, QueryExpresion qexpr, int maxRecords)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserProfileTypeRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserProfileTypeRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserProfileTypeRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 var sorter = repo.GetRepoQuery(qexpr, set);
@@ -592,7 +592,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -600,12 +600,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         public UserProfileSet MaterializeUserProfiles(CallContext cntx, UserProfileType entity)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserProfileTypeRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserProfileTypeRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserProfileTypeRepo();
 
                 var set = new UserProfileSet();
                 set.NameSpace = "dbo";
@@ -669,12 +669,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private IEnumerable<UserProfile> _MaterializeAllUserProfiles(CallContext cntx, UserProfileType entity)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserProfileTypeRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserProfileTypeRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserProfileTypeRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 return repo.RepoQueryAllLowerUserProfiles(cntx, entity, null);
@@ -686,7 +686,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -738,12 +738,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private UserProfileType _LoadEntityByKey(CallContext cntx, int _ID)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserProfileTypeRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserProfileTypeRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserProfileTypeRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 return repo.RepoLookupByKey(cntx, _ID);
@@ -755,7 +755,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -826,12 +826,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private UserProfileType _LoadEntityGraphRecurs(CallContext cntx, int _ID, EntitySetType[] excludedSets, EntitySetRelation[] futherDrillSets)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserProfileTypeRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserProfileTypeRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserProfileTypeRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 return repo.RepoLoadEntityGraphRecurs(cntx, _ID, excludedSets, futherDrillSets);
@@ -843,7 +843,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -895,12 +895,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private List<UserProfileType> _LoadEntityByNature(CallContext cntx, int _ID)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserProfileTypeRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserProfileTypeRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserProfileTypeRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 return repo.RepoLookupByNature(cntx, _ID);
@@ -912,7 +912,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 

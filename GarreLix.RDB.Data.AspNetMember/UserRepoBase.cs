@@ -10,8 +10,8 @@ namespace GarreLix.RDB.Data.AspNetMember
 {
 	public abstract partial class UserRepoBase : IJointSet
 	{
-		private AspNetMemberRepoBase vi;
-        public AspNetMemberRepoBase RDBContext { get { return vi; } set { vi = value; } }
+		private AspNetMemberRepoBase _RDBContext;
+        public AspNetMemberRepoBase RDBContext { get { return _RDBContext; } set { _RDBContext = value; } }
 
 		public abstract string NextJoin(string membname, string psetid);
 

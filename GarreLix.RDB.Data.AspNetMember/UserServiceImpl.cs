@@ -11,14 +11,14 @@ namespace GarreLix.RDB.Data.AspNetMember
 {
     public abstract class UserServiceImpl : MarshalByRefObject
     {
-        private AspNetMemberRepoBase h;
+        private AspNetMemberRepoBase _InstanceRepoFamily;
 
         internal abstract void HandleException(Exception e);
 
         public AspNetMemberRepoBase InstanceRepoFamily
         {
-            get { return h; }
-            set { h = value; }
+            get { return _InstanceRepoFamily; }
+            set { _InstanceRepoFamily = value; }
         }
 
         internal AspNetMemberRepoBase datastore
@@ -88,14 +88,14 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private UserSet _GetSetInfo(CallContext cntx, string filter)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserRepo();
 
-                _c.OpenRepoConnection(cntx);
+                rFamily.OpenRepoConnection(cntx);
                 UserSet set = new UserSet();
                 set.Sorters = new List<QToken>();
 
@@ -131,7 +131,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -175,12 +175,12 @@ namespace GarreLix.RDB.Data.AspNetMember
         {
             if (DisableAddOrUpdateOp)
                 throw new Exception("Add or update is disabled for the service!");
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 if (cntx.UpdateTransaction) repo.RDBContext.BeginRepoTransaction(cntx);
@@ -223,7 +223,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -231,12 +231,12 @@ namespace GarreLix.RDB.Data.AspNetMember
         {
             if (DisableDeleteOp)
                 throw new Exception("Delete operation is disabled for the service!");
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 repo.RDBContext.BeginRepoTransaction(cntx);
@@ -257,7 +257,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -306,12 +306,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private UserPageBlock _NextPageBlock(CallContext cntx, UserSet set, QueryExpresion qexpr, User prevlast)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 var sorter = repo.GetRepoQuery(qexpr, set);
@@ -324,7 +324,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -373,12 +373,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private IEnumerable<User> _GetPageItems(CallContext cntx, UserSet set, QueryExpresion qexpr, User prevlast)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 var sorter = repo.GetRepoQuery(qexpr, set);
@@ -391,7 +391,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -440,12 +440,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private long _QueryEntityCount(CallContext cntx, UserSet set, QueryExpresion qexpr)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 var sorter = repo.GetRepoQuery(qexpr, set);
@@ -458,7 +458,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -507,12 +507,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private IEnumerable<User> _QueryDatabase(CallContext cntx, UserSet set, QueryExpresion qexpr)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 var sorter = repo.GetRepoQuery(qexpr, set);
@@ -525,7 +525,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -574,12 +574,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private IEnumerable<User> _QueryDatabaseLimited(CallContext cntx, UserSet set, QueryExpresion qexpr, int maxRecords)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 var sorter = repo.GetRepoQuery(qexpr, set);
@@ -592,7 +592,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -600,12 +600,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         public UserAppMemberSet MaterializeUserAppMembers(CallContext cntx, User entity)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserRepo();
 
                 var set = new UserAppMemberSet();
                 set.NameSpace = "dbo";
@@ -669,12 +669,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private IEnumerable<UserAppMember> _MaterializeAllUserAppMembers(CallContext cntx, User entity)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 return repo.RepoQueryAllLowerUserAppMembers(cntx, entity, null);
@@ -686,18 +686,18 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
         public UserProfileSet MaterializeUserProfiles(CallContext cntx, User entity)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserRepo();
 
                 var set = new UserProfileSet();
                 set.NameSpace = "dbo";
@@ -761,12 +761,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private IEnumerable<UserProfile> _MaterializeAllUserProfiles(CallContext cntx, User entity)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 return repo.RepoQueryAllLowerUserProfiles(cntx, entity, null);
@@ -778,18 +778,18 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
         public UsersInRoleSet MaterializeUsersInRoles(CallContext cntx, User entity)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserRepo();
 
                 var set = new UsersInRoleSet();
                 set.NameSpace = "dbo";
@@ -853,12 +853,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private IEnumerable<UsersInRole> _MaterializeAllUsersInRoles(CallContext cntx, User entity)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 return repo.RepoQueryAllLowerUsersInRoles(cntx, entity, null);
@@ -870,7 +870,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -922,12 +922,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private User _LoadEntityByKey(CallContext cntx, string _ID)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 return repo.RepoLookupByKey(cntx, _ID);
@@ -939,7 +939,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -1010,12 +1010,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private User _LoadEntityGraphRecurs(CallContext cntx, string _ID, EntitySetType[] excludedSets, EntitySetRelation[] futherDrillSets)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 return repo.RepoLoadEntityGraphRecurs(cntx, _ID, excludedSets, futherDrillSets);
@@ -1027,7 +1027,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
@@ -1079,12 +1079,12 @@ namespace GarreLix.RDB.Data.AspNetMember
 
         private List<User> _LoadEntityByNature(CallContext cntx, string _Username)
         {
-            AspNetMemberRepoBase _c = null;
+            AspNetMemberRepoBase rFamily = null;
             UserRepoBase repo = null;
             try
             {
-                _c = this.datastore; cntx.CurrentDBContext = _c; RepoLoader.SetupRepoDatabase(cntx, _c);
-                repo = _c.CreateUserRepo();
+                rFamily = this.datastore; cntx.CurrentDBContext = rFamily; RepoLoader.SetupRepoDatabase(cntx, rFamily);
+                repo = rFamily.CreateUserRepo();
 
                 repo.RDBContext.OpenRepoConnection(cntx);
                 return repo.RepoLookupByNature(cntx, _Username);
@@ -1096,7 +1096,7 @@ namespace GarreLix.RDB.Data.AspNetMember
             }
             finally
             {
-                _c.CloseRepoConnection(cntx);
+                rFamily.CloseRepoConnection(cntx);
             }
         }
 
