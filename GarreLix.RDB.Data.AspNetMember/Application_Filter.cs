@@ -218,7 +218,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                 exp_EventLog = Expression.Lambda<Func<EventLog, bool>>(translated_exp, new ParameterExpression[] { Px });
                 // When an outer parameter path was given, it takes precedence over the property
                 // read from d. Only one of them becomes the Any source.
-                arge = ((object)p == null) ? ax : p;
+                arge = (p == null) ? ax : p;
                 if (!isParentIQ)
                 {
                     mis = typeof(Enumerable).GetMethods();
@@ -258,7 +258,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                 Px = Expression.Parameter(typeof(Role), "x");
                 Expression translated_exp = _Role.Output(Px, null, translatestr, out oppExpr);
                 exp_EventLog = Expression.Lambda<Func<Role, bool>>(translated_exp, new ParameterExpression[] { Px });
-                arge = ((object)p == null) ? ax : p;
+                arge = (p == null) ? ax : p;
                 if (!isParentIQ)
                 {
                     mis = typeof(Enumerable).GetMethods();
@@ -288,7 +288,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                 Px = Expression.Parameter(typeof(UserAppMember), "x");
                 Expression translated_exp = _UserAppMember.Output(Px, null, translatestr, out oppExpr);
                 exp_EventLog = Expression.Lambda<Func<UserAppMember, bool>>(translated_exp, new ParameterExpression[] { Px });
-                arge = ((object)p == null) ? ax : p;
+                arge = (p == null) ? ax : p;
                 if (!isParentIQ)
                 {
                     mis = typeof(Enumerable).GetMethods();
@@ -318,7 +318,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                 Px = Expression.Parameter(typeof(UserProfile), "x");
                 Expression translated_exp = _UserProfile.Output(Px, null, translatestr, out oppExpr);
                 exp_EventLog = Expression.Lambda<Func<UserProfile, bool>>(translated_exp, new ParameterExpression[] { Px });
-                arge = ((object)p == null) ? ax : p;
+                arge = (p == null) ? ax : p;
                 if (!isParentIQ)
                 {
                     mis = typeof(Enumerable).GetMethods();

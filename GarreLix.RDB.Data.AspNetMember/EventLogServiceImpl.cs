@@ -452,7 +452,7 @@ namespace GarreLix.RDB.Data.AspNetMember {
 						// The parse is accepted only if it consumes the whole filter and hands
 						// back the same filter object. Any other result is reported as a filter
 						// expression error.
-						if ((object)res != (object)context)
+						if (res != context)
 							throw new Exception("filter expression error");
 						(tk0.Provider as EventLogRepoBase.QueryProvider).InitQuery(context);
 						// The filter is stored on the set only after it has parsed, so the count

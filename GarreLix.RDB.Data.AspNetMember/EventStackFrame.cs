@@ -96,7 +96,7 @@ namespace GarreLix.RDB.Data.AspNetMember {
             MemoryStream ms = new MemoryStream();
             // Writes a shallow copy with its default arguments, so IsEntityChanged travels as
             // false.
-            serializer.WriteObject(ms, (object)ShallowCopy());
+            serializer.WriteObject(ms, ShallowCopy());
             info.AddValue("data", ms.ToArray(), typeof(byte[]));
         }
         

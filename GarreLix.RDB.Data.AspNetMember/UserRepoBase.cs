@@ -559,7 +559,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 					// compares with that instance's values, so it is rebuilt and the slots are
 					// overwritten.
 					lock (SeqFilters)
-					if (!SeqFilters.TryGetValue(seqid, out seq) || (seq[2] as ParameterExpression) != d || seq[4] != (object)lastItem) {
+					if (!SeqFilters.TryGetValue(seqid, out seq) || (seq[2] as ParameterExpression) != d || seq[4] != lastItem) {
 						parser = CreateParser ();
 						IExpressionNode result = ParseBlock (parser, seqexpr);
 						if (result != null && result == parser) {
