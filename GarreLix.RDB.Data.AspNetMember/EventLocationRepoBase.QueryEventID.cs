@@ -781,12 +781,12 @@ namespace GarreLix.RDB.Data.AspNetMember
                 // sorter (temp
                 SortNode node;
                 // The entity-ref node goes down to its chosen child and orders by that property.
-                // node becomes the child node. If no child was chosen node stays null and the next
-                // line throws.
+                // node becomes the child node. If no child was chosen node stays null and only
+                // the keys order the result.
                 Sorter.Node.Append(ref Qurey, Sorter.Ascending, out node, out suc);
                 if (!suc)
                     return null;
-                if (node.CurrThenBy != null)
+                if (node != null && node.CurrThenBy != null)
                 {   // sorter (from child node
                     node.CurrThenBy.UpdateQuery(ref Qurey, out suc);
                     if (!suc)

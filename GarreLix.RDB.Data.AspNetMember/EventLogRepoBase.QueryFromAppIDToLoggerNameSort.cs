@@ -201,7 +201,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 				if (!suc)
 					return null;
 
-				if (currNode.CurrThenBy != null)
+				if (currNode != null && currNode.CurrThenBy != null)
 				{
 					currNode.CurrThenBy.UpdateQuery<EventLog>(ref tbl, out suc);
 					if (!suc)

@@ -1447,7 +1447,7 @@ namespace GarreLix.RDB.Data.AspNetMember
 				if(!suc)
 					return null;
 
-				if(currSortNode.CurrThenBy != null)
+				if(currSortNode != null && currSortNode.CurrThenBy != null)
 				{
 					currSortNode.CurrThenBy.UpdateQuery<EventStackFrame>(ref source, out suc);
 					if(!suc)

@@ -593,7 +593,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                 Sorter.Node.Append(ref Qurey, Sorter.Ascending, out node, out suc);
                 if (!suc)
                     return null;
-                if (node.CurrThenBy != null)
+                if (node != null && node.CurrThenBy != null)
                 {
                     node.CurrThenBy.UpdateQuery(ref Qurey, out suc);
                     if (!suc)
@@ -694,7 +694,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                 Sorter.Node.Append(ref Qurey, Sorter.Ascending, out node, out suc);
                 if (!suc)
                     return null;
-                if (node.CurrThenBy != null)
+                if (node != null && node.CurrThenBy != null)
                 {
                     node.CurrThenBy.UpdateQuery(ref Qurey, out suc);
                     if (!suc)
@@ -795,7 +795,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                 Sorter.Node.Append(ref Qurey, Sorter.Ascending, out node, out suc);
                 if (!suc)
                     return null;
-                if (node.CurrThenBy != null)
+                if (node != null && node.CurrThenBy != null)
                 {
                     node.CurrThenBy.UpdateQuery(ref Qurey, out suc);
                     if (!suc)

@@ -265,7 +265,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                 Sorter.Node.Append(ref Qurey, Sorter.Ascending, out node, out suc);
                 if (!suc)
                     return null;
-                if (node.CurrThenBy != null)
+                if (node != null && node.CurrThenBy != null)
                 {
                     node.CurrThenBy.UpdateQuery(ref Qurey, out suc);
                     if (!suc)
@@ -365,7 +365,7 @@ namespace GarreLix.RDB.Data.AspNetMember
                 Sorter.Node.Append(ref Qurey, Sorter.Ascending, out node, out suc);
                 if (!suc)
                     return null;
-                if (node.CurrThenBy != null)
+                if (node != null && node.CurrThenBy != null)
                 {
                     node.CurrThenBy.UpdateQuery(ref Qurey, out suc);
                     if (!suc)

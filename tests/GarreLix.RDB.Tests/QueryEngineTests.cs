@@ -164,5 +164,21 @@ namespace GarreLix.RDB.Tests
             Assert.Null(UserRepoBase.ParseRepoFilter(new QueryExpresion()));
             Assert.Throws<Exception>(() => UserRepoBase.ParseRepoFilter(new QueryExpresion { FilterTks = Tks("IsApproved == maybe") }));
         }
+
+        [Fact]
+        public void SortByAReferenceAloneOrdersByTheKeys()
+        {
+            var frames = new List<EventStackFrame> { new EventStackFrame { ID = 2, EventID = "b" }, new EventStackFrame { ID = 1, EventID = "a" } };
+            var repo = new GarreLix.RDB.Data.AspNetMember.Demo.AspNetMemberRepo().CreateEventStackFrameRepo();
+            var qp = repo.GetRepoQuery(new QueryExpresion { OrderTks = Tks("EventLocationRef") }, new EventStackFrameSet()).Provider as EventStackFrameRepoBase.QueryProvider;
+            qp.Source = frames;
+            bool ok;
+            var result = qp.GenQuery(new CallContext(), null, out ok);
+            Assert.True(ok);
+            Assert.Equal("1,2", string.Join(",", result.Select(d => d.ID)));
+
+            string k = Guid.NewGuid().ToString("N");
+            Assert.Equal("1,2,4,5", Run(Logs(k).Where(d => d.Application_Ref != null).ToList(), k, new[] { "Application_Ref" }, null));
+        }
     }
 }
